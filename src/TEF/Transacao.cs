@@ -1,0 +1,800 @@
+using System;
+using System.Collections;
+using System.IO;
+using System.Text;
+
+namespace Pririro.Fiscal.TEF
+{
+	/// <summary>
+	/// Representa os campos da transação.
+	/// </summary>
+	[Serializable]
+	public class Transacao : ICloneable
+	{
+		#region Variáveis
+
+		private string arquivoResposta = "";
+		private string arquivoSolicitacao = "";
+		private string arquivoStatus = "";
+
+		/// <summary>
+		/// Unlike the other text fields, this one starts as null after the file-reading constructor
+		/// until SetarFormaPagamento is called.
+		/// </summary>
+		private string formaPagamento = "";
+		private decimal valorFormaPagamento = 0;
+		private int numeroCupom = 0;
+		private Encoding encoding = null;		
+
+		private string header = "";
+		private string identificacao = "";
+		private string cupomVinculado = "";
+		private string valor = "";
+		private string moeda = "";
+		private string cmc7 = "";
+		private string tipoPessoa = "";
+		private string cpfCnpj = "";
+		private string dataCheque = "";
+
+		private string status = "";
+		private string rede = "";
+		private string tipo = "";
+		private string nsu = "";
+		private string codigoAutorizacao = "";
+		private string numeroLote = "";
+		private string timeStampHost = "";
+		private string timeStampLocal = "";
+
+		private string tipoParcelamento = "";
+		private string quantidadeParcelas = "";
+		/// <summary>
+		/// These lists are filled only by MontarTransacao. The public getters hand out the live
+		/// lists, so callers can change them.
+		/// </summary>
+		private System.Collections.ArrayList dataVencimentoParcela = new System.Collections.ArrayList();
+		private System.Collections.ArrayList valorParcela = new System.Collections.ArrayList();
+		private System.Collections.ArrayList nsuParcela = new System.Collections.ArrayList();
+
+		private string data = "";
+		private string hora = "";
+		private string dataPreDatado = "";
+
+		private string nsuTransacaoCancelada = "";
+		private string timeStampCancelamento = "";
+		private string finalizacao = "";
+		private string quantidadeLinhas = "";
+
+		private System.Collections.ArrayList linhasComprovante = new System.Collections.ArrayList();
+
+		private string textoOperador = "";
+		private string textoCliente = "";
+
+		private string autenticacao = "";
+		private string banco = "";
+		private string agencia = "";
+		private string digitoAgencia = "";
+		private string contaCorrente = "";
+		private string digitoContaCorrente = "";
+		private string numeroCheque = "";
+		private string digitoCheque = "";
+		private string administradora = "";
+		private string trailer = "";
+		#endregion
+
+		#region Construtor
+
+		/// <summary>
+		/// Construtor da classe Transacao.
+		/// </summary>
+		internal Transacao()
+		{
+
+		}
+
+		#region LerArquivoTexto
+		/// <summary>
+		/// Construtor da classe Transacao.
+		/// </summary>
+		/// <param name="encoding">Encoding depende do SO.</param>
+		/// <param name="arquivoSolicitacao">Nome do arquivo de solicitação da transação.</param>
+		/// <param name="arquivoResposta">Nome do arquivo de resposta da transação.</param>
+		/// <param name="arquivoStatus">Nome do arquivo de status da transação.</param>
+		internal Transacao( System.Text.Encoding encoding, string arquivoSolicitacao, string arquivoResposta, string arquivoStatus )		
+		{
+			// Parsing the answer file runs inside the constructor, so the file named by
+			// arquivoResposta must already exist when the object is created.
+			this.formaPagamento= null;
+			this.arquivoSolicitacao = arquivoSolicitacao;
+			this.arquivoResposta = arquivoResposta;
+			this.arquivoStatus = arquivoStatus;
+			// This encoding is used to read the answer file. A mismatch with the writer's encoding
+			// garbles accented receipt text without raising an error.
+			this.encoding = encoding;
+			// This is overwritten by field 028 if present. If 028 is present but empty,
+			// MontarTransacao resets it to "0".
+			this.quantidadeLinhas = "0";
+			this.MontarTransacao();
+
+		}
+		#endregion
+
+		#endregion
+
+		#region Propriedades
+
+		internal string ArquivoResposta
+		{
+			get
+			{
+				return this.arquivoResposta;
+			}
+		}
+
+		internal string ArquivoSolicitacao
+		{
+			get
+			{
+				return this.arquivoSolicitacao;
+			}
+		}
+
+		internal string ArquivoStatus
+		{
+			get
+			{
+				return this.arquivoStatus;
+			}
+		}
+
+		internal decimal ValorFormaPagamento
+		{
+			set
+			{
+				this.valorFormaPagamento = value;
+			}
+			get
+			{
+				return this.valorFormaPagamento;
+			}
+		}
+
+		internal int NumeroCupom
+		{
+			set
+			{
+				this.numeroCupom = value;
+			}
+			get
+			{
+				return this.numeroCupom;
+			}
+		}
+
+		public string FormaPagamento
+		{
+			get
+			{
+				return this.formaPagamento;
+			}
+		}
+
+		public string Header
+		{
+			get
+			{
+				return this.header;
+			}
+		}
+
+		public string Identificacao
+		{
+			get 
+			{ 
+				return this.identificacao; 
+			}
+		}
+
+		public string CupomVinculado
+		{
+			get 
+			{ 
+				return this.cupomVinculado; 
+			}
+		}
+
+		public string Valor
+		{
+			get 
+			{ 
+				return this.valor; 
+			}
+		}
+
+		public string Moeda
+		{
+			get 
+			{ 
+				return this.moeda; 
+			}
+		}
+
+		public string CMC7
+		{
+			get 
+			{ 
+				return this.cmc7; 
+			}
+		}
+
+		public string TipoPessoa
+		{
+			get 
+			{ 
+				return this.tipoPessoa; 
+			}
+		}
+
+		public string CPF_CNPJ
+		{
+			get 
+			{ 
+				return this.cpfCnpj; 
+			}
+		}
+
+		public string DataCheque
+		{
+			get 
+			{ 
+				return this.dataCheque; 
+			}
+		}
+
+		public string Status
+		{
+			get 
+			{ 
+				return this.status; 
+			}
+		}
+
+		public string Rede
+		{
+			get 
+			{ 
+				return this.rede; 
+			}
+		}
+
+		public string Tipo
+		{
+			get 
+			{ 
+				return this.tipo; 
+			}
+		}
+
+		public string NSU
+		{
+			get 
+			{ 
+				return this.nsu; 
+			}
+		}
+
+		public string CodigoAutorizacao
+		{
+			get 
+			{ 
+				return this.codigoAutorizacao; 
+			}
+		}
+
+		public string NumeroLote
+		{
+			get 
+			{ 
+				return this.numeroLote; 
+			}
+		}
+
+		public string TimeStampHost
+		{
+			get 
+			{ 
+				return timeStampHost; 
+			}
+		}
+
+		public string TimeStampLocal
+		{
+			get 
+			{ 
+				return this.timeStampLocal; 
+			}
+		}
+
+		public string TipoParcelamento
+		{
+			get 
+			{ 
+				return this.tipoParcelamento; 
+			}
+		}
+
+		public string QuantidadeParcelas
+		{
+			get 
+			{ 
+				return this.quantidadeParcelas; 
+			}
+		}
+		
+		public System.Collections.ArrayList DataVencimentoParcela
+		{
+			get 
+			{ 
+				return this.dataVencimentoParcela; 
+			}
+		}
+
+		public System.Collections.ArrayList ValorParcela
+		{
+			get 
+			{ 
+				return this.valorParcela; 
+			}
+		}
+
+		public System.Collections.ArrayList NSUParcela
+		{
+			get 
+			{ 
+				return this.nsuParcela; 
+			}
+		}
+
+		public string Data
+		{
+			get 
+			{ 
+				return this.data; 
+			}
+		}
+
+		public string Hora
+		{
+			get 
+			{ 
+				return this.hora; 
+			}
+		}
+
+		public string DataPreDatado
+		{
+			get 
+			{ 
+				return this.dataPreDatado; 
+			}
+		}
+
+		public string NSUTransacaoCancelada
+		{
+			get 
+			{ 
+				return this.nsuTransacaoCancelada; 
+			}
+		}
+
+		public string TimeStampCancelamento
+		{
+			get 
+			{ 
+				return this.timeStampCancelamento; 
+			}
+		}
+
+		public string Finalizacao
+		{
+			get 
+			{ 
+				return this.finalizacao; 
+			}
+		}
+
+		public string QuantidadeLinhas
+		{
+			get 
+			{ 
+				return this.quantidadeLinhas; 
+			}
+		}
+
+		public System.Collections.ArrayList LinhasComprovante
+		{
+			get 
+			{ 
+				return this.linhasComprovante; 
+			}
+		}
+
+		public string TextoOperador
+		{
+			get 
+			{ 
+				return this.textoOperador; 
+			}
+		}
+
+		public string TextoCliente
+		{
+			get 
+			{ 
+				return this.textoCliente; 
+			}
+		}
+
+		public string Autenticacao
+		{
+			get 
+			{ 
+				return this.autenticacao; 
+			}
+		}
+
+		public string Banco
+		{
+			get 
+			{ 
+				return this.banco; 
+			}
+		}
+
+		public string Agencia
+		{
+			get 
+			{ 
+				return this.agencia; 
+			}
+		}
+
+		public string DigitoAgencia
+		{
+			get 
+			{ 
+				return this.digitoAgencia; 
+			}
+		}
+
+		public string ContaCarrente
+		{
+			get 
+			{ 
+				return this.contaCorrente; 
+			}
+		}
+
+		public string DigitoContaCorrente
+		{
+			get 
+			{ 
+				return this.digitoContaCorrente; 
+			}
+		}
+
+		public string NumeroCheque
+		{
+			get 
+			{ 
+				return this.numeroCheque; 
+			}
+		}
+
+		public string DigitoCheque
+		{
+			get 
+			{ 
+				return this.digitoCheque; 
+			}
+		}
+
+		public string Administradora
+		{
+			get 
+			{ 
+				return this.administradora; 
+			}
+		}
+		
+		public string Trailer
+		{
+			get 
+			{ 
+				return this.trailer; 
+			}
+		}
+
+		#endregion
+
+		#region Métodos
+
+		#region LerArquivoTexto
+
+		/// <summary>
+		/// Monta as parcelas e o comprovante da transação.
+		/// </summary>
+		private void MontarTransacao()
+		{
+			try
+			{
+				StreamReader sr = new StreamReader(arquivoResposta, encoding);
+
+				string linha = "";
+				linha = sr.ReadLine();
+
+				while (linha != null)
+				{
+					// IndexOf returns -1 when the line has no '=', so posicao becomes 0 and the
+					// whole trimmed line is taken as the value. For "003-000 = 1500", posicao is 9
+					// and the value is "1500".
+					int posicao = linha.IndexOf("=") + 1;
+					string valorPropriedade = linha.Substring(posicao).Trim();
+					// Every line must have at least three characters. A shorter line makes
+					// Substring throw ArgumentOutOfRangeException, and the read stops with that
+					// exception.
+					string campo = linha.Substring(0, 3);
+
+					// Only the first three characters pick the field, so "003-000" and "003-001"
+					// both land in case "003". For single-valued fields, a repeated code keeps the
+					// last value read.
+					switch (campo)
+					{ 
+						case "000":
+							this.header = valorPropriedade;
+							break;
+						case "001":
+							this.identificacao = valorPropriedade;
+							break;
+						case "002":
+							this.cupomVinculado = valorPropriedade;
+							break;
+						case "003":
+							this.valor = valorPropriedade;
+							break;
+						case "004":
+							this.moeda = valorPropriedade;
+							break;
+						case "005":
+							this.cmc7 = valorPropriedade;
+							break;
+						case "006":
+							this.tipoPessoa = valorPropriedade;
+							break;
+						case "007":
+							this.cpfCnpj = valorPropriedade;
+							break;
+						case "008":
+							this.dataCheque = valorPropriedade;
+							break;
+						case "009":
+							this.status = valorPropriedade;
+							break;
+						case "010":
+							this.rede = valorPropriedade;
+							break;
+						case "011":
+							this.tipo = valorPropriedade;
+							break;
+						case "012":
+							this.nsu = valorPropriedade;
+							break;
+						case "013":
+							this.codigoAutorizacao = valorPropriedade;
+							break;
+						case "014":
+							this.numeroLote = valorPropriedade;
+							break;
+						case "015":
+							this.timeStampHost = valorPropriedade;
+							break;
+						case "016":
+							this.timeStampLocal = valorPropriedade;
+							break;
+						case "017":
+							this.tipoParcelamento = valorPropriedade;
+							break;
+						case "018":
+							this.quantidadeParcelas = valorPropriedade;
+							break;
+						// Fields 019, 020 and 021 may repeat once per instalment. They are
+						// appended in file order, so the same index across the three lists
+						// describes the same instalment.
+						case "019":
+							this.dataVencimentoParcela.Add(valorPropriedade);
+							break;
+						case "020":
+							this.valorParcela.Add(valorPropriedade);
+							break;
+						case "021":
+							this.nsuParcela.Add(valorPropriedade);
+							break;
+						case "022":
+							this.data = valorPropriedade;
+							break;
+						case "023":
+							this.hora = valorPropriedade;
+							break;
+						case "024":
+							this.dataPreDatado = valorPropriedade;
+							break;
+						case "025":
+							this.nsuTransacaoCancelada = valorPropriedade;
+							break;
+						case "026":
+							this.timeStampCancelamento = valorPropriedade;
+							break;
+						case "027":
+							this.finalizacao = valorPropriedade;
+							break;
+						case "028":
+							this.quantidadeLinhas = valorPropriedade;
+							break;
+						// Receipt lines have their surrounding double quotes removed and "\r\n"
+						// appended. Each entry is ready to print as its own line and keeps the
+						// order in which it appears in the file.
+						case "029":
+							this.linhasComprovante.Add(valorPropriedade.Trim('"') + "\r\n");
+							break;
+						case "030":
+							this.textoOperador = valorPropriedade;
+							break;
+						case "031":
+							this.textoCliente = valorPropriedade;
+							break;
+						case "032":
+							this.autenticacao = valorPropriedade;
+							break;
+						case "033":
+							this.banco = valorPropriedade;
+							break;
+						case "034":
+							this.agencia = valorPropriedade;
+							break;
+						case "035":
+							this.digitoAgencia = valorPropriedade;
+							break;
+						case "036":
+							this.contaCorrente = valorPropriedade;
+							break;
+						case "037":
+							this.digitoContaCorrente = valorPropriedade;
+							break;
+						case "038":
+							this.numeroCheque = valorPropriedade;
+							break;
+						case "039":
+							this.digitoCheque = valorPropriedade;
+							break;
+						case "040":
+							this.administradora = valorPropriedade;
+							break;
+						case "999":
+							this.trailer = valorPropriedade;
+							break;
+						// Unknown field codes are ignored rather than rejected.
+						default:
+							break;				
+					}
+				
+					linha = sr.ReadLine();
+
+				}
+				// The reader is closed only on the normal path. If an exception is thrown
+				// mid-read, the file handle is left to the finalizer.
+				sr.Close();
+			
+				// Defaults are applied only after the whole file is read. An explicit value in the
+				// file always takes precedence.
+				if (this.textoOperador == "")
+					this.textoOperador = "AGUARDE IMPRESSÃO";
+				// QuantidadeLinhas stays a string. Callers that parse it get "0" instead of an
+				// empty string when field 028 is absent.
+				if (this.quantidadeLinhas == "")
+					this.quantidadeLinhas = "0";
+			}
+			catch
+			{ 
+				throw;
+			}
+        }
+
+		private void LerXmlTEF()
+		{
+		}
+		#endregion
+		#endregion
+
+		#region Métodos Internos
+
+		/// <summary>
+		/// Informa a forma de pagamento.
+		/// </summary>
+		/// <param name="formaPagamento">Forma de pagamento.</param>
+		internal void SetarFormaPagamento(string formaPagamento)
+		{
+			this.formaPagamento = formaPagamento;
+		}
+
+		#endregion
+		
+		#region ICloneable Members
+
+		
+		/// <summary>
+		/// Método padrão ICloneable.
+		/// </summary>
+		/// <returns>Retorna uma cópia desta classe.</returns>
+		public object Clone()
+		{
+			// Strings and the encoding are copied by reference. This is harmless for strings
+			// because they are immutable.
+			Transacao __Transacao = new Transacao();
+			__Transacao.administradora = this.administradora;
+			__Transacao.agencia = this.agencia;
+			__Transacao.arquivoResposta = this.arquivoResposta;
+			__Transacao.arquivoSolicitacao = this.arquivoSolicitacao;
+			__Transacao.arquivoStatus = this.arquivoStatus;
+			__Transacao.autenticacao = this.autenticacao;
+			__Transacao.banco = this.banco;
+			__Transacao.cmc7 = this.cmc7;
+			__Transacao.codigoAutorizacao = this.codigoAutorizacao;
+			__Transacao.contaCorrente = this.contaCorrente;
+			__Transacao.cpfCnpj = this.cpfCnpj;
+			__Transacao.cupomVinculado = this.cupomVinculado;
+			__Transacao.data = this.data;
+			__Transacao.dataCheque = this.dataCheque;
+			__Transacao.dataPreDatado = this.dataPreDatado;
+			// The three instalment lists and the receipt-line list are assigned by reference. The
+			// clone and the original share the same ArrayList instances, so adding to one shows up
+			// in both.
+			__Transacao.dataVencimentoParcela = this.dataVencimentoParcela;
+			__Transacao.digitoAgencia = this.digitoAgencia;
+			__Transacao.digitoCheque = this.digitoCheque;
+			__Transacao.digitoContaCorrente = this.digitoContaCorrente;
+			__Transacao.encoding = this.encoding;
+			__Transacao.finalizacao = this.finalizacao;
+			__Transacao.formaPagamento = this.formaPagamento;
+			__Transacao.header = this.header;
+			__Transacao.hora = this.hora;
+			__Transacao.identificacao = this.identificacao;
+			__Transacao.linhasComprovante = this.linhasComprovante;
+			__Transacao.moeda = this.moeda;
+			__Transacao.nsu = this.nsu;
+			__Transacao.nsuParcela = this.nsuParcela;
+			__Transacao.nsuTransacaoCancelada = this.nsuTransacaoCancelada;
+			__Transacao.numeroCheque = this.numeroCheque;
+			__Transacao.numeroCupom = this.numeroCupom;
+			__Transacao.numeroLote = this.numeroLote;
+			__Transacao.quantidadeLinhas = this.quantidadeLinhas;
+			__Transacao.quantidadeParcelas = this.quantidadeParcelas;
+			__Transacao.rede = this.rede;
+			__Transacao.status = this.status;
+			__Transacao.textoCliente = this.textoCliente;
+			__Transacao.textoOperador = this.textoOperador;
+			__Transacao.timeStampCancelamento = this.timeStampCancelamento;
+			__Transacao.timeStampHost = this.timeStampHost;
+			__Transacao.timeStampLocal = this.timeStampLocal;
+			__Transacao.tipo = this.tipo;
+			__Transacao.tipoParcelamento = this.tipoParcelamento;
+			__Transacao.tipoPessoa = this.tipoPessoa;
+			__Transacao.trailer = this.trailer;
+			__Transacao.valor = this.valor;
+			__Transacao.valorFormaPagamento = this.valorFormaPagamento;
+			__Transacao.valorParcela = this.valorParcela;
+
+			return __Transacao;
+		}
+
+		#endregion
+	}
+}
