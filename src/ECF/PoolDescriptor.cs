@@ -417,7 +417,8 @@ using System.Runtime.ConstrainedExecution;
 		public enum PosicaoST1:byte
 		{ 
 			Inicio, 
-			Fim 
+			Fim,
+			P3
 		};
 	}
 }

@@ -1,8 +1,6 @@
 namespace Pririro.Fiscal.ECF.CupomFiscal
 {
 	using System;
-	using Pririro.Fiscal.ECF.Enumeradores;
-	using Pririro.Fiscal.ECF.ParametrosDll;
 	using System.Globalization;
 
 	/// <summary>

@@ -5,8 +5,6 @@ using System;
 using System.Collections;
 using System.Globalization;
 using System.Text.RegularExpressions;
-using Pririro.Commons;
-using Pririro.Fiscal.ECF.Compartilhado;
 using Pririro.Fiscal.ECF.Informacoes;
 using Pririro.Fiscal.ECF.OperacoesNaoFiscais;
 using Pririro.Texto;
@@ -414,7 +412,7 @@ namespace Pririro.Fiscal.ECF.CupomFiscal
         /// do cliente deste cupom.
         /// </summary>
         /// <seealso cref="Pririro.Fiscal.ECF.Cliente" />
-        public Pririro.Fiscal.ECF.CupomFiscal.Cliente Cliente
+        public Pririro.Fiscal.ECF.Cliente Cliente
         {
             get { return cliente; }
         }
@@ -1278,7 +1276,7 @@ namespace Pririro.Fiscal.ECF.CupomFiscal
                     bilheteStr = bilheteStr.PadRight(bilheteStr.Length + 3, ' ');
 
 
-                if (((BilheteExtendido)this.bilhete).Tipo == TipoBilhete.Nenhum)
+                if (((BilheteExtendido)this.bilhete).Tipo == TipoBilhete.RodoviarioIntermunicipal)
                     bilheteStr += "0";
                 else if (((BilheteExtendido)this.bilhete).Tipo == TipoBilhete.FerroviarioIntermunicipal)
                     bilheteStr += "1";
@@ -1288,7 +1286,7 @@ namespace Pririro.Fiscal.ECF.CupomFiscal
                     bilheteStr += "3";
                 else if (((BilheteExtendido)this.bilhete).Tipo == TipoBilhete.FerroviarioInterestadual)
                     bilheteStr += "4";
-                else if (((BilheteExtendido)this.bilhete).Tipo == TipoBilhete.AquaviarioIntermunicipal)
+                else if (((BilheteExtendido)this.bilhete).Tipo == TipoBilhete.AquaviarioInterestadual)
                     bilheteStr += "5";
                 else if (((BilheteExtendido)this.bilhete).Tipo == TipoBilhete.RodoviarioInternacional)
                     bilheteStr += "6";
@@ -3594,7 +3592,7 @@ namespace Pririro.Fiscal.ECF.CupomFiscal
         /// Cancela o cupom fiscal atual, inclusive os itens vendidos.
         /// </summary>
         /// <param name="cliente">Informações do cliente.</param>
-        public void Cancelar(Pririro.Fiscal.ECF.CupomFiscal.Cliente cliente)
+        public void Cancelar(Pririro.Fiscal.ECF.Cliente cliente)
         {
             ImpressoraFiscal.Logger.LogMethod(this, "Cancelar", cliente);
 

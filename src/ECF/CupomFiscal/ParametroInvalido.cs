@@ -1,5 +1,4 @@
 using System;
-using Pririro.Diagnostics;
 
 namespace Pririro.Fiscal.ECF.CupomFiscal
 {

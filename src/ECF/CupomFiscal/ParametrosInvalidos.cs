@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 
-using Pririro.Diagnostics;
 
 namespace Pririro.Fiscal.ECF.CupomFiscal
 {

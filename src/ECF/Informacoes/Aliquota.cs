@@ -2,7 +2,6 @@ using System;
 using System.Text.RegularExpressions;
 using System.Text;
 using System.Globalization;
-using Pririro.Diagnostics;
 
 namespace Pririro.Fiscal.ECF.Informacoes
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Text;
 using System.Globalization;
-using Pririro.Diagnostics;
 
 namespace Pririro.Fiscal.ECF.Informacoes
 {

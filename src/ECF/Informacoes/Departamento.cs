@@ -1,6 +1,5 @@
 using System.Text;
 using System.Globalization;
-using Pririro.Diagnostics;
 
 namespace Pririro.Fiscal.ECF.Informacoes
 {

@@ -2,7 +2,6 @@ using System;
 using System.Text;
 using System.Collections;
 using Pririro.Util;
-using Pririro.Common;
 using Pririro.Fiscal.ECF;
 
 namespace Pririro.Fiscal.ECF.Informacoes{

@@ -1,7 +1,6 @@
 using System;
 using Pririro.Fiscal;
 using Pririro.Util;
-using Pririro.Logging;
 
 namespace Pririro.Fiscal.ECF.Informacoes
 {
@@ -354,7 +353,7 @@ namespace Pririro.Fiscal.ECF.Informacoes
 						comunicacao.Envia(comandoExtendido);
 						retorno = comunicacao.RecebeBinario();
 					}
-					catch (Pririro.Fiscal.FiscalException e)
+					catch (Pririro.Fiscal.ECF.FiscalException e)
 					{
 						// Only an execution error gets a second chance; every other fiscal error
 						// goes straight up.

@@ -1,8 +1,8 @@
 using System;
 
-using Pririro.Fiscal.ECF.Informacoes.Aliquota;
+using static Pririro.Fiscal.ECF.Informacoes.Aliquota;
 
-using PririroException;
+using static PririroException;
 
 namespace Pririro.Fiscal.ECF.Inicializacao
 {

@@ -3,7 +3,7 @@ using System.IO;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using Pririro.Texto;
-using PririroException;
+using static PririroException;
 using Pririro.Fiscal.ECF.Informacoes;
 
 namespace Pririro.Fiscal.ECF.OperacoesNaoFiscais
@@ -39,7 +39,7 @@ namespace Pririro.Fiscal.ECF.OperacoesNaoFiscais
 		internal const string cupomNaoFiscalFile = "cupomNaoFiscal.bin";
 
 		private ComunicacaoFiscal  comunicacao;
-		private Pririro.Validacao       valida = new Pririro.Validacao();
+		private Pririro.Fiscal.Validacao       valida = new Pririro.Fiscal.Validacao();
 		private ImpressoraFiscal  printer = null;
 
 		internal StatusCupom statusCupom = StatusCupom.NaoInicializado;

@@ -1,6 +1,6 @@
 using System;
 using Pririro.Util;
-using ImpressoraFiscalException = Pririro.Fiscal.FiscalException;
+using ImpressoraFiscalException = Pririro.Fiscal.ECF.FiscalException;
 
 namespace Pririro.Fiscal.ECF.OperacoesNaoFiscais
 {

@@ -1,4 +1,4 @@
-using ImpressoraFiscalException = Pririro.Fiscal.FiscalException;
+using ImpressoraFiscalException = Pririro.Fiscal.ECF.FiscalException;
 namespace Pririro.Fiscal.ECF.RelatoriosFiscais
 {
 	/// <summary>

@@ -1,5 +1,5 @@
 using System.IO;
-using ImpressoraFiscalException = Pririro.Fiscal.FiscalException;
+using ImpressoraFiscalException = Pririro.Fiscal.ECF.FiscalException;
 namespace Pririro.Fiscal.ECF.RelatoriosFiscais
 {
 	/// <summary>

@@ -1,6 +1,6 @@
 using System;
 using System.Threading;
-using ImpressoraFiscalException = Pririro.Fiscal.FiscalException;
+using ImpressoraFiscalException = Pririro.Fiscal.ECF.FiscalException;
 namespace Pririro.Fiscal.ECF.RelatoriosFiscais
 {
     public class RelatorioFiscal
@@ -186,7 +186,7 @@ namespace Pririro.Fiscal.ECF.RelatoriosFiscais
             {
                 //Convenio 085 nao tem suporte aa Leitura simplificada.
                 if (!this.comunicacao.ConvenioNovo) throw
-                    new Pririro.Fiscal.FiscalException(
+                    new Pririro.Fiscal.ECF.FiscalException(
                         PririroException.OrigemException.Leituradamemoriafiscal,
                         PririroException.CodigoErro.OFuncaonodisponivelnoConvenio085);
 
@@ -246,7 +246,7 @@ namespace Pririro.Fiscal.ECF.RelatoriosFiscais
             if (simplificada)
             {
                 if (!this.comunicacao.ConvenioNovo) throw
-                    new Pririro.Fiscal.FiscalException(
+                    new Pririro.Fiscal.ECF.FiscalException(
                     PririroException.OrigemException.Leituradamemoriafiscal,
                     PririroException.CodigoErro.OFuncaonodisponivelnoConvenio085);
 
@@ -306,7 +306,7 @@ namespace Pririro.Fiscal.ECF.RelatoriosFiscais
             {
                 //Convenio 085 nao tem suporte a Leitura simplificada
                 if (!this.comunicacao.ConvenioNovo) throw
-                    new Pririro.Fiscal.FiscalException(
+                    new Pririro.Fiscal.ECF.FiscalException(
                     PririroException.OrigemException.Leituradamemoriafiscal,
                     PririroException.CodigoErro.OFuncaonodisponivelnoConvenio085);
 
@@ -365,7 +365,7 @@ namespace Pririro.Fiscal.ECF.RelatoriosFiscais
             if (simplificada)
             {
                 if (!this.comunicacao.ConvenioNovo) throw
-                    new Pririro.Fiscal.FiscalException(
+                    new Pririro.Fiscal.ECF.FiscalException(
                     PririroException.OrigemException.Leituradamemoriafiscal,
                     PririroException.CodigoErro.OFuncaonodisponivelnoConvenio085);
 
