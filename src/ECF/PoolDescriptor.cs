@@ -418,7 +418,10 @@ using System.Runtime.ConstrainedExecution;
 		{ 
 			Inicio, 
 			Fim,
-			P3
+			/// <summary>
+			/// Respostas até ETX (45, 08 R/r): o status vem à frente, como em Inicio, e o texto depois dele.
+			/// </summary>
+			P3 = Inicio
 		};
 	}
 }

@@ -548,12 +548,29 @@ namespace Pririro.EcfSimulador
 		}
 
 		/// <summary>
-		/// DadosUltimaReducao: 58 (novo, 621 bytes) ou 3E 37 (antigo, 308 bytes). Por ora só zeros
-		/// (BCD válido); o formato vem do DadosReducaoZ.Montar da biblioteca, ainda por escrever.
+		/// DadosUltimaReducao: 58 (novo, 621 bytes) ou 3E 37 (antigo, 308 bytes), no formato do
+		/// DadosReducaoZ.Montar: CRO, CRZ, COO, alíquotas e data do movimento (a da última redução,
+		/// zerada antes da primeira). GT e totais ficam zerados como no 23 03 e no 57/1B.
 		/// </summary>
 		byte[] MontarDadosReducao(bool novo)
 		{
 			byte[] dados = new byte[novo ? 621 : 308];
+			byte[] data = reducoes == 0 ? new byte[3] : Bcd(dataUltimaReducao.ToString("ddMMyy"));
+			for (int i = 0; i < aliquotas.Count; i++)
+				Copiar(dados, (novo ? 586 : 24) + i * 2, Bcd((int)aliquotas[i], 2));
+			if (novo)
+			{
+				Copiar(dados, 1, Bcd(1, 2));	// CRO
+				Copiar(dados, 3, Bcd(reducoes, 2));
+				Copiar(dados, 5, Bcd(coo, 3));
+				Copiar(dados, 618, data);
+			}
+			else
+			{
+				Copiar(dados, 284, Bcd(coo, 3));
+				dados[290] = Bcd(aliquotas.Count, 1)[0];
+				Copiar(dados, 291, data);
+			}
 			return dados;
 		}
 
