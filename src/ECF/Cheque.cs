@@ -583,7 +583,7 @@ namespace Pririro.Fiscal.ECF
 			if (nome.Length>19)
 				throw new ParametroInvalidoException(PririroException.OrigemException.Cheque, PririroException.CodigoErro.ParametroInvalido);
 
-			Comando comando = new Comando((byte)0x3A,nome.PadRight(19,' '));
+			Comando comando = new Comando((byte)0x3B,nome.PadRight(19,' '));
 			comando.Origem = PririroException.OrigemException.Cheque;
 			comunicacao.Envia(comando);
 		}

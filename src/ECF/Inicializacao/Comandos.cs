@@ -16,6 +16,7 @@ namespace Pririro.Fiscal.ECF.Inicializacao
 		/// Primeiro byte dos comandos de verificação; o segundo escolhe a opção.
 		/// </summary>
 		Comandos_Verificacao			= 0x3E,
+		ProgramarImpactoAgulhas			= 0x40,
 		ProgramarNomeDepartamento		= 0x41,
 		ProgramarNomeRelatorioGerencial	= 0x53
 	}

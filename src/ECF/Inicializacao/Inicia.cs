@@ -270,7 +270,7 @@ namespace Pririro.Fiscal.ECF.Inicializacao
 			printer.OperacaoNaoFiscal.status = OperacoesNaoFiscais.OperacaoNaoFiscal.StatusNaoFiscal.Fechado;
 
 			// The enum value (1 to 3) is sent as the single parameter byte.
-			Comando comando = new Comando((byte)Comandos.ProgramarEspacoEntreLinhas, (byte)tipo);
+			Comando comando = new Comando((byte)Comandos.ProgramarImpactoAgulhas, (byte)tipo);
             comando.Origem = PririroException.OrigemException.Impressora;
 			comunicacao.Envia(comando);
 		}
