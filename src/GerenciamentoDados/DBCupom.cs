@@ -47,7 +47,7 @@ namespace Pririro.Fiscal.GerenciamentoDados
 			{
 				if(cupom.Cliente != null)
 				{
-					if(cupom.Cliente.Endereco != "" || cupom.Cliente.CpfCgc != "" || cupom.Cliente.Endereco != "")
+					if(cupom.Cliente.Nome != "" || cupom.Cliente.CpfCgc != "" || cupom.Cliente.Endereco != "")
 						clienteManager = new DBCliente(this.gerenciador, cupom.Cliente);
 				}
 				idVendedor = cupom.CodigoVendedor;
@@ -166,8 +166,6 @@ namespace Pririro.Fiscal.GerenciamentoDados
 				}
 				cmd.Transaction = gerenciador.DataManager.Transaction;
 				cmd.ExecuteNonQuery();
-				foreach(DBItem item in dbItens)
-					item.InsertItem();
 			}
 			else
 			{
@@ -192,6 +190,8 @@ namespace Pririro.Fiscal.GerenciamentoDados
 				gerenciador.CupomCommand.InsertCommand.Transaction = gerenciador.DataManager.Transaction;
 				gerenciador.CupomCommand.InsertCommand.ExecuteNonQuery();
 			}
+			foreach(DBItem item in dbItens)
+				item.InsertItem();
 		}
 		#endregion
 

@@ -548,12 +548,18 @@ namespace Pririro.EcfSimulador
 		}
 
 		/// <summary>
-		/// DadosUltimaReducao: 58 (novo, 621 bytes) ou 3E 37 (antigo, 308 bytes). Por ora só zeros
-		/// (BCD válido); o formato vem do DadosReducaoZ.Montar da biblioteca, ainda por escrever.
+		/// DadosUltimaReducao: 58 (novo, 621 bytes) ou 3E 37 (antigo, 308 bytes), no formato do
+		/// DadosReducaoZ.Montar: depois de uma redução, o CRZ (só no novo) e a data da última
+		/// redução (DDMMAA); o resto em zeros (BCD válido).
 		/// </summary>
 		byte[] MontarDadosReducao(bool novo)
 		{
 			byte[] dados = new byte[novo ? 621 : 308];
+			if (reducoes == 0)
+				return dados;
+			if (novo)
+				Copiar(dados, 3, Bcd(reducoes, 2));
+			Copiar(dados, novo ? 618 : 291, Bcd(dataUltimaReducao.ToString("ddMMyy")));
 			return dados;
 		}
 
