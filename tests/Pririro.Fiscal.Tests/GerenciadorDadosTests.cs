@@ -74,6 +74,16 @@ namespace Pririro.Fiscal.Tests
 			return (string[])linhas.ToArray(typeof(string));
 		}
 
+		/// <summary>Um comando do chamador com os parâmetros @p0..@pN-1, que a biblioteca preenche por índice.</summary>
+		private static IDbCommand Comando(IDbConnection conexao, string sql, int parametros)
+		{
+			IDbCommand cmd = conexao.CreateCommand();
+			cmd.CommandText = sql;
+			for (int i = 0; i < parametros; i++)
+				cmd.Parameters.Add(new MySqlParameter("@p" + i, null));
+			return cmd;
+		}
+
 		private const string Cupons = "SELECT numero, acrescimo, desconto, data, subtotal, status, cod_cliente, cod_vendedor FROM cupom ORDER BY numero";
 		private const string Itens = "SELECT c.numero, p.descricao, p.unidade_medida, p.cod_barras, i.numero_sequencial, i.quantidade, i.valor_unitario, i.valor_aliquota, i.tipo_aliquota, i.status, i.total_rateio"
 			+ " FROM item i JOIN cupom c ON c.cod_cupom = i.cod_cupom JOIN produto p ON p.cod_produto = i.cod_produto ORDER BY c.numero, i.numero_sequencial";
@@ -161,15 +171,6 @@ namespace Pririro.Fiscal.Tests
 			Assert.Equal(2, Linhas(Itens).Length);
 			// A thread se suspende quando a fila esvazia; o Dispose a acorda para terminar.
 			Thread.Sleep(300);
-		}
-
-		private static IDbCommand Comando(IDbConnection conexao, string sql, int parametros)
-		{
-			IDbCommand cmd = conexao.CreateCommand();
-			cmd.CommandText = sql;
-			for (int i = 0; i < parametros; i++)
-				cmd.Parameters.Add(new MySqlParameter("@p" + i, null));
-			return cmd;
 		}
 
 		[Fact]
