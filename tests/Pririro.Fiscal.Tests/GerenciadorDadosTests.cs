@@ -151,7 +151,7 @@ namespace Pririro.Fiscal.Tests
 			impressora.RelatoriosFiscais.ImprimirReducaoZ();
 
 			Assert.Equal(2, Array.FindAll(simulador.Fita(), delegate(string l) { return l == "05"; }).Length);
-			Assert.Equal(new string[] { "ECF0001|1|0|0.00|0.00|" + Hoje },
+			Assert.Equal(new string[] { "ECF0001|1|1|0.00|0.00|" + Hoje },
 				Linhas("SELECT TRIM(e.numero_serie), cont_reducao_z, cont_reinicio_operacao, venda_bruta, grande_total, data FROM info_diaria i JOIN ecf e ON e.cod_ecf = i.cod_ecf"));
 		}
 
