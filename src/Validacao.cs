@@ -110,9 +110,9 @@ namespace Pririro.Fiscal
 		public static short CasasDecimais(decimal valor)
 		{
 			// The value is compared with itself formatted to two decimals. Example: 1.234 formats
-			// to "1.23", the difference 0.004 is greater than 0, so the result is 3. Format and
-			// parse both use the current culture.
-			if(valor-decimal.Parse(valor.ToString("#0.00"))>0)
+			// to "1.23" and 1.999 rounds to "2.00"; either difference is not 0, so the result is 3.
+			// Format and parse both use the current culture.
+			if(valor-decimal.Parse(valor.ToString("#0.00"))!=0)
 				return 3;
 			else
 				return 2;

@@ -69,6 +69,9 @@ namespace Pririro.Fiscal.ECF
 		public ImpressoraFiscal(string porta, ModeloImpressora modelo)
 		{
 			logger.Impressora = this;
+			// O registro é estático: uma chamada recusada de outra impressora pode tê-lo deixado
+			// adiando o evento de pouco papel.
+			logger.SkipClosing = false;
 			comunicacao = new ComunicacaoFiscal(porta, modelo, this);
 			informacao = new Informacao(comunicacao, this);
 			operacaoNaoFiscal = new OperacaoNaoFiscal(comunicacao);

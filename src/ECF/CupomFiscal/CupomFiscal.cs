@@ -1874,6 +1874,7 @@ namespace Pririro.Fiscal.ECF.CupomFiscal
             if (item != null)
             {
                 item.SetarStatus(Item.StatusItem.Cancelado);
+                totalVendido -= item.ValorTotal;
                 ultimoItemCancelado = (Item)item.Clone();
                 countersRefreshed = RefreshStatus.TodoMundo;
             }
@@ -1927,6 +1928,7 @@ namespace Pririro.Fiscal.ECF.CupomFiscal
             if (item != null)
             {
                 item.SetarStatus(Item.StatusItem.Cancelado);
+                totalVendido -= item.ValorTotal;
                 ultimoItemCancelado = (Item)item.Clone();
                 countersRefreshed = RefreshStatus.TodoMundo;
             }
@@ -2061,6 +2063,7 @@ namespace Pririro.Fiscal.ECF.CupomFiscal
 
             if (item != null)
             {
+                totalVendido -= item.ValorTotal;
                 if ((byte)tipoOperacao == (byte)TipoOperacao.Acrescimo)
                 {
                     item.Acrescer(tipo, valorAcresDesc);
@@ -2070,6 +2073,7 @@ namespace Pririro.Fiscal.ECF.CupomFiscal
                     item.Descontar(tipo, valorAcresDesc);
                 }
 
+                totalVendido += item.ValorTotal;
                 countersRefreshed = RefreshStatus.TodoMundo;
             }
             else
@@ -2297,6 +2301,7 @@ namespace Pririro.Fiscal.ECF.CupomFiscal
 
             if (item != null)
             {
+                totalVendido -= item.ValorTotal;
                 if ((byte)tipoOperacao == (byte)TipoOperacao.Acrescimo)
                 {
                     item.CancelarAcrescimo();
@@ -2306,6 +2311,7 @@ namespace Pririro.Fiscal.ECF.CupomFiscal
                     item.CancelarDesconto();
                 }
 
+                totalVendido += item.ValorTotal;
                 countersRefreshed = RefreshStatus.TodoMundo;
             }
             else
