@@ -1,13 +1,16 @@
 using System;
+using MySqlConnector;
 using Pririro.Fiscal.ECF;
 using Pririro.Fiscal.ECF.CupomFiscal;
+using Pririro.Fiscal.GerenciamentoDados;
 
 namespace Pririro.Fiscal.Exemplo
 {
 	/// <summary>
 	/// Exemplo de uso da biblioteca: abre a impressora fiscal na porta dada, vende dois itens
 	/// num cupom fiscal, paga em dinheiro, fecha o cupom e mostra o número do cupom e o troco.
-	/// <para>Uso: mono Exemplo.exe PORTA</para>
+	/// Com uma string de conexão, o cupom é gravado no banco de dados.
+	/// <para>Uso: mono Exemplo.exe PORTA [CONEXAO]</para>
 	/// </summary>
 	internal class Exemplo
 	{
@@ -15,14 +18,17 @@ namespace Pririro.Fiscal.Exemplo
 		{
 			if (args.Length < 1)
 			{
-				Console.Error.WriteLine("uso: Exemplo.exe PORTA");
+				Console.Error.WriteLine("uso: Exemplo.exe PORTA [CONEXAO]");
 				return 2;
 			}
 			string porta = args[0];
+			ImpressoraFiscal impressora = null;
 
 			try
 			{
-				ImpressoraFiscal impressora = new ImpressoraFiscal(porta, ModeloImpressora.Pririro_MP20_FI);
+				impressora = new ImpressoraFiscal(porta, ModeloImpressora.Pririro_MP20_FI);
+				if (args.Length > 1)
+					impressora.GerenciamentoDados = new GerenciadorDados(new MySqlConnection(args[1]));
 				CupomFiscal cupom = impressora.Cupom;
 
 				int numero = cupom.Abrir();
@@ -42,6 +48,11 @@ namespace Pririro.Fiscal.Exemplo
 			{
 				Console.Error.WriteLine("erro: " + e.GetType().Name + " " + e.Codigo + ": " + e.Message);
 				return 1;
+			}
+			finally
+			{
+				if (impressora != null && impressora.GerenciamentoDados != null)
+					impressora.GerenciamentoDados.Dispose();
 			}
 		}
 	}
