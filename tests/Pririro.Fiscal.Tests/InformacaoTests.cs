@@ -54,6 +54,17 @@ namespace Pririro.Fiscal.Tests
 			Assert.Equal(1, impressora.Informacao.NumeroCaixa);
 		}
 
+		[Fact]
+		public void PortaUSB()
+		{
+			Environment.SetEnvironmentVariable("PRIRIRO_PORTA_USB", simulador.Porta);
+			ImpressoraFiscal impressora = simulador.Abrir(ModeloImpressora.Pririro_MP20_FI);
+			impressora = new ImpressoraFiscal("usb", ModeloImpressora.Pririro_MP20_FI);
+
+			Assert.Equal(1, impressora.Informacao.NumeroLoja);
+			Assert.Contains("23 0F", simulador.Fita());
+		}
+
 		[Theory]
 		[InlineData(ModeloImpressora.Pririro_MP20_FI, "1C")]
 		[InlineData(ModeloImpressora.MP20, "1B")]
