@@ -283,6 +283,9 @@ namespace Pririro.Fiscal.Tests
 			cupom.Totalizar();
 			cupom.EfetuarPagamento("Cartao", 25m);
 			cupom.TerminarFechamento();
+			simulador.Gancho("st1 08");
+			Assert.Equal(Erro.ECF_ERRO_COMANDO, Falha(delegate { cupom.AbrirVinculado(); }).Codigo);
+			simulador.Gancho("st1 00");
 			simulador.LimparFita();
 
 			Relatorio relatorio = cupom.AbrirVinculado();

@@ -3796,6 +3796,8 @@ namespace Pririro.Fiscal.ECF.CupomFiscal
                             throw;
                         }
                     }
+                    else
+                        throw;
                 }
             }
             else
