@@ -91,6 +91,11 @@ namespace Pririro.Fiscal.ECF
 			cupomNaoFiscal.Comunicacao = comunicacao;
 			cupomNaoFiscal.Printer = this;
 
+			// Os cupons arredondam ou truncam como a impressora.
+			cupom.Truncamento = informacao.Truncamento;
+			if (!cupom.Truncamento)
+				cupomNaoFiscal.Truncamento = false;
+
 			tefDiscado = (TEFDiscado)Restaurar(Environment.SystemDirectory + "\\" + TEFDiscado.TRANSACOES_TEF_FILE);
 			if (tefDiscado == null)
 				tefDiscado = new TEFDiscado(this);

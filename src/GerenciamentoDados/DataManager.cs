@@ -40,7 +40,7 @@ namespace Pririro.Fiscal.GerenciamentoDados
 		/// <summary>
 		/// Thread do gerenciador de dados.
 		/// </summary>
-		private static Thread threadExecute = null;
+		private Thread threadExecute = null;
 		/// <summary>
 		/// Transação para comandos do banco de dados.
 		/// </summary>

@@ -97,10 +97,10 @@ namespace Pririro.Fiscal.Tests
 			Assert.Equal(21m, a.ValorTotal);
 			Assert.Equal("02", b.Aliquota);
 			Assert.Equal(12m, b.PercentualAliquota);
-			Assert.Equal(3.16m, b.ValorTotal);		// 1,5 x 2,345 = 3,51 (truncado) - 10 %
+			Assert.Equal(3.17m, b.ValorTotal);		// 1,5 x 2,345 = 3,52 (arredondado, como a impressora) - 10 %
 			Assert.Equal(3, c.NumeroSequencial);
 			Assert.Equal(5m, c.ValorTotal);
-			Assert.Equal(31.15m, cupom.SubTotal);		// 21 + 3,16 + 5 + 1,99
+			Assert.Equal(31.17m, cupom.SubTotal);		// 21 + 3,17 + 5 + 2,00
 			Assert.Equal(new string[] {
 				"23 03", "00", "1E", "1A", "57", "23 1D",
 				"09 1            ARROZ                        01" + "0002" + "00001050" + "0000",
@@ -109,6 +109,19 @@ namespace Pririro.Fiscal.Tests
 					+ "KG3<00>CAFE<00>" + new StringBuilder().Insert(0, "<00>", 23),
 				"38 4            SAL                          01" + "0001" + "00001999" + "0000" },
 				simulador.Fita());
+		}
+
+		[Fact]
+		public void ArredondaComoAImpressora()
+		{
+			impressora = simulador.Abrir(FS);
+			impressora.Cupom.Abrir();
+			impressora.Cupom.Vender("1", "A", "03", 1, 4.995m);
+			simulador.LimparFita();
+
+			Assert.Equal(5m, impressora.Cupom.SubTotal);
+			impressora.Cupom.Fechar();
+			Assert.Equal("48 0100000000000500", simulador.Fita()[2]);
 		}
 
 		[Fact]
@@ -312,7 +325,8 @@ namespace Pririro.Fiscal.Tests
 			Assert.Equal(5m, recuperado.ValorPago);
 			Assert.Equal(1, recuperado.ItensVendidos.Count);
 			Assert.Equal("B", recuperado.UltimoItemCancelado.Descricao);
-			Assert.Empty(simulador.Fita());
+			Assert.Equal(new string[] { "23 1C" }, simulador.Fita());
+			simulador.LimparFita();
 			Assert.Equal(0m, recuperado.Fechar());
 			Assert.Equal(new string[] { "48 0100000000001500", "22" }, simulador.Fita());
 
@@ -325,6 +339,21 @@ namespace Pririro.Fiscal.Tests
 			Assert.Equal(3, impressora.Cupom.Abrir());
 			Assert.Equal("2", impressora.ReadXmlField("Informacoes", "COOInicial"));
 			Assert.Equal("3", impressora.ReadXmlField("Informacoes", "COOFinal"));
+		}
+
+		[Fact]
+		public void RecuperadoComVendedorEDescontoNoSubTotal()
+		{
+			impressora = simulador.Abrir(FS);
+			impressora.Cupom.Abrir(12);
+			impressora.Cupom.Vender("1", "A", "01", 2, 10m);
+			impressora.Cupom.DescontarSubTotal(TipoAcrescimoDesconto.Valor, 2.4m);
+
+			CupomFiscal recuperado = new ImpressoraFiscal(simulador.Porta, FS).Cupom;
+
+			Assert.Equal(12, recuperado.CodigoVendedor);
+			Assert.Equal(TipoAcrescimoDesconto.Valor, recuperado.TipoDescontoSubTotal);
+			Assert.Equal(2.4m, recuperado.TotalDescontado);
 		}
 
 		[Fact]

@@ -169,6 +169,17 @@ namespace Pririro.Fiscal.Tests
 				cupons = Linhas(Cupons);
 			Assert.Equal(new string[] { coo + "|0.00|0.00|" + Hoje + "|14.25|CO||" }, cupons);
 			Assert.Equal(2, Linhas(Itens).Length);
+
+			// Um segundo gerenciador grava na sua própria thread.
+			gerenciador.Dispose();
+			gerenciador = new GerenciadorDados(new MySqlConnection(Conexao));
+			gerenciador.Assincrono = true;
+			impressora.GerenciamentoDados = gerenciador;
+			Vender(impressora);
+			impressora.Cupom.Fechar();
+			for (int i = 0; i < 100 && cupons.Length == 1; i++, Thread.Sleep(100))
+				cupons = Linhas(Cupons);
+			Assert.Equal(2, cupons.Length);
 			// A thread se suspende quando a fila esvazia; o Dispose a acorda para terminar.
 			Thread.Sleep(300);
 		}

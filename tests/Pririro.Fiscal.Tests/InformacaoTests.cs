@@ -23,6 +23,7 @@ namespace Pririro.Fiscal.Tests
 			ImpressoraFiscal impressora = simulador.Abrir(ModeloImpressora.Pririro_MP20_FI);
 			int avisos = 0;
 			impressora.PoucoPapel += delegate(object o, EventArgs e) { avisos++; };
+			Assert.Throws<FiscalException>(delegate { impressora.Informacao.BuscarIndiceFormaPagamento(""); });
 			Assert.False(impressora.Status.PoucoPapel);
 
 			simulador.Gancho("st1 40");

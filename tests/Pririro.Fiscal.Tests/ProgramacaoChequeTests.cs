@@ -115,6 +115,7 @@ namespace Pririro.Fiscal.Tests
 		{
 			Inicia inicia = simulador.Abrir(modelo).Inicia;
 			Assert.Throws<ParametroInvalidoException>(delegate { inicia.ProgramarAliquota(0m, Aliquota.TipoAliquota.ICMS); });
+			Assert.Throws<ParametroInvalidoException>(delegate { inicia.ProgramarAliquota(150m, Aliquota.TipoAliquota.ICMS); });
 			Assert.Throws<ParametroInvalidoException>(delegate { inicia.ProgramarFormaPagamento(new string('A', 17)); });
 			Assert.Equal(mensagem, Assert.Throws<ParametroInvalidoException>(delegate { inicia.ProgramarTotalizadorNaoFiscal(0, "Sangria"); }).Message);
 			Assert.Throws<ParametroInvalidoException>(delegate { inicia.ProgramarSimboloMoeda("R$$"); });

@@ -3847,6 +3847,9 @@ namespace Pririro.Fiscal.ECF.CupomFiscal
             status = (StatusCupom)(int)info.GetUInt32("status");
             acrescimoSubTotal = info.GetDecimal("acrescimoSubTotal");
             descontoSubTotal = info.GetDecimal("descontoSubTotal");
+            tipoAcrescimoSubTotal = (TipoAcrescimoDesconto)info.GetInt32("tipoAcrescimoSubTotal");
+            tipoDescontoSubTotal = (TipoAcrescimoDesconto)info.GetInt32("tipoDescontoSubTotal");
+            codVendedor = info.GetInt32("codVendedor");
             valorPago = info.GetDecimal("valorPago");
             subTotal = info.GetDecimal("subTotal");
             countersRefreshed = (RefreshStatus)(int)info.GetUInt32("countersRefreshed");
@@ -3892,6 +3895,9 @@ namespace Pririro.Fiscal.ECF.CupomFiscal
             info.AddValue("status", (uint)(int)status);
             info.AddValue("acrescimoSubTotal", acrescimoSubTotal);
             info.AddValue("descontoSubTotal", descontoSubTotal);
+            info.AddValue("tipoAcrescimoSubTotal", (int)tipoAcrescimoSubTotal);
+            info.AddValue("tipoDescontoSubTotal", (int)tipoDescontoSubTotal);
+            info.AddValue("codVendedor", codVendedor);
             info.AddValue("valorPago", valorPago);
             info.AddValue("subTotal", SubTotal);
             info.AddValue("countersRefreshed", (uint)(int)countersRefreshed);

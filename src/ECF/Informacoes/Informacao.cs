@@ -2770,11 +2770,11 @@ namespace Pririro.Fiscal.ECF.Informacoes
 		public string BuscarIndiceFormaPagamento(string forma)
 		{
 			ImpressoraFiscal.Logger.LogMethod(this, "BuscarIndiceFormaPagamento", forma);
-			ImpressoraFiscal.Logger.SkipClosing = true;
 			// The description must be 1 to 16 characters long; it is padded to 16 before sending.
 			// A null argument throws NullReferenceException.
 			if (forma.Length < 1 || forma.Length > 16)
 				throw new FiscalException(PririroException.OrigemException.Informacao, PririroException.CodigoErro.ObrigatorioPreencherCorretamente);
+			ImpressoraFiscal.Logger.SkipClosing = true;
 
 			string retorno = ProgramaVerificaForma(forma.PadRight(16));
 			ImpressoraFiscal.Logger.LogReturn(retorno);
@@ -2800,7 +2800,6 @@ namespace Pririro.Fiscal.ECF.Informacoes
 		public string BuscarIndiceFormaPagamento(string forma, bool fazTEF)
 		{
 			ImpressoraFiscal.Logger.LogMethod(this, "BuscarIndiceFormaPagamento", forma, fazTEF);
-			ImpressoraFiscal.Logger.SkipClosing = true;
 
 			// The older protocol has no TEF flag, so the call falls back to the plain lookup and
 			// fazTEF is ignored.
@@ -2811,6 +2810,7 @@ namespace Pririro.Fiscal.ECF.Informacoes
 
 			if (forma.Length < 1 || forma.Length > 16)
 				throw new FiscalException(PririroException.OrigemException.Informacao, PririroException.CodigoErro.ObrigatorioPreencherCorretamente);
+			ImpressoraFiscal.Logger.SkipClosing = true;
 
 			// 16-character description followed by '1' for TEF or '0' otherwise.
 			string parametrosFormatado = forma.PadRight(16) + (fazTEF ? "1" : "0");
@@ -2831,13 +2831,13 @@ namespace Pririro.Fiscal.ECF.Informacoes
 		public int BuscarIndiceTotalizadorNaoSujeitoICMS(string nomeTotalizador)
 		{
 			ImpressoraFiscal.Logger.LogMethod(this, "BuscarIndiceTotalizadorNaoSujeitoICMS", nomeTotalizador);
-			ImpressoraFiscal.Logger.SkipClosing = true;
 
 			// Descriptions are 19 bytes, so longer names can never match.
 			if (nomeTotalizador.Length < 1 || nomeTotalizador.Length > 19)
 			{
 				throw new FiscalException(PririroException.OrigemException.Informacao, PririroException.CodigoErro.ObrigatorioPreencherCorretamente);
 			}
+			ImpressoraFiscal.Logger.SkipClosing = true;
 
 			TotalizadoresNaoSujeitosICMS totaisNaoSujeitoICMS = this.TotalizadoresNaoSujeitosICMS;
 			int indice = 0;

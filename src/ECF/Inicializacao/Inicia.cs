@@ -71,10 +71,10 @@ namespace Pririro.Fiscal.ECF.Inicializacao
 			// ou substituicao tributaria.
 			string valA = valida.FormataValor(aliquota, 4);
 
-			// FormataValor gives four digits, so a rate formatted to more than four characters is
-			// rejected, as is a zero rate ("0000"). Example: a rate formatted as "1800" is sent as
-			// "18000", or "18001" for ISS.
-			if ((valA.Length > 4) || (valA.CompareTo("0000") == 0))
+			// FormataValor gives four digits, or "" for a rate too wide, so a rate formatted to more
+			// than four characters or to none is rejected, as is a zero rate ("0000"). Example: a
+			// rate formatted as "1800" is sent as "18000", or "18001" for ISS.
+			if ((valA.Length > 4) || (valA.Length == 0) || (valA.CompareTo("0000") == 0))
 			{
 				throw new ParametroInvalidoException(OrigemException.Impressora,CodigoErro.ParametroInvalido);
 			}
