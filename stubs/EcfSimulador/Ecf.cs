@@ -1,7 +1,8 @@
 // Ecf.cs: estado e respostas de um substituto (stand-in) do DISPOSITIVO impressora fiscal (ECF),
 // usado pelos testes e pelo exemplo; não faz parte da biblioteca Pririro.Fiscal.
-// Segue ../shared/PROTOCOL.md: guarda só o estado da seção 7 e as tabelas que os comandos de
-// programação alteram. Todo campo BCD tem dígitos válidos; campos ASC são completados com espaços.
+// Segue ../shared/PROTOCOL.md: guarda só o estado da seção 7 (com os totais e contadores que a
+// biblioteca lê, calculados do que foi vendido) e as tabelas que os comandos de programação
+// alteram. Todo campo BCD tem dígitos válidos; campos ASC são completados com espaços.
 using System;
 using System.Collections;
 using System.Text;
@@ -11,7 +12,10 @@ namespace Pririro.EcfSimulador
 	/// <summary>Um item vendido no cupom fiscal aberto.</summary>
 	internal class ItemVendido
 	{
-		public long Valor;	// centavos: quantidade x preço - desconto (+ acréscimo no 3F)
+		public int Totalizador;	// ver Ecf.Totalizador
+		public long Desconto;	// centavos, na venda
+		public long Acrescimo;	// centavos, na venda (3F)
+		public long Valor;	// centavos: quantidade x preço - desconto + acréscimo
 		public long Ajuste;	// acréscimo (+) ou desconto (-) do comando 5D, em centavos
 		public bool Cancelado;
 	}
@@ -49,6 +53,24 @@ namespace Pririro.EcfSimulador
 		int reducoes;
 		DateTime dataUltimaReducao = DateTime.MinValue;
 		bool erro;	// o comando atual foi recusado: ST1 = 08
+		bool trunca;	// 27 02 trunca, 27 01 arredonda
+		bool relatorioAberto;	// gerencial (14) ou vinculado (42), até o 15
+
+		// Totais em centavos. Totalizadores: 0..15 as alíquotas; 16..18 isenção, não incidência e
+		// substituição do ICMS (II, NN, FF); 19..21 as do ISSQN (SI, SN, SF). [0] ICMS, [1] ISSQN.
+		long grandeTotal;
+		long vendaBruta;	// do dia
+		long[] totais = new long[22];	// do dia
+		long[] descontos = new long[2];
+		long[] acrescimos = new long[2];
+		long[] cancelamentos = new long[2];
+		long[] ultimoCupom = new long[22];	// o último cupom fechado, que o 0E ainda cancela
+		long[] formaTotal = new long[52];	// do dia
+		long[] formaUltimo = new long[52];	// no último cupom
+		long[] naoFiscalTotal = new long[50];	// do dia
+		int[] naoFiscalContador = new int[50];
+		long cupons, operacoesNaoFiscais, cuponsCancelados, relatoriosGerenciais;
+		byte[] reducaoNovo, reducaoAntigo;	// dados da última redução Z (58, 3E 37)
 		bool novo;	// convênio do quadro atual (1C = novo, 1B = antigo)
 
 		// Tabelas (valores iniciais, alterados pelos comandos de programação).
@@ -79,6 +101,8 @@ namespace Pririro.EcfSimulador
 			naoFiscais[2] = "Recebimento";
 			gerenciais[0] = "Relatorio Geral";
 			departamentos[0] = "Geral";
+			reducaoNovo = MontarDadosReducao(true);
+			reducaoAntigo = MontarDadosReducao(false);
 		}
 
 		#region Gancho de teste (stdin)
@@ -186,19 +210,37 @@ namespace Pririro.EcfSimulador
 				case 0x72: CancelarAjusteItem(p); break;
 				case 0x68: case 0x20: AjustarSubtotal(p); break;
 				case 0x69: subtotal -= ajusteSubtotal; ajusteSubtotal = 0; break;
-				case 0x48: case 0x5A: case 0x4E: pago += Math.Max(0, Numero(p, 2, 14)); break;
-				case 0x22: cupomAberto = false; naoFiscalAberto = false; break;
-				case 0x0E: cupomAberto = false; break;
+				case 0x48: case 0x5A: Pagar(p); break;
+				case 0x22:
+					if (cupomAberto)
+						FecharCupom();
+					cupomAberto = false;
+					naoFiscalAberto = false;
+					break;
+				case 0x0E: CancelarCupom(); break;
 				case 0x1D: return Bcd(subtotal, 7);
 				case 0x1E: return Bcd(coo, 3);
 
 				// Cupom não fiscal
-				case 0x4D: naoFiscalAberto = true; pago = 0; coo++; break;
+				case 0x4D: naoFiscalAberto = true; pago = 0; coo++; operacoesNaoFiscais++; formaUltimo = new long[52]; break;
+				case 0x4E: case 0x19: ReceberNaoFiscal(p, codigo == 0x19); break;
 				case 0x51: naoFiscalAberto = false; break;
+
+				// Relatórios gerenciais e vinculados
+				case 0x14:
+					if (!relatorioAberto)
+						relatoriosGerenciais++;
+					goto case 0x42;
+				case 0x42:
+					if (!relatorioAberto)
+						operacoesNaoFiscais++;
+					relatorioAberto = true;
+					break;
+				case 0x15: relatorioAberto = false; break;
 
 				// Relatórios fiscais
 				case 0x06: coo++; break;
-				case 0x05: coo++; reducoes++; dataUltimaReducao = DateTime.Now; break;
+				case 0x05: Reduzir(); break;
 				case 0x45: texto = TextoLeituraX(); break;
 				case 0x08:
 					if (p.EndsWith("R") || p.EndsWith("r"))
@@ -207,14 +249,15 @@ namespace Pririro.EcfSimulador
 
 				// Tabelas
 				case 0x1A: return Aliquotas();
-				case 0x57: return new byte[436];	// totalizadores parciais (novo), zerados
-				case 0x1B: return new byte[219];	// totalizadores parciais (antigo), zerados
-				case 0x58: return MontarDadosReducao(true);
+				case 0x57: return TotaisParciais(true);
+				case 0x1B: return TotaisParciais(false);
+				case 0x58: return reducaoNovo;
 				case 0x47: return ProgramarForma(p);
 
 				// Programação
 				case 0x01: simbolo = p; break;
 				case 0x07: ProgramarAliquota(p); break;
+				case 0x27: trunca = p == "\x02"; break;
 				case 0x28: Nomear(naoFiscais, p); break;
 				case 0x41: Nomear(departamentos, p); break;
 				case 0x53: Nomear(gerenciais, p); break;
@@ -226,7 +269,7 @@ namespace Pririro.EcfSimulador
 				case 0x23: return Consultar(sub);
 				case 0x3E:
 					if (sub == 0x37)
-						return MontarDadosReducao(false);
+						return reducaoAntigo;
 					if (sub == 0x30)
 						return new byte[] { 0x64 };	// cheque: 04|20|40 ligados, 08 desligado = OK
 					break;
@@ -242,6 +285,8 @@ namespace Pririro.EcfSimulador
 		{
 			cupomAberto = true;
 			coo++;
+			cupons++;
+			formaUltimo = new long[52];
 			subtotal = 0;
 			ajusteSubtotal = 0;
 			pago = 0;
@@ -265,7 +310,8 @@ namespace Pririro.EcfSimulador
 			long qtd = Numero(p, 44, tamQtd);
 			long preco = Numero(p, 44 + tamQtd, 8);
 			long desconto = Numero(p, 52 + tamQtd, tamDesc);
-			if (qtd < 0 || preco < 0 || desconto < 0)
+			int totalizador = Totalizador(p.Substring(42, 2));
+			if (qtd < 0 || preco < 0 || desconto < 0 || totalizador < 0)
 			{
 				erro = true;
 				return;
@@ -273,11 +319,11 @@ namespace Pririro.EcfSimulador
 			long bruto = Bruto(qtd, tamQtd == 7, preco, casasPreco == 3);
 			if (tamDesc == 4)
 				desconto = Percentual(bruto, desconto);
-			Registrar(bruto - desconto);
+			Registrar(totalizador, bruto, desconto, 0);
 		}
 
 		/// <summary>
-		/// 3F: aliquota2 + preço9 + quantidade (4 ou 7) + desconto10 + acréscimo10 + "11" + 20 x '0'
+		/// 3F: aliquota2 + preço9 (3 decimais) + quantidade (4 ou 7) + desconto10 + acréscimo10 + "11" + 20 x '0'
 		/// + unidade2 + codigo 00 + descricao 00 (+ zeros). A quantidade tem 7 dígitos quando "11" e
 		/// os 20 zeros aparecem 3 posições depois do lugar da variante de 4 dígitos.
 		/// </summary>
@@ -290,20 +336,145 @@ namespace Pririro.EcfSimulador
 			long qtd = Numero(p, 11, tamQtd);
 			long desconto = Numero(p, 11 + tamQtd, 10);
 			long acrescimo = Numero(p, 21 + tamQtd, 10);
-			if (qtd < 0 || preco < 0 || desconto < 0 || acrescimo < 0)
+			int totalizador = p.Length < 2 ? -1 : Totalizador(p.Substring(0, 2));
+			if (qtd < 0 || preco < 0 || desconto < 0 || acrescimo < 0 || totalizador < 0)
 			{
 				erro = true;
 				return;
 			}
-			Registrar(Bruto(qtd, tamQtd == 7, preco, false) - desconto + acrescimo);
+			Registrar(totalizador, Bruto(qtd, tamQtd == 7, preco, true), desconto, acrescimo);
 		}
 
-		void Registrar(long valor)
+		void Registrar(int totalizador, long bruto, long desconto, long acrescimo)
 		{
 			ItemVendido item = new ItemVendido();
-			item.Valor = valor;
+			item.Totalizador = totalizador;
+			item.Desconto = desconto;
+			item.Acrescimo = acrescimo;
+			item.Valor = bruto - desconto + acrescimo;
 			itens.Add(item);
-			subtotal += valor;
+			subtotal += item.Valor;
+		}
+
+		/// <summary>
+		/// Totalizador do código de alíquota: "01".."16" = 0..15, II NN FF = 16..18, SI SN SF =
+		/// 19..21; -1 se não há.
+		/// </summary>
+		static int Totalizador(string codigo)
+		{
+			int letras = "II NN FF SI SN SF".IndexOf(codigo);
+			if (letras >= 0 && letras % 3 == 0)
+				return 16 + letras / 3;
+			long indice = Numero(codigo, 0, 2);
+			return indice >= 1 && indice <= 16 ? (int)indice - 1 : -1;
+		}
+
+		/// <summary>[0] ICMS ou [1] ISSQN: o tributo do totalizador.</summary>
+		int Tributo(int totalizador)
+		{
+			return (totalizador < 16 ? aliquotaIss[totalizador] : totalizador >= 19) ? 1 : 0;
+		}
+
+		/// <summary>
+		/// Fim do cupom (22, ou 0E com ele aberto): cada item vai ao seu totalizador com a sua parte
+		/// do acréscimo ou desconto no subtotal, ou aos cancelamentos se cancelado; o GT e a venda
+		/// bruta do dia crescem com a venda bruta do cupom (líquido + descontos + cancelamentos).
+		/// </summary>
+		void FecharCupom()
+		{
+			long liquido = 0;
+			foreach (ItemVendido item in itens)
+				if (!item.Cancelado)
+					liquido += item.Valor + item.Ajuste;
+			long ajuste = subtotal - liquido;
+			long acumulado = 0;
+			long bruta = 0;
+			ultimoCupom = new long[22];
+			foreach (ItemVendido item in itens)
+			{
+				int tributo = Tributo(item.Totalizador);
+				long valor = item.Valor + item.Ajuste;
+				long desconto = item.Desconto + Math.Max(0, -item.Ajuste);
+				long acrescimo = item.Acrescimo + Math.Max(0, item.Ajuste);
+				if (item.Cancelado)
+					cancelamentos[tributo] += valor;
+				else
+				{
+					// rateio proporcional acumulado: as partes somam exatamente o ajuste
+					long parte = liquido == 0 ? 0 : ajuste * (acumulado + valor) / liquido - ajuste * acumulado / liquido;
+					acumulado += valor;
+					valor += parte;
+					desconto += Math.Max(0, -parte);
+					acrescimo += Math.Max(0, parte);
+					ultimoCupom[item.Totalizador] += valor;
+					totais[item.Totalizador] += valor;
+				}
+				descontos[tributo] += desconto;
+				acrescimos[tributo] += acrescimo;
+				bruta += valor + desconto;
+			}
+			grandeTotal += bruta;
+			vendaBruta += bruta;
+		}
+
+		/// <summary>0E: cancela o cupom aberto ou o último fechado; o líquido dele vai aos cancelamentos.</summary>
+		void CancelarCupom()
+		{
+			if (cupomAberto)
+				FecharCupom();
+			cupomAberto = false;
+			cuponsCancelados++;
+			for (int i = 0; i < 22; i++)
+			{
+				totais[i] -= ultimoCupom[i];
+				cancelamentos[Tributo(i)] += ultimoCupom[i];
+			}
+			ultimoCupom = new long[22];
+		}
+
+		/// <summary>48 e 5A: indice2 + valor14 somados à forma de pagamento.</summary>
+		void Pagar(string p)
+		{
+			long indice = Numero(p, 0, 2);
+			long valor = Numero(p, 2, 14);
+			if (indice < 1 || indice > 52 || valor < 0)
+				return;
+			pago += valor;
+			formaTotal[indice - 1] += valor;
+			formaUltimo[indice - 1] += valor;
+		}
+
+		/// <summary>4E e 19 (antigo, uma operação por recebimento): indice2 + valor14 somados ao totalizador.</summary>
+		void ReceberNaoFiscal(string p, bool operacao)
+		{
+			long indice = Numero(p, 0, 2);
+			long valor = Numero(p, 2, 14);
+			if (indice < 1 || indice > 50 || valor < 0)
+			{
+				erro = true;
+				return;
+			}
+			naoFiscalTotal[indice - 1] += valor;
+			naoFiscalContador[indice - 1]++;
+			if (operacao)
+				operacoesNaoFiscais++;
+		}
+
+		/// <summary>05: guarda os dados da redução e zera os totais do dia; o GT fica.</summary>
+		void Reduzir()
+		{
+			coo++;
+			reducoes++;
+			dataUltimaReducao = DateTime.Now;
+			reducaoNovo = MontarDadosReducao(true);
+			reducaoAntigo = MontarDadosReducao(false);
+			vendaBruta = 0;
+			totais = new long[22];
+			descontos = new long[2];
+			acrescimos = new long[2];
+			cancelamentos = new long[2];
+			formaTotal = new long[52];
+			naoFiscalTotal = new long[50];
 		}
 
 		/// <summary>Item n (1..), ou null com erro quando não existe ou já foi cancelado.</summary>
@@ -490,6 +661,8 @@ namespace Pririro.EcfSimulador
 			for (int i = 0; i < 20; i++)
 			{
 				Copiar(dados, i * 16, Nome(formas[i], 16));
+				Copiar(dados, 320 + i * 7, Bcd(formaTotal[i], 7));
+				Copiar(dados, 460 + i * 7, Bcd(formaUltimo[i], 7));
 				if (formaTef[i])
 					dados[600 + i] = 0x55;
 			}
@@ -501,7 +674,11 @@ namespace Pririro.EcfSimulador
 		{
 			byte[] dados = new byte[1925];
 			for (int i = 0; i < 52; i++)
+			{
 				Copiar(dados, 1 + i * 16, Nome(formas[i], 16));
+				Copiar(dados, 833 + i * 10, Bcd(formaTotal[i] * 100, 10));	// 4 decimais
+				Copiar(dados, 1353 + i * 10, Bcd(formaUltimo[i] * 100, 10));
+			}
 			return dados;
 		}
 
@@ -510,7 +687,22 @@ namespace Pririro.EcfSimulador
 		{
 			byte[] dados = new byte[780];
 			for (int i = 0; i < 30; i++)
+			{
 				Copiar(dados, i * 19, Nome(naoFiscais[i], 19));
+				Copiar(dados, 570 + i * 7, Bcd(naoFiscalTotal[i], 7));
+			}
+			return dados;
+		}
+
+		/// <summary>23 2F (novo, 60): 30 contadores dos não fiscais, binários little-endian.</summary>
+		byte[] ContadoresNaoFiscais()
+		{
+			byte[] dados = new byte[60];
+			for (int i = 0; i < 30; i++)
+			{
+				dados[i * 2] = (byte)naoFiscalContador[i];
+				dados[i * 2 + 1] = (byte)(naoFiscalContador[i] >> 8);
+			}
 			return dados;
 		}
 
@@ -519,7 +711,12 @@ namespace Pririro.EcfSimulador
 		{
 			byte[] dados = new byte[1550];
 			for (int i = 0; i < 50; i++)
+			{
+				dados[i * 31] = (byte)naoFiscalContador[i];
+				dados[i * 31 + 1] = (byte)(naoFiscalContador[i] >> 8);
+				Copiar(dados, i * 31 + 5, Bcd(naoFiscalTotal[i] * 100, 7));	// 4 decimais
 				Copiar(dados, i * 31 + 12, Nome(naoFiscais[i], 19));
+			}
 			return dados;
 		}
 
@@ -548,9 +745,39 @@ namespace Pririro.EcfSimulador
 		}
 
 		/// <summary>
+		/// Valor do totalizador (Totalizador); no antigo, 16..18 somam o ICMS e o ISSQN.
+		/// </summary>
+		long Total(int totalizador, bool novo)
+		{
+			return novo || totalizador < 16 ? totais[totalizador] : totais[totalizador] + totais[totalizador + 3];
+		}
+
+		/// <summary>
+		/// 57 (novo, 436): 22 totalizadores x 7, desconto, acréscimo e cancelamento do ICMS (154) e
+		/// do ISSQN (175), GT em 427. 1B (antigo, 219): 19 totalizadores x 7, GT em 210.
+		/// </summary>
+		byte[] TotaisParciais(bool novo)
+		{
+			byte[] dados = new byte[novo ? 436 : 219];
+			for (int i = 0; i < (novo ? 22 : 19); i++)
+				Copiar(dados, i * 7, Bcd(Total(i, novo), 7));
+			if (novo)
+			{
+				for (int t = 0; t < 2; t++)
+				{
+					Copiar(dados, 154 + t * 21, Bcd(descontos[t], 7));
+					Copiar(dados, 161 + t * 21, Bcd(acrescimos[t], 7));
+					Copiar(dados, 168 + t * 21, Bcd(cancelamentos[t], 7));
+				}
+			}
+			Copiar(dados, novo ? 427 : 210, Bcd(grandeTotal, 9));
+			return dados;
+		}
+
+		/// <summary>
 		/// DadosUltimaReducao: 58 (novo, 621 bytes) ou 3E 37 (antigo, 308 bytes), no formato do
-		/// DadosReducaoZ.Montar: CRO, CRZ, COO, alíquotas e data do movimento (a da última redução,
-		/// zerada antes da primeira). GT e totais ficam zerados como no 23 03 e no 57/1B.
+		/// DadosReducaoZ.Montar, com o estado do momento: contadores, GT, totais do dia,
+		/// alíquotas e data do movimento (a da última redução, zerada antes da primeira).
 		/// </summary>
 		byte[] MontarDadosReducao(bool novo)
 		{
@@ -558,18 +785,41 @@ namespace Pririro.EcfSimulador
 			byte[] data = reducoes == 0 ? new byte[3] : Bcd(dataUltimaReducao.ToString("ddMMyy"));
 			for (int i = 0; i < aliquotas.Count; i++)
 				Copiar(dados, (novo ? 586 : 24) + i * 2, Bcd((int)aliquotas[i], 2));
+			for (int i = 0; i < (novo ? 22 : 19); i++)
+				Copiar(dados, (novo ? 159 : 56) + i * 7, Bcd(Total(i, novo), 7));
+			for (int i = 0; i < (novo ? 28 : 9); i++)
+			{
+				Copiar(dados, (novo ? 355 : 203) + i * 7, Bcd(naoFiscalTotal[i], 7));
+				Copiar(dados, (novo ? 24 : 266) + i * 2, Bcd(naoFiscalContador[i], 2));
+			}
 			if (novo)
 			{
 				Copiar(dados, 1, Bcd(1, 2));	// CRO
 				Copiar(dados, 3, Bcd(reducoes, 2));
 				Copiar(dados, 5, Bcd(coo, 3));
+				Copiar(dados, 8, Bcd(operacoesNaoFiscais, 3));
+				Copiar(dados, 11, Bcd(cupons, 3));
+				Copiar(dados, 14, Bcd(relatoriosGerenciais, 3));
+				Copiar(dados, 22, Bcd(cuponsCancelados, 2));
+				Copiar(dados, 150, Bcd(grandeTotal, 9));
+				for (int t = 0; t < 2; t++)
+				{
+					Copiar(dados, 313 + t * 7, Bcd(descontos[t], 7));
+					Copiar(dados, 327 + t * 7, Bcd(acrescimos[t], 7));
+					Copiar(dados, 341 + t * 7, Bcd(cancelamentos[t], 7));
+				}
 				Copiar(dados, 618, data);
 			}
 			else
 			{
+				Copiar(dados, 1, Bcd(grandeTotal, 9));
+				Copiar(dados, 10, Bcd(cancelamentos[0] + cancelamentos[1], 7));
+				Copiar(dados, 17, Bcd(descontos[0] + descontos[1], 7));
 				Copiar(dados, 284, Bcd(coo, 3));
+				Copiar(dados, 287, Bcd(operacoesNaoFiscais, 3));
 				dados[290] = Bcd(aliquotas.Count, 1)[0];
 				Copiar(dados, 291, data);
+				Copiar(dados, 294, Bcd(acrescimos[0] + acrescimos[1], 7));
 			}
 			return dados;
 		}
@@ -586,10 +836,16 @@ namespace Pririro.EcfSimulador
 				case 0x00: return Ascii(modelo, 15);
 				case 0x01: return Bcd(100, 2);	// firmware antigo 01.00
 				case 0x02: return Ascii(CNPJ.PadRight(18) + IE, 33);
-				case 0x03: return Bcd(0, 9);	// GT mantido em 0 (§5.6)
-				case 0x04: case 0x05: case 0x1E: return Bcd(0, 7);
-				case 0x07: case 0x1F: case 0x36: case 0x37: case 0x38: return Bcd(0, 3);
-				case 0x08: case 0x0A: case 0x0B: case 0x12: case 0x13:
+				case 0x03: return Bcd(grandeTotal, 9);
+				case 0x04: return Bcd(cancelamentos[0] + cancelamentos[1], 7);
+				case 0x05: return Bcd(descontos[0] + descontos[1], 7);
+				case 0x1E: return Bcd(acrescimos[0] + acrescimos[1], 7);
+				case 0x07: return Bcd(operacoesNaoFiscais, 3);
+				case 0x36: return Bcd(relatoriosGerenciais, 3);
+				case 0x37: return Bcd(cupons, 3);
+				case 0x08: return Bcd(cuponsCancelados, 2);
+				case 0x1F: case 0x38: return Bcd(0, 3);
+				case 0x0A: case 0x0B: case 0x12: case 0x13:
 				case 0x2D: case 0x2E: case 0x34: case 0x35: case 0x39: return Bcd(0, 2);
 				case 0x09: return Bcd(reducoes, 2);
 				case 0x0C: return Bcd(itens.Count, 2);
@@ -602,7 +858,7 @@ namespace Pririro.EcfSimulador
 				case 0x17: case 0x40: return Bcd(agora.ToString("ddMMyyHHmmss"));
 				case 0x1A: return reducoes == 0 ? Bcd(0, 6) : Bcd(dataUltimaReducao.ToString("ddMMyyHHmmss"));
 				case 0x1B: return Bcd(agora.ToString("ddMMyy"));
-				case 0x1C: return new byte[] { 0x01 };	// arredonda (00 = trunca)
+				case 0x1C: return new byte[] { (byte)(trunca ? 0x00 : 0x01) };
 				case 0x1D: return MapaIss();
 				case 0x20: return FormasAntigo();
 				case 0x21: return NaoFiscaisAntigo();
@@ -612,7 +868,7 @@ namespace Pririro.EcfSimulador
 				case 0x2A: return Ascii(CNPJ, 20);
 				case 0x2B: return Ascii(IE, 20);
 				case 0x2C: return Ascii(IM, 20);
-				case 0x2F: return new byte[60];	// contadores dos não fiscais
+				case 0x2F: return ContadoresNaoFiscais();
 				case 0x31: return FormasNovo();
 				case 0x32: return NaoFiscaisNovo();
 				case 0x33: return Gerenciais();
@@ -662,7 +918,20 @@ namespace Pririro.EcfSimulador
 				+ "NAO FISCAL ABERTO: " + (naoFiscalAberto ? "SIM" : "NAO") + "\r\n"
 				+ "SUBTOTAL: " + Dinheiro(subtotal) + "\r\n"
 				+ "PAGO: " + Dinheiro(pago) + "\r\n"
-				+ "GT: 0,00\r\n";
+				+ Totais();
+		}
+
+		/// <summary>GT, venda bruta, cancelamentos, descontos, acréscimos e alíquotas do dia.</summary>
+		string Totais()
+		{
+			StringBuilder texto = new StringBuilder("GT: " + Dinheiro(grandeTotal) + "\r\n"
+				+ "VENDA BRUTA: " + Dinheiro(vendaBruta) + "\r\n"
+				+ "CANCELAMENTOS: " + Dinheiro(cancelamentos[0] + cancelamentos[1]) + "\r\n"
+				+ "DESCONTOS: " + Dinheiro(descontos[0] + descontos[1]) + "\r\n"
+				+ "ACRESCIMOS: " + Dinheiro(acrescimos[0] + acrescimos[1]) + "\r\n");
+			for (int i = 0; i < aliquotas.Count; i++)
+				texto.Append("T" + (i + 1).ToString("00") + " " + Dinheiro((int)aliquotas[i]) + "%: " + Dinheiro(totais[i]) + "\r\n");
+			return texto.ToString();
 		}
 
 		string TextoMemoriaFiscal(string p)
@@ -674,7 +943,7 @@ namespace Pririro.EcfSimulador
 				+ "INTERVALO: " + intervalo + "\r\n"
 				+ "COO: " + coo.ToString("000000") + "\r\n"
 				+ "REDUCOES Z: " + reducoes.ToString("0000") + "\r\n"
-				+ "GT: 0,00\r\n";
+				+ "GT: " + Dinheiro(grandeTotal) + "\r\n";
 		}
 
 		static string Dinheiro(long centavos)

@@ -109,6 +109,7 @@ namespace Pririro.Fiscal.Tests
 					+ "KG3<00>CAFE<00>" + new StringBuilder().Insert(0, "<00>", 23),
 				"38 4            SAL                          01" + "0001" + "00001999" + "0000" },
 				simulador.Fita());
+			Assert.Equal(cupom.SubTotal, impressora.Informacao.SubTotal);
 		}
 
 		[Fact]
@@ -354,6 +355,27 @@ namespace Pririro.Fiscal.Tests
 			Assert.Equal(12, recuperado.CodigoVendedor);
 			Assert.Equal(TipoAcrescimoDesconto.Valor, recuperado.TipoDescontoSubTotal);
 			Assert.Equal(2.4m, recuperado.TotalDescontado);
+		}
+
+		[Fact]
+		public void DiaComVendasDepoisDeReiniciar()
+		{
+			Vendido(FS).Fechar();
+			impressora.RelatoriosFiscais.ImprimirReducaoZ();
+			int primeiro = impressora.Cupom.Abrir();
+			impressora.Cupom.Vender("1", "A", "01", 1, 10m);
+			impressora.Cupom.Fechar();
+
+			ImpressoraFiscal reiniciada = new ImpressoraFiscal(simulador.Porta, FS);
+			int segundo = reiniciada.Cupom.Abrir();
+
+			Assert.Equal(primeiro.ToString(), reiniciada.ReadXmlField("Informacoes", "COOInicial"));
+			Assert.Equal(segundo.ToString(), reiniciada.ReadXmlField("Informacoes", "COOFinal"));
+			reiniciada.Cupom.Vender("1", "A", "01", 1, 10m);
+			reiniciada.Cupom.Fechar();
+			reiniciada.RelatoriosFiscais.ImprimirReducaoZ();
+			Assert.Equal(primeiro, reiniciada.Informacao.DadosUltimaReducao.CupomInicial);
+			Assert.Equal(segundo, reiniciada.Informacao.DadosUltimaReducao.CupomFinal);
 		}
 
 		[Fact]

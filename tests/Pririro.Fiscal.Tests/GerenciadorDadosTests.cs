@@ -146,12 +146,14 @@ namespace Pririro.Fiscal.Tests
 		public void ReducaoZGravaInfoDiariaUmaVezPorDia()
 		{
 			ImpressoraFiscal impressora = Abrir(ModeloImpressora.Pririro_MP20_FI, Conexao);
+			Vender(impressora);
+			impressora.Cupom.Fechar();
 
 			impressora.RelatoriosFiscais.ImprimirReducaoZ();
 			impressora.RelatoriosFiscais.ImprimirReducaoZ();
 
 			Assert.Equal(2, Array.FindAll(simulador.Fita(), delegate(string l) { return l == "05"; }).Length);
-			Assert.Equal(new string[] { "ECF0001|1|1|0.00|0.00|" + Hoje },
+			Assert.Equal(new string[] { "ECF0001|1|1|14.25|14.25|" + Hoje },
 				Linhas("SELECT TRIM(e.numero_serie), cont_reducao_z, cont_reinicio_operacao, venda_bruta, grande_total, data FROM info_diaria i JOIN ecf e ON e.cod_ecf = i.cod_ecf"));
 		}
 

@@ -85,13 +85,16 @@ namespace Pririro.Fiscal.Tests
 		[Fact]
 		public void OpcoesDeImpressao()
 		{
-			Inicia inicia = simulador.Abrir(ModeloImpressora.Ecf5200).Inicia;
-			inicia.HabilitarArredondamento();
+			ImpressoraFiscal impressora = simulador.Abrir(ModeloImpressora.Ecf5200);
+			Inicia inicia = impressora.Inicia;
 			inicia.HabilitarTruncamento();
+			Assert.True(impressora.Informacao.Truncamento);
+			inicia.HabilitarArredondamento();
+			Assert.False(impressora.Informacao.Truncamento);
 			inicia.ProgramarLinhasEntreCupons(5);
 			inicia.ProgramarEspacoEntreLinhas(0);
 			inicia.ProgramarImpactoAgulhas(Inicia.TipoImpacto.ImpactoForte);
-			Assert.Equal(new string[] { "27 <01>", "27 <02>", "3C <05>", "3D <00>", "40 <03>" }, simulador.Fita());
+			Assert.Equal(new string[] { "27 <02>", "23 1C", "27 <01>", "23 1C", "3C <05>", "3D <00>", "40 <03>" }, simulador.Fita());
 		}
 
 		[Fact]

@@ -1,5 +1,6 @@
 using System;
 using Pririro.Fiscal.ECF;
+using Pririro.Fiscal.ECF.CupomFiscal;
 using Pririro.Fiscal.ECF.Informacoes;
 using Pririro.Fiscal.ECF.OperacoesNaoFiscais;
 using Pririro.Fiscal.ECF.RelatoriosFiscais;
@@ -69,6 +70,42 @@ namespace Pririro.Fiscal.Tests
 			Assert.Equal(5, z.CupomFinal);
 			Assert.Equal(3, z.TotalizadoresTributados.Count);
 			Assert.Equal(12m, z.TotalizadoresTributados[1].Valor);
+		}
+
+		[Theory]
+		[InlineData(ModeloImpressora.Pririro_MP20_FI)]
+		[InlineData(ModeloImpressora.MP20)]
+		public void TotaisDasVendasNaReducaoZ(ModeloImpressora modelo)
+		{
+			ImpressoraFiscal impressora = simulador.Abrir(modelo);
+			Informacao info = impressora.Informacao;
+			CupomFiscal cupom = impressora.Cupom;
+			cupom.Abrir();
+			cupom.Vender("1", "A", "01", 2, 10m);
+			cupom.Vender("2", "B", "02", 1, 5m);
+			cupom.CancelarItem(2);
+			cupom.Fechar();
+			cupom.Abrir();
+			cupom.Vender("1", "A", "01", 1, 10m);
+			cupom.SubTotalizar();
+			cupom.DescontarSubTotal(TipoAcrescimoDesconto.Valor, 1m);
+			cupom.Fechar();
+
+			Assert.Equal(35m, info.GrandeTotal);		// 20 + 5 (cancelado) + 10
+			Assert.Equal(5m, info.Cancelamentos);
+			Assert.Equal(1m, info.Descontos);
+			Assert.Equal(29m, info.Aliquotas[0].ValorAcumulado);
+			Assert.Contains("GT: 35,00\r\n", impressora.RelatoriosFiscais.ReceberLeituraX());
+
+			impressora.RelatoriosFiscais.ImprimirReducaoZ();
+
+			DadosReducaoZ z = info.DadosUltimaReducao;
+			Assert.Equal(35m, z.GrandeTotal);
+			Assert.Equal(35m, z.VendaBruta);
+			Assert.Equal(29m, z.TotalizadoresTributados[0].ValorAcumulado);
+			Assert.Equal(modelo == ModeloImpressora.MP20 ? 0 : 2, z.NumeroCuponsEmitidos);
+			Assert.Equal(0m, info.Aliquotas[0].ValorAcumulado);
+			Assert.Equal(35m, info.GrandeTotal);
 		}
 
 		[Theory]

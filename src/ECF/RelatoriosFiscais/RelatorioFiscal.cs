@@ -462,6 +462,8 @@ namespace Pririro.Fiscal.ECF.RelatoriosFiscais
             this.printer.WriteXmlField("DadosReducao", "COOInicial", COOIni);
             string COOFinal = this.printer.ReadXmlField("Informacoes", "COOFinal");
             this.printer.WriteXmlField("DadosReducao", "COOFinal", COOFinal);
+            // O próximo cupom é o primeiro do novo dia e guarda o seu COO inicial.
+            printer.Cupom.cooInicialJaSalvo = false;
 
             // The refresh must happen before the save below, so that DadosUltimaReducao holds the
             // reduction just made.
