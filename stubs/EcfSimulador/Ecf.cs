@@ -1,7 +1,7 @@
 // Ecf.cs: estado e respostas de um substituto (stand-in) do DISPOSITIVO impressora fiscal (ECF),
 // usado pelos testes e pelo exemplo; não faz parte da biblioteca Pririro.Fiscal.
 // Segue ../shared/PROTOCOL.md: guarda só o estado da seção 7 (com os totais e contadores que a
-// biblioteca lê, calculados do que foi vendido) e as tabelas que os comandos de programação
+// biblioteca lê, calculados do que foi vendido) e as tabelas e opções que os comandos de programação
 // alteram. Todo campo BCD tem dígitos válidos; campos ASC são completados com espaços.
 using System;
 using System.Collections;
@@ -9,7 +9,7 @@ using System.Text;
 
 namespace Pririro.EcfSimulador
 {
-	/// <summary>Um item vendido no cupom fiscal aberto.</summary>
+	/// <summary>Um item vendido no cupom fiscal aberto, ou um recebimento do não fiscal (4E).</summary>
 	internal class ItemVendido
 	{
 		public int Totalizador;	// ver Ecf.Totalizador
@@ -54,6 +54,10 @@ namespace Pririro.EcfSimulador
 		DateTime dataUltimaReducao = DateTime.MinValue;
 		bool erro;	// o comando atual foi recusado: ST1 = 08
 		bool trunca;	// 27 02 trunca, 27 01 arredonda
+		bool corte;	// 3E 3A (alterna), respondido em 23 4A
+		bool alinhamentoEsquerda;	// 3E 3B 0, respondido em 23 4B
+		byte configuracao = 0x04;	// 23 4C; 3E 46 1 desliga o cancelamento automático (04)
+		bool horarioVerao;	// 12 (alterna), bit 2 do 23 11
 		bool relatorioAberto;	// gerencial (14) ou vinculado (42), até o 15
 
 		// Totais em centavos. Totalizadores: 0..15 as alíquotas; 16..18 isenção, não incidência e
@@ -70,6 +74,10 @@ namespace Pririro.EcfSimulador
 		long[] naoFiscalTotal = new long[50];	// do dia
 		int[] naoFiscalContador = new int[50];
 		long cupons, operacoesNaoFiscais, cuponsCancelados, relatoriosGerenciais;
+		long comprovantes, cuponsNaoFiscaisCancelados, bilhetes;	// 42, 51 e 25
+		long descontosNaoFiscais, acrescimosNaoFiscais, cancelamentosNaoFiscais;	// do dia
+		ArrayList recebimentos = new ArrayList();	// ItemVendido do último não fiscal (4E), que o 51 cancela
+		ItemVendido ajusteNaoFiscal = new ItemVendido();	// acréscimo e desconto no subtotal (6C, 6D)
 		byte[] reducaoNovo, reducaoAntigo;	// dados da última redução Z (58, 3E 37)
 		bool novo;	// convênio do quadro atual (1C = novo, 1B = antigo)
 
@@ -200,7 +208,8 @@ namespace Pririro.EcfSimulador
 			switch (codigo)
 			{
 				// Cupom fiscal
-				case 0x00: case 0x25: AbrirCupom(); break;
+				case 0x00: AbrirCupom(); break;
+				case 0x25: AbrirCupom(); bilhetes++; break;
 				case 0x09: VenderItem(p, 2); break;
 				case 0x38: VenderItem(p, 3); break;
 				case 0x3F: VenderItemExtendido(p); break;
@@ -222,9 +231,16 @@ namespace Pririro.EcfSimulador
 				case 0x1E: return Bcd(coo, 3);
 
 				// Cupom não fiscal
-				case 0x4D: naoFiscalAberto = true; pago = 0; coo++; operacoesNaoFiscais++; formaUltimo = new long[52]; break;
+				case 0x4D:
+					naoFiscalAberto = true; pago = 0; coo++; operacoesNaoFiscais++; formaUltimo = new long[52];
+					recebimentos.Clear();
+					ajusteNaoFiscal = new ItemVendido();
+					break;
 				case 0x4E: case 0x19: ReceberNaoFiscal(p, codigo == 0x19); break;
-				case 0x51: naoFiscalAberto = false; break;
+				case 0x75: case 0x76: AjustarRecebimento(p, codigo == 0x76); break;
+				case 0x6C: AjustarSubtotalNaoFiscal(p); break;
+				case 0x6D: AjustarNaoFiscal(p, 0, ajusteNaoFiscal); break;
+				case 0x51: CancelarNaoFiscal(); break;
 
 				// Relatórios gerenciais e vinculados
 				case 0x14:
@@ -234,6 +250,8 @@ namespace Pririro.EcfSimulador
 				case 0x42:
 					if (!relatorioAberto)
 						operacoesNaoFiscais++;
+					if (!relatorioAberto && codigo == 0x42)
+						comprovantes++;
 					relatorioAberto = true;
 					break;
 				case 0x15: relatorioAberto = false; break;
@@ -258,6 +276,7 @@ namespace Pririro.EcfSimulador
 				case 0x01: simbolo = p; break;
 				case 0x07: ProgramarAliquota(p); break;
 				case 0x27: trunca = p == "\x02"; break;
+				case 0x12: horarioVerao = !horarioVerao; break;
 				case 0x28: Nomear(naoFiscais, p); break;
 				case 0x41: Nomear(departamentos, p); break;
 				case 0x53: Nomear(gerenciais, p); break;
@@ -272,6 +291,12 @@ namespace Pririro.EcfSimulador
 						return reducaoAntigo;
 					if (sub == 0x30)
 						return new byte[] { 0x64 };	// cheque: 04|20|40 ligados, 08 desligado = OK
+					if (sub == 0x3A)
+						corte = !corte;
+					if (sub == 0x3B)
+						alinhamentoEsquerda = p == "0";
+					if (sub == 0x46)
+						configuracao = (byte)(p == "1" ? configuracao & ~0x04 : configuracao | 0x04);
 					break;
 			}
 			return new byte[0];
@@ -316,7 +341,7 @@ namespace Pririro.EcfSimulador
 				erro = true;
 				return;
 			}
-			long bruto = Bruto(qtd, tamQtd == 7, preco, casasPreco == 3);
+			long bruto = Bruto(qtd, tamQtd == 7, preco, casasPreco == 3, trunca);
 			if (tamDesc == 4)
 				desconto = Percentual(bruto, desconto);
 			Registrar(totalizador, bruto, desconto, 0);
@@ -342,7 +367,7 @@ namespace Pririro.EcfSimulador
 				erro = true;
 				return;
 			}
-			Registrar(totalizador, Bruto(qtd, tamQtd == 7, preco, true), desconto, acrescimo);
+			Registrar(totalizador, Bruto(qtd, tamQtd == 7, preco, true, trunca), desconto, acrescimo);
 		}
 
 		void Registrar(int totalizador, long bruto, long desconto, long acrescimo)
@@ -458,6 +483,77 @@ namespace Pririro.EcfSimulador
 			naoFiscalContador[indice - 1]++;
 			if (operacao)
 				operacoesNaoFiscais++;
+			else
+			{
+				ItemVendido recebimento = new ItemVendido();
+				recebimento.Totalizador = (int)indice - 1;
+				recebimento.Valor = valor;
+				recebimentos.Add(recebimento);
+			}
+		}
+
+		/// <summary>75: 'A'/'D' + seq3 + (percentual4 ou valor8); 76: 'D'/'A' + seq3 cancela.</summary>
+		void AjustarRecebimento(string p, bool cancela)
+		{
+			long numero = Numero(p, 1, 3);
+			long valor = cancela ? 0 : Numero(p, 4, p.Length - 4);
+			if (numero < 1 || numero > recebimentos.Count || valor < 0 || (!cancela && p.Length != 8 && p.Length != 12))
+			{
+				erro = true;
+				return;
+			}
+			ItemVendido recebimento = (ItemVendido)recebimentos[(int)numero - 1];
+			AjustarNaoFiscal(p, p.Length == 8 ? Percentual(recebimento.Valor, valor) : valor, recebimento);
+		}
+
+		/// <summary>6C: 'A'/'D' + percentual4 ou 'a'/'d' + valor14 no subtotal do não fiscal.</summary>
+		void AjustarSubtotalNaoFiscal(string p)
+		{
+			long valor = Numero(p, 1, p.Length - 1);
+			if (p.Length == 5)
+			{
+				long subtotalNaoFiscal = 0;
+				foreach (ItemVendido recebimento in recebimentos)
+					subtotalNaoFiscal += recebimento.Valor + recebimento.Acrescimo - recebimento.Desconto;
+				valor = Percentual(subtotalNaoFiscal, valor);
+			}
+			else if (p.Length != 15)
+				valor = -1;
+			AjustarNaoFiscal(p, valor, ajusteNaoFiscal);
+		}
+
+		/// <summary>
+		/// Troca o desconto (p começa com 'D'/'d') ou o acréscimo ('A'/'a') guardado em ajustado
+		/// por valor (0 = cancelado), levando a diferença aos totais do dia.
+		/// </summary>
+		void AjustarNaoFiscal(string p, long valor, ItemVendido ajustado)
+		{
+			char tipo = p.Length == 0 ? ' ' : char.ToUpper(p[0]);
+			if (valor < 0 || (tipo != 'A' && tipo != 'D'))
+				erro = true;
+			else if (tipo == 'D')
+			{
+				descontosNaoFiscais += valor - ajustado.Desconto;
+				ajustado.Desconto = valor;
+			}
+			else
+			{
+				acrescimosNaoFiscais += valor - ajustado.Acrescimo;
+				ajustado.Acrescimo = valor;
+			}
+		}
+
+		/// <summary>51: cancela o não fiscal aberto ou o último; os recebimentos saem dos totalizadores.</summary>
+		void CancelarNaoFiscal()
+		{
+			naoFiscalAberto = false;
+			cuponsNaoFiscaisCancelados++;
+			foreach (ItemVendido recebimento in recebimentos)
+			{
+				naoFiscalTotal[recebimento.Totalizador] -= recebimento.Valor;
+				cancelamentosNaoFiscais += recebimento.Valor;
+			}
+			recebimentos.Clear();
 		}
 
 		/// <summary>05: guarda os dados da redução e zera os totais do dia; o GT fica.</summary>
@@ -475,6 +571,7 @@ namespace Pririro.EcfSimulador
 			cancelamentos = new long[2];
 			formaTotal = new long[52];
 			naoFiscalTotal = new long[50];
+			descontosNaoFiscais = acrescimosNaoFiscais = cancelamentosNaoFiscais = 0;
 		}
 
 		/// <summary>Item n (1..), ou null com erro quando não existe ou já foi cancelado.</summary>
@@ -560,11 +657,12 @@ namespace Pririro.EcfSimulador
 			ajusteSubtotal = valor;
 		}
 
-		/// <summary>Quantidade x preço em centavos, arredondado.</summary>
-		static long Bruto(long qtd, bool qtdMilesimos, long preco, bool precoMilesimos)
+		/// <summary>Quantidade x preço em centavos, arredondado ou truncado (27 02).</summary>
+		static long Bruto(long qtd, bool qtdMilesimos, long preco, bool precoMilesimos, bool truncar)
 		{
 			decimal divisor = (qtdMilesimos ? 1000m : 1m) * (precoMilesimos ? 10m : 1m);
-			return (long)Math.Round((decimal)qtd * preco / divisor, MidpointRounding.AwayFromZero);
+			decimal valor = (decimal)qtd * preco / divisor;
+			return (long)(truncar ? Math.Floor(valor) : Math.Round(valor, MidpointRounding.AwayFromZero));
 		}
 
 		/// <summary>Percentual com 2 decimais (1000 = 10,00 %) de uma base em centavos.</summary>
@@ -800,7 +898,13 @@ namespace Pririro.EcfSimulador
 				Copiar(dados, 8, Bcd(operacoesNaoFiscais, 3));
 				Copiar(dados, 11, Bcd(cupons, 3));
 				Copiar(dados, 14, Bcd(relatoriosGerenciais, 3));
+				Copiar(dados, 20, Bcd(cuponsNaoFiscaisCancelados, 2));
 				Copiar(dados, 22, Bcd(cuponsCancelados, 2));
+				Copiar(dados, 84, Bcd(relatoriosGerenciais, 2));	// relatório 01, o que o 14 abre
+				Copiar(dados, 144, Bcd(comprovantes, 2));
+				Copiar(dados, 565, Bcd(descontosNaoFiscais, 7));
+				Copiar(dados, 572, Bcd(acrescimosNaoFiscais, 7));
+				Copiar(dados, 579, Bcd(cancelamentosNaoFiscais, 7));
 				Copiar(dados, 150, Bcd(grandeTotal, 9));
 				for (int t = 0; t < 2; t++)
 				{
@@ -844,9 +948,12 @@ namespace Pririro.EcfSimulador
 				case 0x36: return Bcd(relatoriosGerenciais, 3);
 				case 0x37: return Bcd(cupons, 3);
 				case 0x08: return Bcd(cuponsCancelados, 2);
-				case 0x1F: case 0x38: return Bcd(0, 3);
+				case 0x1F: return Bcd(bilhetes, 3);
+				case 0x38: return Bcd(0, 3);
+				case 0x34: return Bcd(comprovantes, 2);
+				case 0x35: return Bcd(cuponsNaoFiscaisCancelados, 2);
 				case 0x0A: case 0x0B: case 0x12: case 0x13:
-				case 0x2D: case 0x2E: case 0x34: case 0x35: case 0x39: return Bcd(0, 2);
+				case 0x2D: case 0x2E: case 0x39: return Bcd(0, 2);
 				case 0x09: return Bcd(reducoes, 2);
 				case 0x0C: return Bcd(itens.Count, 2);
 				case 0x0D: return Cliche();
@@ -880,17 +987,18 @@ namespace Pririro.EcfSimulador
 				case 0x41: return new byte[] { 0x00 };
 				case 0x46: return Ascii("SP", 2);
 				case 0x49: return Bcd(0, 18);
-				case 0x4A: case 0x4B: return new byte[] { 0x31 };	// 30 = ligado
-				case 0x4C: return new byte[] { 0x04 };
+				case 0x4A: return new byte[] { (byte)(corte ? 0x30 : 0x31) };	// 30 = ligado
+				case 0x4B: return new byte[] { (byte)(alinhamentoEsquerda ? 0x30 : 0x31) };
+				case 0x4C: return new byte[] { configuracao };
 				case 0xFD: return new byte[] { 0x01, 0x01, 0x01 };
 			}
 			return new byte[0];
 		}
 
-		/// <summary>23 11: bit 0 cupom aberto, bit 3 redução Z feita hoje.</summary>
+		/// <summary>23 11: bit 0 cupom aberto, bit 2 horário de verão, bit 3 redução Z feita hoje.</summary>
 		byte EstadoAtual()
 		{
-			int estado = cupomAberto ? 0x01 : 0;
+			int estado = (cupomAberto ? 0x01 : 0) | (horarioVerao ? 0x04 : 0);
 			if (reducoes > 0 && dataUltimaReducao.Date == DateTime.Today)
 				estado |= 0x08;
 			return (byte)estado;

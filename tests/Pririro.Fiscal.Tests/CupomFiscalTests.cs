@@ -126,6 +126,18 @@ namespace Pririro.Fiscal.Tests
 		}
 
 		[Fact]
+		public void TruncaComoAImpressora()
+		{
+			simulador.Abrir(ModeloImpressora.Ecf5200).Inicia.HabilitarTruncamento();
+			impressora = simulador.Abrir(ModeloImpressora.Ecf5200);
+			impressora.Cupom.Abrir();
+			impressora.Cupom.Vender("1", "A", "01", 1, 4.995m);
+
+			Assert.Equal(4.99m, impressora.Cupom.SubTotal);
+			Assert.Equal(4.99m, impressora.Informacao.SubTotal);
+		}
+
+		[Fact]
 		public void CancelarItens()
 		{
 			CupomFiscal cupom = Vendido(FS);
@@ -266,6 +278,7 @@ namespace Pririro.Fiscal.Tests
 				? "000" + trecho + new string(' ', 80) + fim + "4" + "SP" + "FULANO".PadRight(30)
 				: "010" + trecho + new string(' ', 40) + "JOAO".PadRight(40) + fim;
 			Assert.Equal(new string[] { "23 03", "25 " + esperado, "1E" }, simulador.Fita());
+			Assert.Equal(1, impressora.Informacao.NumeroBilhetesPassagemEmitidos);
 		}
 
 		[Theory]

@@ -1,6 +1,7 @@
 using System;
 using System.Text;
 using Pririro.Fiscal.ECF;
+using Pririro.Fiscal.ECF.Informacoes;
 using Pririro.Fiscal.ECF.OperacoesNaoFiscais;
 using Pririro.Texto;
 using Xunit;
@@ -123,6 +124,38 @@ namespace Pririro.Fiscal.Tests
 			e = Assert.Throws<FiscalException>(delegate { cnf.DescontarItem(1, TipoAcrescimoDesconto.Valor, 1m); });
 			Assert.Equal(PririroException.CodigoErro.JaExisteUmDescontoParaOSubTotal, e.Codigo);
 			Assert.Equal(9.5m, cnf.TodosRecebimentos.SubTotal);
+		}
+
+		[Fact]
+		public void ContadoresNaoFiscaisNaReducaoZ()
+		{
+			ImpressoraFiscal impressora = simulador.Abrir(ModeloImpressora.Pririro_MP20_FI);
+			Informacao info = impressora.Informacao;
+			impressora.Cupom.Abrir();
+			impressora.Cupom.Vender("1", "ITEM", "01", 1, 10m);
+			impressora.Cupom.Fechar("Cartao");
+			impressora.Cupom.AbrirVinculado().Fechar();
+			CupomNaoFiscal cnf = impressora.CupomNaoFiscal;
+			cnf.Receber((short)3, 30m);
+			cnf.Cancelar();
+			cnf.Receber((short)1, 10m);
+			cnf.DescontarItem(1, TipoAcrescimoDesconto.Valor, 1m);
+			cnf.SubTotalizar();
+			cnf.AcrescerSubTotal(TipoAcrescimoDesconto.Valor, 2m);
+			cnf.Fechar();
+			impressora.OperacaoNaoFiscal.AbrirGerencial().Fechar();
+
+			Assert.Equal(1, info.NumeroComprovantesCreditoDebito);
+			Assert.Equal(1, info.NumeroCuponsNaoFiscaisCancelados);
+			impressora.RelatoriosFiscais.ImprimirReducaoZ();
+			DadosReducaoZ z = info.DadosUltimaReducao;
+			Assert.Equal(1, z.NumeroComprovantesCreditoDebito);
+			Assert.Equal(1, z.NumeroOperacaoesNaoFiscaisCanceladas);
+			Assert.Equal(1, z.ContadoresRelatoriosGerenciais[0]);
+			Assert.Equal(1m, z.DescontosNaoFiscais);
+			Assert.Equal(2m, z.AcrescimosNaoFiscais);
+			Assert.Equal(30m, z.CancelamentosNaoFiscais);
+			Assert.Equal(0m, z.TotalizadoresNaoSujeitosICMS[2].ValorAcumulado);
 		}
 
 		[Fact]

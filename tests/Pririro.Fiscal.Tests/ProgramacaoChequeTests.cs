@@ -80,6 +80,7 @@ namespace Pririro.Fiscal.Tests
 			impressora.Inicia.AjustarHorarioVerao();
 			Assert.Equal(new string[] { "01  $", "12" }, simulador.Fita());
 			Assert.Equal("$", impressora.Informacao.SimboloMoeda.Trim());
+			Assert.True(impressora.Status.EmHorarioDeVerao);
 		}
 
 		[Fact]
@@ -100,7 +101,8 @@ namespace Pririro.Fiscal.Tests
 		[Fact]
 		public void OpcoesDeVerificacao()
 		{
-			Inicia inicia = simulador.Abrir(ModeloImpressora.Pririro_MP20_FI).Inicia;
+			ImpressoraFiscal impressora = simulador.Abrir(ModeloImpressora.Pririro_MP20_FI);
+			Inicia inicia = impressora.Inicia;
 			inicia.HabilitarCorteParcialAposCupomFiscal(true);
 			inicia.HabilitarTratamentoOnLineOffLine(false);
 			inicia.HabilitarDesabilitarCorteProximoDocumento();
@@ -109,6 +111,9 @@ namespace Pririro.Fiscal.Tests
 			inicia.DesabilitarCancelamentoAutomaticoCupomDuasHoras(true);
 			inicia.HabilitarSensorPoucoPapel(true);
 			Assert.Equal(new string[] { "79 0", "3E 39 1", "3E 3A", "3E 3B 0", "3E 3C viul20041", "3E 46 1", "3E 3D 0" }, simulador.Fita());
+			Assert.True(impressora.Informacao.CorteProximoDocumento);
+			Assert.True(impressora.Informacao.AlinhamentoItemEsquerda);
+			Assert.False(impressora.Informacao.CancelamentoAutomaticoCupom2Horas);
 		}
 
 		[Theory]
