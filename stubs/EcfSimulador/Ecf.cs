@@ -249,9 +249,11 @@ namespace Pririro.EcfSimulador
 					goto case 0x42;
 				case 0x42:
 					if (!relatorioAberto)
+					{
 						operacoesNaoFiscais++;
-					if (!relatorioAberto && codigo == 0x42)
-						comprovantes++;
+						if (codigo == 0x42)
+							comprovantes++;
+					}
 					relatorioAberto = true;
 					break;
 				case 0x15: relatorioAberto = false; break;
