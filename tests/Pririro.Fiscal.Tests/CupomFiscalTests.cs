@@ -155,6 +155,25 @@ namespace Pririro.Fiscal.Tests
 		}
 
 		[Fact]
+		public void EstadoDoItemValidadoEVendido()
+		{
+			impressora = simulador.Abrir(FS);
+			impressora.Cupom.Abrir();
+			Item item = new Item();
+			item.Codigo = "1";
+			item.Descricao = "A";
+			item.Aliquota = "01";
+			item.Quantidade = 1;
+			item.ValorUnitario = 1m;
+
+			Assert.Equal(0, item.Validar().Count);
+			Assert.False(item.Status.Registrado);
+			impressora.Cupom.Vender(item);
+			Assert.True(item.Status.Registrado);
+			Assert.False(item.Status.ParametroIncorreto);
+		}
+
+		[Fact]
 		public void AcrescimoEDescontoNoItem()
 		{
 			CupomFiscal cupom = Vendido(FS);
@@ -171,6 +190,18 @@ namespace Pririro.Fiscal.Tests
 			Assert.Equal(21.6m, cupom.SubTotal);
 			Assert.Equal(new string[] { "5D D0011000", "5D A00100000100", "72 D001", "72 A001", "5D D00200000100", "68 D1000" },
 				simulador.Fita());
+		}
+
+		[Fact]
+		public void AcrescimoEDescontoNoItemQueOCupomNaoTem()
+		{
+			Vendido(FS);
+			CupomFiscal semEstado = simulador.Abrir(FS).Cupom;		// o cupom aberto, sem o estado salvo
+
+			Assert.Null(semEstado.DescontarItem(1, TipoAcrescimoDesconto.Valor, 1m));
+			Assert.Equal(24m, semEstado.SubTotal);		// lido da impressora
+			Assert.Null(semEstado.CancelarDescontoItem(1));
+			Assert.Equal(25m, semEstado.SubTotal);
 		}
 
 		[Theory]
@@ -238,6 +269,8 @@ namespace Pririro.Fiscal.Tests
 			cupom = Vendido(modelo);
 			Assert.Equal(27.5m, cupom.Fechar("Dinheiro", TipoOperacao.Desconto, TipoAcrescimoDesconto.Percentual, 10m, 50m, "VOLTE"));
 			Assert.Equal(new string[] { "20 D1000", "48 0100000000005000", "22 VOLTE" }, simulador.Fita());
+			Assert.Equal(18m, cupom.TodosItens[0].TotalRateio);		// os 10 % rateados: 20,00 - 2,00
+			Assert.Equal(4.5m, cupom.TodosItens[1].TotalRateio);
 		}
 
 		[Theory]

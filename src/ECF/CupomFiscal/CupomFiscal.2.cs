@@ -764,6 +764,11 @@ namespace Pririro.Fiscal.ECF.CupomFiscal
 		/// </summary>
 		protected virtual bool QuantidadeValida()
 		{
+			if( this.m_quantidade < 0 )
+			{
+				return false;
+			}
+
 			if( this.m_tipoQtde == TipoQuantidade.Inteira )
 			{
 				if( ! Validacao.IsInteger( this.m_quantidade ) )
@@ -779,7 +784,7 @@ namespace Pririro.Fiscal.ECF.CupomFiscal
 			}
 			else
 			{
-				// Fractional quantities are checked only against the maximum, and their number of
+				// Fractional quantities are checked against the maximum, and their number of
 				// decimal places is not checked here.
 				if( this.m_quantidade > QUANTIDADE_FRACIONARIA_MAXIMA )
 				{
@@ -1160,7 +1165,7 @@ namespace Pririro.Fiscal.ECF.CupomFiscal
 				}
 
 				// A zero quantity counts as "not initialized". Negative quantities reach
-				// QuantidadeValida, which only checks the upper limit.
+				// QuantidadeValida, which rejects them.
 				if( m_quantidade == 0 )
 				{
 					estado.Adiciona( new ParametroInvalido( ParametroInvalido.MotivoErro.QuantidadeNaoInicializada ) );					
@@ -1266,10 +1271,9 @@ namespace Pririro.Fiscal.ECF.CupomFiscal
 			{
 				get
 				{
-					// The StatusItem values are sequential, not bit flags, so these masks overlap.
-					// Registrado (3) tests true for both Validado and ParametroIncorreto, and
-					// Cancelado (4) shares no bit with Validado. Comparing m_status for equality
-					// gives a different result from these properties.
+					// The StatusItem values are sequential, not bit flags: Registrado (3) holds the
+					// Validado bit, so a registered item also counts as validated, and Cancelado (4)
+					// does not. ParametroIncorreto and Registrado compare m_status for equality.
 					if( ( item.m_status & StatusItem.Validado ) != 0 )
 					{
 						return true;
@@ -1285,7 +1289,7 @@ namespace Pririro.Fiscal.ECF.CupomFiscal
 			{
 				get
 				{
-					if( ( item.m_status & StatusItem.ParametrosIncorreto ) != 0 )
+					if( item.m_status == StatusItem.ParametrosIncorreto )
 					{
 						return true;
 					}
@@ -1300,9 +1304,7 @@ namespace Pririro.Fiscal.ECF.CupomFiscal
 			{
 				get
 				{
-					// Registrado is 0x3, so this test is also true when the status is
-					// ParametrosIncorreto (1) or Validado (2).
-					if( ( item.m_status & StatusItem.Registrado ) != 0 )
+					if( item.m_status == StatusItem.Registrado )
 					{
 						return true;
 					}

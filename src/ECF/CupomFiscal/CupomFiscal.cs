@@ -971,14 +971,14 @@ namespace Pririro.Fiscal.ECF.CupomFiscal
 
             decimal totalRateado = 0;
 
-            decimal totalCF = this.SubTotal - this.AcrescimoSubTotal + this.DescontoSubTotal;
+            decimal totalCF = this.SubTotal - this.TotalAcrescido + this.TotalDescontado;
 
             if (modelo == ModeloImpressora.Emulador || modelo == ModeloImpressora.MP2100)
             {
                 decimal percentual = 1;
 
-                if (DescontoSubTotal != 0) percentual = 1 - Validacao.Truncar((DescontoSubTotal / totalCF), 4);
-                if (AcrescimoSubTotal != 0) percentual = 1 + Validacao.Truncar((AcrescimoSubTotal / totalCF), 4);
+                if (TotalDescontado != 0) percentual = 1 - Validacao.Truncar((TotalDescontado / totalCF), 4);
+                if (TotalAcrescido != 0) percentual += Validacao.Truncar((TotalAcrescido / totalCF), 4);
 
                 foreach (Item item in itens)
                 {
@@ -1001,8 +1001,8 @@ namespace Pririro.Fiscal.ECF.CupomFiscal
                 decimal percentualDesconto = 0;
                 decimal percentualAcrescimo = 0;
 
-                if (DescontoSubTotal != 0) percentualDesconto = Validacao.Truncar((DescontoSubTotal / totalCF), 4);
-                if (AcrescimoSubTotal != 0) percentualAcrescimo = Validacao.Truncar((AcrescimoSubTotal / totalCF), 4);
+                if (TotalDescontado != 0) percentualDesconto = Validacao.Truncar((TotalDescontado / totalCF), 4);
+                if (TotalAcrescido != 0) percentualAcrescimo = Validacao.Truncar((TotalAcrescido / totalCF), 4);
 
                 foreach (Item item in itens)
                 {
@@ -2084,7 +2084,7 @@ namespace Pririro.Fiscal.ECF.CupomFiscal
             stat.AdicionaStatus(StatusImpressora.InfoStatus.CupomFiscalAberto);
             SalvarEstadoCupom();
 
-            return ((Item)item.Clone());
+            return (item == null ? null : (Item)item.Clone());
         }
 
         /// <summary>
@@ -2322,7 +2322,7 @@ namespace Pririro.Fiscal.ECF.CupomFiscal
             stat.AdicionaStatus(StatusImpressora.InfoStatus.CupomFiscalAberto);
             SalvarEstadoCupom();
 
-            return ((Item)item.Clone());
+            return (item == null ? null : (Item)item.Clone());
         }
 
         /// <summary>
@@ -3928,9 +3928,14 @@ namespace Pririro.Fiscal.ECF.CupomFiscal
             Stream stream = new FileStream(CUPOM_FISCAL_FILE,
                         FileMode.Create, FileAccess.Write, FileShare.None);
 
-            formatter.Serialize(stream, this);
-
-            stream.Close();
+            try
+            {
+                formatter.Serialize(stream, this);
+            }
+            finally
+            {
+                stream.Close();
+            }
 
             if (restoreSkipClose)
                 ImpressoraFiscal.Logger.SkipClosing = false;
