@@ -59,7 +59,7 @@ namespace Pririro.Fiscal.ECF
 
 			try 
 			{
-				fileCodigosBancos = new FileStream(configFile, FileMode.Open);
+				fileCodigosBancos = new FileStream(configFile, FileMode.Open, FileAccess.Read);
 				codigosbancos = new XmlTextReader(fileCodigosBancos);
 				// With no resolver, external entities and DTDs named in the file are not fetched.
 				codigosbancos.XmlResolver = null;
@@ -92,6 +92,10 @@ namespace Pririro.Fiscal.ECF
 						// Procura o banco dentro do nó referente ao modelo atual
 						while (codigosbancos.Read()) 
 						{
+							// The scan ends with this model's element, so a bank listed only under a
+							// later model is not taken.
+							if (codigosbancos.MoveToContent() == XmlNodeType.EndElement && codigosbancos.Name == "ModeloImpressora")
+								break;
 							// The bank code is left-padded to three digits, so bank 1 matches the
 							// attribute value "001".
 							if (codigosbancos.MoveToContent() == XmlNodeType.Element && codigosbancos.Name == "Cheque" && codigosbancos.GetAttribute(0) == CodigoBanco.ToString().PadLeft(3, '0')) 
@@ -158,8 +162,9 @@ namespace Pririro.Fiscal.ECF
 				throw new FiscalException(PririroException.OrigemException.Cheque, PririroException.CodigoErro.ParametroInvalido);
 
 			byte[] parametros;
-			// Valor, Cidade and NumeroBanco must be set. Favorecido and Mensagem may be empty.
-			if(this.Valor ==0 || this.Cidade=="" ||this.NumeroBanco==0)	
+			// Valor, Cidade and NumeroBanco must be set. Favorecido and Mensagem may be empty; the
+			// payee fits in 45 characters and the city in 27.
+			if(this.Valor ==0 || this.Cidade=="" ||this.NumeroBanco==0 || favorecido.Length > 45 || cidade.Length > 27)	
 				throw new ParametroInvalidoException(PririroException.OrigemException.Cheque, PririroException.CodigoErro.ParametroInvalido, "Algumas propriedades do objeto não foram setadas corretamente.");
 			LerArquivoConfiguracoes(this.NumeroBanco);
 
@@ -365,8 +370,14 @@ namespace Pririro.Fiscal.ECF
 				comando.Origem = PririroException.OrigemException.Cheque;
 				// Skip event as it shows the base printer status only and not the detailed status of the cheque processor
 				ImpressoraFiscal.SkipEvent = true;
-				comunicacao.Envia(comando);
-				ImpressoraFiscal.SkipEvent = false;
+				try
+				{
+					comunicacao.Envia(comando);
+				}
+				finally
+				{
+					ImpressoraFiscal.SkipEvent = false;
+				}
 				byte st1 = Convert.ToByte(comunicacao.Recebe()[0]);
 				// Bits 4 and 8 of st1 choose the state; bits 32 and 64 separate positioned from
 				// OK. For example, 0x00 means printing, 0x08 means waiting, 0x04 means positioned,

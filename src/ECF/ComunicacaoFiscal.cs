@@ -131,9 +131,10 @@ namespace Pririro.Fiscal.ECF
             set
             {
 				// The port object is rebuilt only when the name changes, so setting the same name
-				// keeps the current port and its open state.
+				// keeps the current port and its open state; a new name closes the old port first.
 				if (value != this.nomePorta)
 				{
+					porta.Close();
 					porta = CreatePort(value);
 				}
 

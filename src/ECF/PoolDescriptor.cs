@@ -83,8 +83,8 @@ using System.Runtime.ConstrainedExecution;
 		/// <returns>Os bytes referentes a esse parâmetro.</returns>
 		internal byte[] BuscaValorBinario(byte[] buffer)
 		{
-			// Returns null for a null buffer or when inicio + tamanho goes past its end. For
-			// example, inicio 2 and tamanho 36 need at least 38 bytes.
+			// Returns null for a null buffer, when inicio lies past its end or when inicio +
+			// tamanho goes past it. For example, inicio 2 and tamanho 36 need at least 38 bytes.
 			if (buffer == null)
 			{
 				return null;
@@ -94,7 +94,7 @@ using System.Runtime.ConstrainedExecution;
 			{
 				this.tamanho = buffer.Length - inicio;
 			}
-			if (this.inicio + this.tamanho > buffer.Length)
+			if (this.tamanho < 0 || this.inicio + this.tamanho > buffer.Length)
 			{
 				return null;
 			}
@@ -112,6 +112,11 @@ using System.Runtime.ConstrainedExecution;
 		internal string BuscaValor(byte[] buffer)
 		{
 			byte[] buf = this.BuscaValorBinario(buffer);
+			// No bytes for this parameter gives null, as BuscaValorBinario does.
+			if (buf == null)
+			{
+				return null;
+			}
 			// BCD is decoded into digits. Anything else is read as text.
 			if (this.tipo == TipoFormato.BCD)
 			{
@@ -394,7 +399,8 @@ using System.Runtime.ConstrainedExecution;
 		/// </summary>
 		private void CalculaNumeroBytesRetornoSerial()
 		{
-			// With no return parameters, the count stays at its current value (0 at first).
+			// Counted afresh each time; with no return parameters the count is 0.
+			this.numeroBytesRetornoSerial = 0;
 			if (parametrosSaida == null)
 			{
 				return;

@@ -12,16 +12,17 @@ namespace Pririro.Fiscal.ECF
 	{
 		/// <summary>
 		/// The timer and its flag are static, so every serial port instance shares one timeout;
-		/// each new instance replaces the timer.
+		/// the first instance creates the timer.
 		/// </summary>
-		private static bool timerEnable = false;
+		private static volatile bool timerEnable = false;
 		private Mutex mutex = new Mutex(true);
 		private static Timer timer;
 
 		public PortaFiscalSerial()
 		{
 			TimerCallback timerDelegate = new TimerCallback(OnTimeOutEvent);
-			timer  = new Timer(timerDelegate, timer, Timeout.Infinite, 10000);
+			if (timer == null)
+				timer  = new Timer(timerDelegate, timer, Timeout.Infinite, 10000);
 		}
 
 		/// <summary>
@@ -93,11 +94,10 @@ namespace Pririro.Fiscal.ECF
 				Thread.Sleep(10);
 			}
 
-			// The timer is stopped only on success; a timeout has already stopped it in the
-			// callback.
-			if (timerEnable)
-				DesabilitaTimer();
-			else
+			// A byte read counts even when the timer fired just after it; only no byte is a
+			// timeout.
+			DesabilitaTimer();
+			if (read == 0)
 				return false;
 
 			return true;
@@ -141,12 +141,12 @@ namespace Pririro.Fiscal.ECF
 				}
 			}
 
-			if (!timerEnable)
+			DesabilitaTimer();
+
+			if (b != (byte)ComunicacaoFiscal.TabelaASC.ETX)
 			{
 				return false;
 			}
-
-			DesabilitaTimer();
 
 			retorno = new byte[array.Count];
 
@@ -188,9 +188,8 @@ namespace Pririro.Fiscal.ECF
 				}
 			}
 
-			if (timerEnable)
-				DesabilitaTimer();
-			else
+			DesabilitaTimer();
+			if (tam < buffer.Length)
 				return false;
 
 			return true;

@@ -52,7 +52,8 @@ namespace Pririro.Fiscal.ECF
 		}
 
 		/// <summary>
-		/// The timeout is not used: the loop ends only on ETX or a failed base read.
+		/// The loop ends on ETX, on a failed base read or when timeOut milliseconds pass with no
+		/// ETX.
 		/// </summary>
 		public bool ReadUntilEtx(ref byte[] retorno, int timeOut)
 		{
@@ -63,6 +64,7 @@ namespace Pririro.Fiscal.ECF
 			retorno = null;
 
 			ArrayList array = new ArrayList(1200);
+			DateTime limite = DateTime.Now.AddMilliseconds(timeOut);
 
             while (b != (byte)ComunicacaoFiscal.TabelaASC.ETX)
 			{
@@ -76,9 +78,13 @@ namespace Pririro.Fiscal.ECF
                     read = 0;
                     tam++;
                 }
+                else if (DateTime.Now > limite)
+                {
+                    return false;
+                }
                 else
                 {
-                    System.Threading.Thread.Sleep(0);
+                    System.Threading.Thread.Sleep(1);
                 }
 			}
 

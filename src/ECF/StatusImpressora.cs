@@ -186,7 +186,7 @@ namespace Pririro.Fiscal.ECF
 			get 
 			{
 				// Valida never sets this flag. Bit 0x80 of st1 makes construction throw
-				// FimPapelException instead, unless a later bit overrides it.
+				// FimPapelException instead.
 				return (this.status&InfoStatus.FimDePapel)!=0;
 			} 
 		}
@@ -923,10 +923,12 @@ namespace Pririro.Fiscal.ECF
 				if ((st1 & 0x02) != 0x00)
 					this.status |= InfoStatus.CupomFiscalAberto;
 			}
-			// This chain runs after the paper block and overwrites a pending FimPapelException.
-			// Only the first matching bit counts, in this order. Example: st1 = 0x88 yields
-			// ECF_ERRO_COMANDO, not end of paper.
-			if ((st1 & 0x20) != 0x00)
+			// This chain runs only when end of paper is not pending, so st1 = 0x88 still yields
+			// end of paper. Only the first matching bit counts, in this order.
+			if (exception != null)
+			{
+			}
+			else if ((st1 & 0x20) != 0x00)
 				exception = new FiscalException(origem,PririroException.CodigoErro.ECF_ERRO_RELOGIO);
 			else if ((st1 & 0x10) != 0x00)
 				exception = new FiscalException(origem,PririroException.CodigoErro.RS232_STATUS_ERRO_SOLICITACAO);

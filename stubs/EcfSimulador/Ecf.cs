@@ -41,6 +41,7 @@ namespace Pririro.EcfSimulador
 		byte st2Teste;
 		int st3Teste;
 		bool proximoNak;
+		bool semEtx;	// a próxima resposta até ETX sai sem o ETX (a impressora parou no meio)
 
 		// Estado (PROTOCOL.md §7).
 		bool cupomAberto;
@@ -115,7 +116,7 @@ namespace Pririro.EcfSimulador
 
 		#region Gancho de teste (stdin)
 
-		/// <summary>Uma linha do stdin: "st1 XX", "st2 XX" (hexa), "st3 N" (decimal) ou "nak".</summary>
+		/// <summary>Uma linha do stdin: "st1 XX", "st2 XX" (hexa), "st3 N" (decimal), "nak" ou "semetx".</summary>
 		public void AjustarTeste(string linha)
 		{
 			string[] partes = linha.Trim().ToLower().Split(new char[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
@@ -127,6 +128,8 @@ namespace Pririro.EcfSimulador
 				{
 					if (partes[0] == "nak")
 						proximoNak = true;
+					else if (partes[0] == "semetx")
+						semEtx = true;
 					else if (partes[0] == "st1" && partes.Length > 1)
 						st1Teste = Convert.ToByte(partes[1], 16);
 					else if (partes[0] == "st2" && partes.Length > 1)
@@ -196,7 +199,9 @@ namespace Pririro.EcfSimulador
 					resposta.AddRange(Ascii(texto, texto.Length));
 					if (novo)
 						resposta.AddRange(new byte[] { 0x00, 0x00, 0x00 });
-					resposta.Add((byte)0x03);
+					if (!semEtx)
+						resposta.Add((byte)0x03);
+					semEtx = false;
 				}
 				return (byte[])resposta.ToArray(typeof(byte));
 			}

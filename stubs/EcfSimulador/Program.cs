@@ -12,7 +12,8 @@
 // nas famílias 23 e 3E, como "23 11"), e, havendo parâmetros, um espaço e os parâmetros como
 // texto, com os bytes fora de 20..7E escritos como <XX>. Um quadro respondido com NAK imprime "NAK".
 // stdin (gancho de teste): "st1 XX", "st2 XX" (hexa), "st3 N" (decimal) fixam os bytes de status
-// das respostas seguintes; "nak" faz o próximo quadro receber NAK. Diagnósticos vão para stderr.
+// das respostas seguintes; "nak" faz o próximo quadro receber NAK; "semetx" tira o ETX da próxima
+// resposta até ETX. Diagnósticos vão para stderr.
 using System;
 using System.IO;
 using System.Text;

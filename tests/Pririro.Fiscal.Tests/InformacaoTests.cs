@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 using Pririro.Fiscal.ECF;
 using Pririro.Fiscal.ECF.Informacoes;
 using Xunit;
@@ -40,6 +41,8 @@ namespace Pririro.Fiscal.Tests
 
 			simulador.Gancho("st1 80");
 			Assert.Throws<FimPapelException>(delegate { Console.WriteLine(impressora.Informacao.NumeroCaixa); });
+			simulador.Gancho("st1 88");
+			Assert.Throws<FimPapelException>(delegate { Console.WriteLine(impressora.Informacao.NumeroCaixa); });
 			simulador.Gancho("st1 08");
 			FiscalException e = Assert.Throws<FiscalException>(delegate { Console.WriteLine(impressora.Informacao.NumeroCaixa); });
 			Assert.Equal(PririroException.CodigoErro.ECF_ERRO_COMANDO, e.Codigo);
@@ -64,6 +67,15 @@ namespace Pririro.Fiscal.Tests
 
 			Assert.Equal(1, impressora.Informacao.NumeroLoja);
 			Assert.Contains("23 0F", simulador.Fita());
+
+			// A impressora para sem mandar o ETX: a leitura desiste no tempo pedido.
+			simulador.Gancho("semetx");
+			Exception erro = null;
+			Thread leitura = new Thread(delegate() { try { impressora.RelatoriosFiscais.ReceberLeituraX(1); } catch (Exception e) { erro = e; } });
+			leitura.IsBackground = true;
+			leitura.Start();
+			Assert.True(leitura.Join(10000));
+			Assert.IsType<ComunicacaoException>(erro);
 		}
 
 		[Theory]

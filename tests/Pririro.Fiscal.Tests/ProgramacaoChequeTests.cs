@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using Pririro.Fiscal.ECF;
 using Pririro.Fiscal.ECF.Informacoes;
 using Pririro.Fiscal.ECF.Inicializacao;
@@ -114,6 +115,8 @@ namespace Pririro.Fiscal.Tests
 			Assert.True(impressora.Informacao.CorteProximoDocumento);
 			Assert.True(impressora.Informacao.AlinhamentoItemEsquerda);
 			Assert.False(impressora.Informacao.CancelamentoAutomaticoCupom2Horas);
+			inicia.DesabilitarCancelamentoAutomaticoCupomDuasHoras(false);
+			Assert.True(impressora.Informacao.ReducaoZAutomaticaHabilitada);
 		}
 
 		[Theory]
@@ -153,10 +156,39 @@ namespace Pririro.Fiscal.Tests
 			Assert.Equal(new string[] { "39 " + LinhaCheque(""), "5E <01><05>" + LinhaCheque("Obrigado") }, simulador.Fita());
 		}
 
+		/// <summary>
+		/// bancos.xml só de leitura (aberto por outro leitor que não deixa escrever), com o banco
+		/// 104 só no modelo seguinte: as posições ficam as de antes (zero), não as do MP6000.
+		/// </summary>
+		[Fact]
+		public void ChequeDeBancoSoDeOutroModelo()
+		{
+			Cheque cheque = simulador.Abrir(ModeloImpressora.MP40Th).Cheque;
+			string cheques = "\t\t<Cheque banco=\"{0}\">\n\t\t\t<Colunas valor=\"{1}\" extenso1=\"{1}\" extenso2=\"{1}\" favorecido=\"{1}\" cidade=\"{1}\" dia=\"{1}\" mes=\"{1}\" ano=\"{1}\"></Colunas>\n"
+				+ "\t\t\t<Linhas valor=\"{1}\" extenso1=\"{1}\" extenso2=\"{1}\" favorecido=\"{1}\" cidadeData=\"{1}\"/>\n\t\t</Cheque>\n";
+			string arquivo = Path.Combine(simulador.Diretorio, "bancos.xml");
+			File.WriteAllText(arquivo, "<Bancos>\n\t<ModeloImpressora nome=\"MP40Th\">\n" + string.Format(cheques, "001", 5)
+				+ "\t</ModeloImpressora>\n\t<ModeloImpressora nome=\"MP6000\">\n" + string.Format(cheques, "104", 9) + "\t</ModeloImpressora>\n</Bancos>\n");
+			string diretorio = Environment.CurrentDirectory;
+			Environment.CurrentDirectory = simulador.Diretorio;
+			try
+			{
+				using (new FileStream(arquivo, FileMode.Open, FileAccess.Read, FileShare.Read))
+					cheque.Imprimir(104, 150.50m, "Fulano de Tal", "Sao Paulo", new DateTime(2026, 1, 15), "");
+			}
+			finally
+			{
+				Environment.CurrentDirectory = diretorio;
+			}
+			Assert.Equal(new string[] { "39 00000000015050" + "Fulano de Tal".PadRight(45) + "Sao Paulo".PadLeft(27) + "15012026"
+				+ new string('#', 14).Replace("#", "<00>") }, simulador.Fita());
+		}
+
 		[Fact]
 		public void UtilitariosDoCheque()
 		{
-			Cheque cheque = simulador.Abrir(ModeloImpressora.MP40Th).Cheque;
+			ImpressoraFiscal impressora = simulador.Abrir(ModeloImpressora.MP40Th);
+			Cheque cheque = impressora.Cheque;
 			Assert.Equal("341912340010000015800000012345678901", cheque.LerCMC7());
 			Assert.Equal(Cheque.StatusCheque.ImpressoraOK, cheque.Status);
 			cheque.CancelarImpressao();
@@ -164,6 +196,15 @@ namespace Pririro.Fiscal.Tests
 			cheque.ProgramarMoedaSingular("Real");
 			cheque.ProgramarMoedaPlural("Reais");
 			Assert.Equal(new string[] { "4C", "3E 30", "3E 31", "78 13OK", "3A Real".PadRight(22), "3B Reais".PadRight(22) }, simulador.Fita());
+
+			// Uma falha na consulta do status não cala os eventos seguintes.
+			int avisos = 0;
+			impressora.PoucoPapel += delegate(object o, EventArgs e) { avisos++; };
+			simulador.Gancho("nak");
+			Assert.Throws<ComunicacaoException>(delegate { Console.WriteLine(cheque.Status); });
+			simulador.Gancho("st1 40");
+			cheque.CancelarImpressao();
+			Assert.Equal(1, avisos);
 		}
 
 		[Fact]
@@ -172,6 +213,8 @@ namespace Pririro.Fiscal.Tests
 			Assert.Throws<FiscalException>(delegate { simulador.Abrir(ModeloImpressora.MP20).Cheque.CancelarImpressao(); });
 			Cheque cheque = simulador.Abrir(ModeloImpressora.MP40Th).Cheque;
 			Assert.Throws<ParametroInvalidoException>(delegate { cheque.Imprimir(1, 0m, "Fulano", "Sao Paulo", DateTime.Today, ""); });
+			Assert.Throws<ParametroInvalidoException>(delegate { cheque.Imprimir(1, 10m, new string('F', 46), "Sao Paulo", DateTime.Today, ""); });
+			Assert.Throws<ParametroInvalidoException>(delegate { cheque.Imprimir(1, 10m, "Fulano", new string('C', 28), DateTime.Today, ""); });
 			Assert.Throws<ParametroInvalidoException>(delegate { cheque.LinhasOffset = 0; });
 			Assert.Throws<ParametroInvalidoException>(delegate { cheque.ImprimirInfoAdicional(true, 11, "OK"); });
 			Assert.Throws<ParametroInvalidoException>(delegate { cheque.ProgramarMoedaPlural(new string('A', 20)); });

@@ -30,10 +30,10 @@ namespace Pririro.Fiscal.ECF.Informacoes
 		private const byte CANCELAMENTO_CUPOM_2HORAS_HABILITADO = 0x04;
 		private const byte DESCONTO_ISSQN_HABILITADO          = 0x08;
 		/// <summary>
-		/// Used as a bit mask, so it tests more than one bit at once; ReducaoZAutomaticaHabilitada
-		/// reports true only when none of those bits are set.
+		/// Bit of the configuration byte apart from the cancel (0x04) and sensor (0x02) bits;
+		/// ReducaoZAutomaticaHabilitada reports true only when it is clear.
 		/// </summary>
-		private const byte REDUCAOZ_AUTOMATICA_HABILITADA       = 0x16;
+		private const byte REDUCAOZ_AUTOMATICA_HABILITADA       = 0x10;
 		/// <summary>
 		/// Length in bytes of the partial totals block under the newer protocol (ConvenioNovo). It
 		/// is both the expected reply size and the size handed to TotalizadoresParciais, so the two

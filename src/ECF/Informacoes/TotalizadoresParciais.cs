@@ -15,11 +15,11 @@ namespace Pririro.Fiscal.ECF.Informacoes
 		/// </summary>
 		private const int TAMANHO_TOTALIZADORES_PARCIAIS_CONVENIO_85 = 436;
 		private Informacao informacao = null;
-		private Informacoes.Aliquotas totalizadoresTributados = null;
-		private Informacoes.TotalizadoresNaoSujeitosICMS totalizadoresNaoSujeitosICMS = null;
+		private Informacoes.Aliquotas totalizadoresTributados = new Informacoes.Aliquotas();
+		private Informacoes.TotalizadoresNaoSujeitosICMS totalizadoresNaoSujeitosICMS = new Informacoes.TotalizadoresNaoSujeitosICMS();
 		/// <summary>
-		/// Holds a single zero. Montar reads the per-rate values into a local of the same name, so
-		/// this field is not filled from the reply.
+		/// The per-rate values Montar reads; a single zero until then, and when the reply is
+		/// rejected.
 		/// </summary>
 		private decimal[] valorTotalizadoresTributados = new decimal[1] {0};
 		private decimal sangria = 0;
@@ -386,13 +386,13 @@ namespace Pririro.Fiscal.ECF.Informacoes
 		private void Montar(byte[] dados, int tamanhoDados)
 		{
 			// On a mismatched or null reply, every value stays zero and both collections stay
-			// null.
+			// empty.
 			if(dados == null || dados.Length != tamanhoDados)
 			{
 				return;
 			}
 
-			decimal[] valorTotalizadoresTributados = informacao.BuscarValorTotalizadoresTributados();
+			valorTotalizadoresTributados = informacao.BuscarValorTotalizadoresTributados();
 
 			// Rates, their values and the ISS flags are fetched separately through informacao.
 			// They must line up slot by slot.
@@ -551,8 +551,7 @@ namespace Pririro.Fiscal.ECF.Informacoes
 			totalizadoresParciais.Append(validacao.FormataValor(sangria,14));
 			totalizadoresParciais.Append(validacao.FormataValor(suprimento,14));
 			totalizadoresParciais.Append(validacao.FormataValor(grandeTotal,14));
-			// Needs Montar to have run to completion. If the reply was rejected,
-			// totalizadoresTributados is null at this point.
+			// If the reply was rejected, the rate and non-ICMS collections are empty here.
 			totalizadoresParciais.Append(totalizadoresTributados.ToString());
 
 			// Pads up to 16 rate slots of 24 characters each, so the non-ICMS block always starts

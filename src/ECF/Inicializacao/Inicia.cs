@@ -317,17 +317,24 @@ namespace Pririro.Fiscal.ECF.Inicializacao
 		{
             ImpressoraFiscal.Logger.LogMethod(this, "ProgramarFormaPagamento", forma, fazTEF);
 
-            // Closing log entries are held back while the lookup runs, so its return value is
-            // logged under this call.
-            ImpressoraFiscal.Logger.SkipClosing = true;
 			if ((forma.Length < 1) || (forma.Length > 16))
 			{
 				throw new ParametroInvalidoException(OrigemException.Impressora,CodigoErro.ParametroInvalido);
 			}
 			
-			string indice = printer.Informacao.BuscarIndiceFormaPagamento(forma, fazTEF);
-            ImpressoraFiscal.Logger.LogReturn(indice);
-            ImpressoraFiscal.Logger.SkipClosing = false;
+            // Closing log entries are held back while the lookup runs, so its return value is
+            // logged under this call; they are released even when the lookup throws.
+            ImpressoraFiscal.Logger.SkipClosing = true;
+			string indice;
+			try
+			{
+				indice = printer.Informacao.BuscarIndiceFormaPagamento(forma, fazTEF);
+				ImpressoraFiscal.Logger.LogReturn(indice);
+			}
+			finally
+			{
+				ImpressoraFiscal.Logger.SkipClosing = false;
+			}
 
 			// retorna o valor "XX" se nao encontrou o indice na base de dados
 			if (indice == "XX")

@@ -76,8 +76,7 @@ namespace Pririro.Fiscal.ECF.OperacoesNaoFiscais
 			}
 			set
 			{
-				// The setter ignores value and always sets false.
-				truncamento = false;
+				truncamento = value;
 			}
 		}
 

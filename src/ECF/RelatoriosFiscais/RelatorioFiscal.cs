@@ -430,62 +430,71 @@ namespace Pririro.Fiscal.ECF.RelatoriosFiscais
             }
             catch { }
 
-            //Resetando estado da impressora (caso tenha ocorrido erro na instalacao de relatorio gerencial.
-            printer.OperacaoNaoFiscal.status = Pririro.Fiscal.ECF.OperacoesNaoFiscais.OperacaoNaoFiscal.StatusNaoFiscal.EmRelatorioFiscal;
-
-            Comando comando = new Comando((byte)5);
-            comando.Origem = PririroException.OrigemException.ReducaoZdaimpressora;
-            comando.TimeOut = timeOut;
-            comando.WaitTillFree = esperaDesocupar;
-
-            comunicacao.Envia(comando);
-            // The XML is updated and Informacao is refreshed only after the Z command and the wait
-            // have finished.
-            AguardarImpressao(timeOut);
-            printer.OperacaoNaoFiscal.FecharStatusRelatorio();
-
-            // Atualiza os COOs Iniciais e Finais no xml
-            string COOIni = "0";
-            // If COOInicial cannot be read, both COO fields are reset to "0" and "0" is copied.
+            // Whatever fails from here on, async upload switched off above is switched back on.
             try
             {
-                COOIni = this.printer.ReadXmlField("Informacoes", "COOInicial");
-            }
-            catch
-            {
-                this.printer.WriteXmlField("Informacoes", "COOInicial", "0");
-                this.printer.WriteXmlField("Informacoes", "COOFinal", "0");
-            }
+                //Resetando estado da impressora (caso tenha ocorrido erro na instalacao de relatorio gerencial.
+                printer.OperacaoNaoFiscal.status = Pririro.Fiscal.ECF.OperacoesNaoFiscais.OperacaoNaoFiscal.StatusNaoFiscal.EmRelatorioFiscal;
 
-            // Copies the COO range from Informacoes into DadosReducao; COOFinal is read without a
-            // fallback.
-            this.printer.WriteXmlField("DadosReducao", "COOInicial", COOIni);
-            string COOFinal = this.printer.ReadXmlField("Informacoes", "COOFinal");
-            this.printer.WriteXmlField("DadosReducao", "COOFinal", COOFinal);
-            // O próximo cupom é o primeiro do novo dia e guarda o seu COO inicial.
-            printer.Cupom.cooInicialJaSalvo = false;
+                Comando comando = new Comando((byte)5);
+                comando.Origem = PririroException.OrigemException.ReducaoZdaimpressora;
+                comando.TimeOut = timeOut;
+                comando.WaitTillFree = esperaDesocupar;
 
-            // The refresh must happen before the save below, so that DadosUltimaReducao holds the
-            // reduction just made.
-            printer.Informacao.ToUpdate();
-            if (printer.GerenciamentoDados != null &&
-                printer.GerenciamentoDados.GerenciaSintegra)
-            {
-                // Salva a Informacao Diaria
-                printer.GerenciamentoDados.DataManager.SaveInformacaoDiaria(
-                    printer.Informacao.DadosUltimaReducao);
-                // Dependendo da configuracao em que está, após fechar o dia, passa 
-                // a executar o upload assincronamente ou nao
-                if (desativaUpload)
+                comunicacao.Envia(comando);
+                // The XML is updated and Informacao is refreshed only after the Z command and the wait
+                // have finished.
+                AguardarImpressao(timeOut);
+                printer.OperacaoNaoFiscal.FecharStatusRelatorio();
+
+                // Atualiza os COOs Iniciais e Finais no xml
+                string COOIni = "0";
+                // If COOInicial cannot be read, both COO fields are reset to "0" and "0" is copied.
+                try
                 {
-                    // Async upload is restored before any DataManager error is thrown, so a
-                    // failure never leaves it stuck in sync mode.
-                    printer.GerenciamentoDados.Assincrono = true;
-                    desativaUpload = false;
+                    COOIni = this.printer.ReadXmlField("Informacoes", "COOInicial");
                 }
-                // CASO TENHA ALGUM ERRO NO UPLOAD FAZ
-                if (printer.GerenciamentoDados.DataManager.OnError)
-                    throw printer.GerenciamentoDados.DataManager.Excecao;
+                catch
+                {
+                    this.printer.WriteXmlField("Informacoes", "COOInicial", "0");
+                    this.printer.WriteXmlField("Informacoes", "COOFinal", "0");
+                }
+
+                // Copies the COO range from Informacoes into DadosReducao; COOFinal is read without a
+                // fallback.
+                this.printer.WriteXmlField("DadosReducao", "COOInicial", COOIni);
+                string COOFinal = this.printer.ReadXmlField("Informacoes", "COOFinal");
+                this.printer.WriteXmlField("DadosReducao", "COOFinal", COOFinal);
+                // O próximo cupom é o primeiro do novo dia e guarda o seu COO inicial.
+                printer.Cupom.cooInicialJaSalvo = false;
+
+                // The refresh must happen before the save below, so that DadosUltimaReducao holds the
+                // reduction just made.
+                printer.Informacao.ToUpdate();
+                if (printer.GerenciamentoDados != null &&
+                    printer.GerenciamentoDados.GerenciaSintegra)
+                {
+                    // Salva a Informacao Diaria
+                    printer.GerenciamentoDados.DataManager.SaveInformacaoDiaria(
+                        printer.Informacao.DadosUltimaReducao);
+                    // Dependendo da configuracao em que está, após fechar o dia, passa 
+                    // a executar o upload assincronamente ou nao
+                    if (desativaUpload)
+                    {
+                        // Async upload is restored before any DataManager error is thrown, so a
+                        // failure never leaves it stuck in sync mode.
+                        printer.GerenciamentoDados.Assincrono = true;
+                        desativaUpload = false;
+                    }
+                    // CASO TENHA ALGUM ERRO NO UPLOAD FAZ
+                    if (printer.GerenciamentoDados.DataManager.OnError)
+                        throw printer.GerenciamentoDados.DataManager.Excecao;
+                }
+            }
+            finally
+            {
+                if (desativaUpload)
+                    printer.GerenciamentoDados.Assincrono = true;
             }
         }
     }
