@@ -66,6 +66,7 @@ namespace Pririro.Fiscal.GerenciamentoDados
 				cmd.CommandText = "SELECT cod_cliente FROM cliente WHERE cpf_cgc = '" + DBECF.EscaparTexto(CPF) + "'";
 				cmd.Transaction = gerenciador.DataManager.Transaction;
 				idCliente = Convert.ToInt32(cmd.ExecuteScalar());
+				cmd.Dispose();
 			}
 			else
 			{
@@ -87,6 +88,7 @@ namespace Pririro.Fiscal.GerenciamentoDados
 					+ String.Format("VALUES('{0}','{1}','{2}')",DBECF.EscaparTexto(this.CPF),DBECF.EscaparTexto(this.nome),DBECF.EscaparTexto(this.endereco));
 				cmd.Transaction = gerenciador.DataManager.Transaction;
 				cmd.ExecuteNonQuery();
+				cmd.Dispose();
 			}
 			else
 			{

@@ -119,6 +119,7 @@ namespace Pririro.Fiscal.GerenciamentoDados
 					+ this.data.ToString(gerenciador.CulturaInfo).Replace("$","'");
 				cmd.Transaction = gerenciador.DataManager.Transaction;
 				idCupom = Convert.ToInt32(cmd.ExecuteScalar());
+				cmd.Dispose();
 			}
 			else
 			{
@@ -166,6 +167,7 @@ namespace Pririro.Fiscal.GerenciamentoDados
 				}
 				cmd.Transaction = gerenciador.DataManager.Transaction;
 				cmd.ExecuteNonQuery();
+				cmd.Dispose();
 			}
 			else
 			{
@@ -208,6 +210,7 @@ namespace Pririro.Fiscal.GerenciamentoDados
 					+ DBECF.EscaparTexto(ecfManager.NumeroSerie) + "')";
 				cmd.Transaction = gerenciador.DataManager.Transaction;
 				cmd.ExecuteNonQuery();
+				cmd.Dispose();
 			}
 			else
 			{

@@ -80,6 +80,7 @@ namespace Pririro.Fiscal.GerenciamentoDados
 				cmd.CommandText = "SELECT cod_ecf FROM ecf WHERE numero_serie = '" + EscaparTexto(numeroSerie) + "'";
 				cmd.Transaction = gerenciador.DataManager.Transaction;
 				idECF = Convert.ToInt32(cmd.ExecuteScalar());
+				cmd.Dispose();
 			}
 			else
 			{
@@ -101,6 +102,7 @@ namespace Pririro.Fiscal.GerenciamentoDados
 					+ String.Format("VALUES('{0}',{1})",EscaparTexto(numeroSerie),numeroCaixa);
 				cmd.Transaction = gerenciador.DataManager.Transaction;
 				cmd.ExecuteNonQuery();
+				cmd.Dispose();
 			}
 			else
 			{

@@ -82,6 +82,7 @@ namespace Pririro.Fiscal.GerenciamentoDados
         // earlier in the same transaction.
         cmd.Transaction = gerenciador.DataManager.Transaction;
         existe = Convert.ToInt32(cmd.ExecuteScalar());
+        cmd.Dispose();
       }
       else
       {
@@ -123,6 +124,7 @@ namespace Pririro.Fiscal.GerenciamentoDados
               this.dataMovimento.ToString(gerenciador.CulturaInfo).Replace("$","'"));
           cmd.Transaction = this.gerenciador.DataManager.Transaction;
           cmd.ExecuteNonQuery();
+          cmd.Dispose();
         }
         else
         {

@@ -143,6 +143,7 @@ namespace Pririro.Fiscal.GerenciamentoDados
         // or roll back together.
         cmd.Transaction = this.gerenciador.DataManager.Transaction;
         cmd.ExecuteNonQuery();
+        cmd.Dispose();
       }
       else
       {

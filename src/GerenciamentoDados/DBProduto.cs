@@ -114,6 +114,7 @@ namespace Pririro.Fiscal.GerenciamentoDados
         cmd.CommandText = "Select cod_produto from produto where descricao = '" + GerenciadorDados.EscaparTexto(descricao) + "'";
         cmd.Transaction = this.gerenciador.DataManager.Transaction;
         this.idProduto = Convert.ToInt32(cmd.ExecuteScalar());
+        cmd.Dispose();
       }
       else
       {
@@ -141,6 +142,7 @@ namespace Pririro.Fiscal.GerenciamentoDados
             GerenciadorDados.EscaparTexto(this.codigoBarras));
         cmd.Transaction = this.gerenciador.DataManager.Transaction;
         cmd.ExecuteNonQuery();
+        cmd.Dispose();
       }
       else
       {

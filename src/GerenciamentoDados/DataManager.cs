@@ -38,6 +38,10 @@ namespace Pririro.Fiscal.GerenciamentoDados
 		/// </summary>
 		private ManualResetEvent syncEvent = new ManualResetEvent(true);
 		/// <summary>
+		/// AutoResetEvent em que a thread espera por comandos; guarda o aviso dado antes da espera.
+		/// </summary>
+		private AutoResetEvent sinal = new AutoResetEvent(false);
+		/// <summary>
 		/// Thread do gerenciador de dados.
 		/// </summary>
 		private Thread threadExecute = null;
@@ -58,10 +62,14 @@ namespace Pririro.Fiscal.GerenciamentoDados
 				this.commands.SetarGerenciador = gerenciador;
 				fs.Close();
 			}
-			catch
+			catch(FileNotFoundException)
+			{
+				commands = new FilaCommands();
+			}
+			catch(Exception ex)
 			{
 				if(fs != null) try{fs.Close();}catch{}
-				commands = new FilaCommands();
+				throw new GerenciadorDadosException(PririroException.OrigemException.BANCO_DADOS,PririroException.CodigoErro.FALHA_INSERIR_DADOS,ex.Message,ex);
 			}
 		}
 
@@ -72,8 +80,7 @@ namespace Pririro.Fiscal.GerenciamentoDados
 			if(threadExecute != null)
 			{
 				active = false;
-				if(threadExecute.ThreadState == System.Threading.ThreadState.Suspended)
-					threadExecute.Resume();
+				sinal.Set();
 			}
 		}
 
@@ -149,13 +156,12 @@ namespace Pririro.Fiscal.GerenciamentoDados
 
 		private void CreateThread()
 		{
-			if(threadExecute == null)
+			if(threadExecute == null || !threadExecute.IsAlive)
 			{
 				threadExecute = new Thread(new ThreadStart(ExecuteThread));
 				threadExecute.Start();
 			}
-			if(threadExecute.ThreadState == System.Threading.ThreadState.Suspended)
-				threadExecute.Resume();
+			sinal.Set();
 		}
 		/// <summary>
 		/// Executa os comandos do gerenciador de dados.
@@ -166,17 +172,20 @@ namespace Pririro.Fiscal.GerenciamentoDados
 			{
 				try
 				{
-					if(commands.Count > 0)
+					lock(this)
 					{
-						CommandManager command = commands.Peek();
-						command.ExecuteCommand();
-						commands.Dequeue();
+						if(commands.Count > 0)
+						{
+							CommandManager command = commands.Peek();
+							command.ExecuteCommand();
+							commands.Dequeue();
+						}
 					}
 					Error = false;
 					ExcecaoS = null;
 					if(commands.Count == 0)
 						if(gerenciador.Assincrono)
-							threadExecute.Suspend();
+							sinal.WaitOne();
 						else break;
 				}
 				catch(GerenciadorDadosException Ex)
@@ -185,7 +194,7 @@ namespace Pririro.Fiscal.GerenciamentoDados
 					ExcecaoS = Ex;
 					if(active)
 						if(gerenciador.Assincrono)
-							threadExecute.Suspend();
+							sinal.WaitOne();
 						else break;
 				}
 			}
@@ -250,7 +259,7 @@ namespace Pririro.Fiscal.GerenciamentoDados
 			{
 				get
 				{
-					return commands.Count;
+					lock(commands) return commands.Count;
 				}
 			}
 			public GerenciadorDados SetarGerenciador
@@ -268,18 +277,24 @@ namespace Pririro.Fiscal.GerenciamentoDados
 		
 			public CommandManager Peek()
 			{
-				return (CommandManager)commands.Peek();
+				lock(commands) return (CommandManager)commands.Peek();
 			}
 			public void Enqueue(CommandManager command)
 			{
-				commands.Enqueue(command);
-				SerializarCommandManager();
+				lock(commands)
+				{
+					commands.Enqueue(command);
+					SerializarCommandManager();
+				}
 			}
 			public CommandManager Dequeue()
 			{
-				CommandManager cmd = (CommandManager)commands.Dequeue();
-				SerializarCommandManager();
-				return cmd;
+				lock(commands)
+				{
+					CommandManager cmd = (CommandManager)commands.Dequeue();
+					SerializarCommandManager();
+					return cmd;
+				}
 
 			}
 

@@ -182,8 +182,25 @@ namespace Pririro.Fiscal.Tests
 			for (int i = 0; i < 100 && cupons.Length == 1; i++, Thread.Sleep(100))
 				cupons = Linhas(Cupons);
 			Assert.Equal(2, cupons.Length);
-			// A thread se suspende quando a fila esvazia; o Dispose a acorda para terminar.
+
+			// A redução Z grava na thread de quem a chama enquanto a do gerenciador ainda grava um
+			// cupom (a tabela travada por outra conexão a segura): cada comando roda uma vez só, e
+			// depois da Z a gravação volta para a thread do gerenciador.
+			MySqlConnection trava = new MySqlConnection(Conexao);
+			trava.Open();
+			new MySqlCommand("LOCK TABLES cupom WRITE", trava).ExecuteNonQuery();
+			Vender(impressora);
+			impressora.Cupom.Fechar();
 			Thread.Sleep(300);
+			new Thread(delegate() { Thread.Sleep(4000); new MySqlCommand("UNLOCK TABLES", trava).ExecuteNonQuery(); trava.Close(); }).Start();
+			impressora.RelatoriosFiscais.ImprimirReducaoZ();
+			Vender(impressora);
+			impressora.Cupom.Fechar();
+			for (int i = 0; i < 100 && cupons.Length < 4; i++, Thread.Sleep(100))
+				cupons = Linhas(Cupons);
+			Assert.Equal(4, cupons.Length);
+			Assert.Equal(8, Linhas(Itens).Length);
+			Assert.Single(Linhas("SELECT * FROM info_diaria"));
 		}
 
 		[Fact]
