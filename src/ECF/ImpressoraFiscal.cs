@@ -96,7 +96,7 @@ namespace Pririro.Fiscal.ECF
 			if (!cupom.Truncamento)
 				cupomNaoFiscal.Truncamento = false;
 
-			tefDiscado = (TEFDiscado)Restaurar(Environment.SystemDirectory + "\\" + TEFDiscado.TRANSACOES_TEF_FILE);
+			tefDiscado = (TEFDiscado)Restaurar(TEFDiscado.TRANSACOES_TEF_FILE);
 			if (tefDiscado == null)
 				tefDiscado = new TEFDiscado(this);
 			tefDiscado.Printer = this;

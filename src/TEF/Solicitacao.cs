@@ -97,7 +97,8 @@ namespace Pririro.Fiscal.TEF
         if (value < 0)
           throw new ArgumentException("Valor inválido para a propriedade", "Trailer");
 
-        AtualizarBuffer(CODIGO_CAMPO_TRAILER, trailer, value);
+        // The trailer is always the last line and has no CRLF, so that line is replaced as it is.
+        Buffer[Buffer.Count - 1] = CODIGO_CAMPO_TRAILER + " = " + value;
         trailer = value;
       }
     }

@@ -17,7 +17,7 @@ namespace Pririro.Fiscal.TEF
 {
 	/// <summary>
 	/// Serialized through ISerializable so that approved but unconfirmed transactions survive a
-	/// restart, through the file in the system directory.
+	/// restart, through the file in the working directory.
 	/// </summary>
 	[Serializable]
 	public sealed class TEFDiscado : ISerializable
@@ -126,7 +126,7 @@ namespace Pririro.Fiscal.TEF
 				// The stored NSU is compared only on its first nsu.Length characters. A shorter
 				// NSU, such as the one carried by a cancellation, can therefore match a longer
 				// stored one.
-				if (transacoesAprovadas[i].Rede == rede && transacoesAprovadas[i].NSU.Substring(0, nsu.Length) == nsu)
+				if (transacoesAprovadas[i].Rede == rede && transacoesAprovadas[i].NSU.StartsWith(nsu))
 				{
 					indice = i;
 					break;
@@ -222,7 +222,7 @@ namespace Pririro.Fiscal.TEF
 
 					tempoDecorrido = System.DateTime.Now - inicio;
 				}
-				while (tempoDecorrido.Seconds <= timeoutResposta);
+				while (tempoDecorrido.TotalSeconds <= timeoutResposta);
 				// This is reached only when the status file did not appear in time.
 				// GerenciadorAtivo relies on this exception type to report an inactive manager
 				// rather than an error.
@@ -266,30 +266,35 @@ namespace Pririro.Fiscal.TEF
 							sr = new StreamReader (arquivoResposta);
 							break;
 						}
-						catch (FileLoadException )
+						catch (IOException )
 						{
 							Thread.Sleep (1000);
 						}
 					}
 
 					string linha = "";
-					while (linha != null)
+					try
 					{
-						linha = sr.ReadLine ();
-						// Only the line starting with "001" is checked. Its value from position 10
-						// onward must equal the identification of the last request created, or the
-						// response belongs to another exchange.
-						if (linha.Substring(0, 3) == "001")
+						while (linha != null)
 						{
-							if (linha.Substring(10) == this.identificacao.ToString())
+							linha = sr.ReadLine ();
+							// Only the line starting with "001" is checked. Its value from position 10
+							// onward must equal the identification of the last request created, or the
+							// response belongs to another exchange.
+							if (linha != null && linha.StartsWith("001"))
 							{
-								aguardar = false;
+								if (linha.Substring(10) == this.identificacao.ToString())
+								{
+									aguardar = false;
+								}
+								break;
 							}
-							break;
 						}
 					}
-
-					sr.Close();
+					finally
+					{
+						sr.Close();
+					}
 					if (aguardar)
 					{
 						// A response that does not match the current identification is discarded,
@@ -374,14 +379,17 @@ namespace Pririro.Fiscal.TEF
 			{
 				// Each response line becomes an element named "c" followed by the line's first 7
 				// characters, holding the trimmed text after "=". For example, "001-000 = 123"
-				// becomes <c001-000>123</c001-000>.
-				int posicao = linha.IndexOf("=") + 1;
-				string nomeTag = "c" + linha.Substring(0, 7);
-				string conteudoTag = linha.Substring (posicao).Trim();
+				// becomes <c001-000>123</c001-000>. A shorter line, such as a blank one, is skipped.
+				if (linha.Length >= 7)
+				{
+					int posicao = linha.IndexOf("=") + 1;
+					string nomeTag = "c" + linha.Substring(0, 7);
+					string conteudoTag = linha.Substring (posicao).Trim();
 
-				XmlElement eleResposta = doc.CreateElement(nomeTag);
-				eleResposta.InnerText = conteudoTag;
-				nodeTransacao.AppendChild(eleResposta);
+					XmlElement eleResposta = doc.CreateElement(nomeTag);
+					eleResposta.InnerText = conteudoTag;
+					nodeTransacao.AppendChild(eleResposta);
+				}
 
 				linha = file.ReadLine ();
 			}
@@ -832,9 +840,9 @@ namespace Pririro.Fiscal.TEF
 			try
 			{
 				IFormatter formatter = new BinaryFormatter();
-                // The whole object, including pending transactions, is written to the Windows
-                // system directory. FileMode.Create replaces the previous state on each save.
-                stream = new FileStream(Environment.SystemDirectory + "\\" + TRANSACOES_TEF_FILE, FileMode.Create, FileAccess.Write, FileShare.None);
+                // The whole object, including pending transactions, is written to the working
+                // directory. FileMode.Create replaces the previous state on each save.
+                stream = new FileStream(TRANSACOES_TEF_FILE, FileMode.Create, FileAccess.Write, FileShare.None);
                 formatter.Serialize(stream, this);
 			}
 			finally
@@ -849,9 +857,9 @@ namespace Pririro.Fiscal.TEF
 		
 		internal void ApagarSerializacaoTEF()
 		{
-            if (File.Exists(Environment.SystemDirectory + "\\" + TRANSACOES_TEF_FILE))
+            if (File.Exists(TRANSACOES_TEF_FILE))
             {
-                File.Delete(Environment.SystemDirectory + "\\" + TRANSACOES_TEF_FILE);
+                File.Delete(TRANSACOES_TEF_FILE);
             }
         }//fim ApagarSerializacaoTEF
 

@@ -525,9 +525,10 @@ namespace Pririro.Fiscal.TEF
 		/// </summary>
 		private void MontarTransacao()
 		{
+			StreamReader sr = null;
 			try
 			{
-				StreamReader sr = new StreamReader(arquivoResposta, encoding);
+				sr = new StreamReader(arquivoResposta, encoding);
 
 				string linha = "";
 				linha = sr.ReadLine();
@@ -539,10 +540,9 @@ namespace Pririro.Fiscal.TEF
 					// and the value is "1500".
 					int posicao = linha.IndexOf("=") + 1;
 					string valorPropriedade = linha.Substring(posicao).Trim();
-					// Every line must have at least three characters. A shorter line makes
-					// Substring throw ArgumentOutOfRangeException, and the read stops with that
-					// exception.
-					string campo = linha.Substring(0, 3);
+					// A line shorter than three characters, such as a blank one, matches no field
+					// and is ignored.
+					string campo = linha.Length < 3 ? linha : linha.Substring(0, 3);
 
 					// Only the first three characters pick the field, so "003-000" and "003-001"
 					// both land in case "003". For single-valued fields, a repeated code keeps the
@@ -689,8 +689,6 @@ namespace Pririro.Fiscal.TEF
 					linha = sr.ReadLine();
 
 				}
-				// The reader is closed only on the normal path. If an exception is thrown
-				// mid-read, the file handle is left to the finalizer.
 				sr.Close();
 			
 				// Defaults are applied only after the whole file is read. An explicit value in the
@@ -702,9 +700,11 @@ namespace Pririro.Fiscal.TEF
 				if (this.quantidadeLinhas == "")
 					this.quantidadeLinhas = "0";
 			}
-			catch
-			{ 
-				throw;
+			finally
+			{
+				// The reader is closed on every path, so the answer file is never left open.
+				if (sr != null)
+					sr.Close();
 			}
         }
 

@@ -15,6 +15,8 @@
 // ("CRT 001-000=315140509 002-000=12 003-000=1500 999-999=0"), escreve o arquivo de status e, para
 // ADM/CRT/CHQ/CNC, o arquivo de resposta (aprovada, com comprovante). ATV/CNF/NCN: só o status.
 // Os arquivos de status e de resposta são escritos com nome temporário e renomeados.
+// Pelo stdin, a linha "linha em branco" faz a próxima resposta terminar com uma linha em branco, e
+// "nsu X" dá à próxima resposta o NSU X.
 
 using System;
 using System.Collections.Generic;
@@ -40,6 +42,8 @@ namespace Pririro.Fiscal.GpSimulador
 		private static string arquivoResposta;
 		private static string arquivoTemporario;
 		private static int contadorNsu = 0;
+		private static volatile bool linhaEmBranco = false;
+		private static volatile string proximoNsu = null;
 		private static TextWriter saida;
 
 		private static int Main(string[] args)
@@ -65,6 +69,18 @@ namespace Pririro.Fiscal.GpSimulador
 
 			Console.Error.WriteLine("GpSimulador: em " + Directory.GetCurrentDirectory() + ", observando '" +
 				arquivoSolicitacao + "'; status '" + arquivoStatus + "', resposta '" + arquivoResposta + "'");
+
+			Thread entrada = new Thread(delegate()
+			{
+				string linha;
+				while ((linha = Console.In.ReadLine()) != null)
+					if (linha == "linha em branco")
+						linhaEmBranco = true;
+					else if (linha.StartsWith("nsu "))
+						proximoNsu = linha.Substring(4);
+			});
+			entrada.IsBackground = true;
+			entrada.Start();
 
 			DateTime vistoEm = DateTime.MinValue;
 			while (true)
@@ -156,10 +172,10 @@ namespace Pririro.Fiscal.GpSimulador
 					resposta[campo.Key] = campo.Value;
 			}
 
-			// NSU com largura fixa: a biblioteca compara o NSU cancelado (025) como prefixo do NSU
-			// guardado, e um NSU guardado mais curto faria Substring lançar exceção.
+			// NSU com largura fixa, ou o dado pelo stdin ("nsu X").
 			contadorNsu++;
-			string nsu = contadorNsu.ToString("000000", CultureInfo.InvariantCulture);
+			string nsu = proximoNsu ?? contadorNsu.ToString("000000", CultureInfo.InvariantCulture);
+			proximoNsu = null;
 			DateTime agora = DateTime.Now;
 
 			resposta["000-000"] = header;
@@ -197,6 +213,11 @@ namespace Pririro.Fiscal.GpSimulador
 			StringBuilder texto = new StringBuilder();
 			foreach (KeyValuePair<string, string> campo in resposta)
 				texto.Append(campo.Key).Append(" = ").Append(Texto7Bits(campo.Value)).Append("\r\n");
+			if (linhaEmBranco)
+			{
+				texto.Append("\r\n");
+				linhaEmBranco = false;
+			}
 			return texto.ToString();
 		}
 

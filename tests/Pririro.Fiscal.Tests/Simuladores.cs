@@ -50,7 +50,7 @@ namespace Pririro.Fiscal.Tests
 		/// </summary>
 		public ImpressoraFiscal Abrir(ModeloImpressora modelo)
 		{
-			foreach (string arquivo in new string[] { "cupomFiscal.bin", "cupomNaoFiscal.bin", Environment.SystemDirectory + "\\tefdisctmp.bin", "ImpressoraFiscal.xml" })
+			foreach (string arquivo in new string[] { "cupomFiscal.bin", "cupomNaoFiscal.bin", "tefdisctmp.bin", "ImpressoraFiscal.xml" })
 				File.Delete(arquivo);
 			ImpressoraFiscal impressora = new ImpressoraFiscal(Porta, modelo);
 			impressora.Informacao.ToUpdate();

@@ -39,6 +39,15 @@ namespace Pririro.Fiscal.Tests
 			lock (linhas) return linhas.ToArray();
 		}
 
+		/// <summary>
+		/// Manda uma linha ao gancho do substituto ("linha em branco").
+		/// </summary>
+		public void Gancho(string linha)
+		{
+			gp.StandardInput.WriteLine(linha);
+			Thread.Sleep(200);
+		}
+
 		public void Dispose()
 		{
 			try { gp.Kill(); gp.WaitForExit(); } catch (Exception) { }
@@ -50,7 +59,7 @@ namespace Pririro.Fiscal.Tests
 	/// </summary>
 	public class TEFTests : IDisposable
 	{
-		private const string ESTADO = "\\" + TEFDiscado.TRANSACOES_TEF_FILE;
+		private const string ESTADO = TEFDiscado.TRANSACOES_TEF_FILE;
 		private const string LOG = "TransacoesTEF.xml";
 		private readonly Simulador simulador = new Simulador();
 		private readonly Gp gp;
@@ -114,9 +123,15 @@ namespace Pririro.Fiscal.Tests
 			Assert.True(tef.GerenciadorAtivo(atv));
 			Assert.Equal(new string[] { Linha(atv, "") }, gp.Linhas());
 
+			// Um tempo de resposta de um minuto ou mais também se esgota.
 			gp.Dispose();
-			tef.TimeoutResposta = 1;
-			Assert.False(tef.GerenciadorAtivo());
+			tef.TimeoutResposta = 59;
+			bool ativo = true;
+			Thread espera = new Thread(delegate() { ativo = tef.GerenciadorAtivo(); });
+			espera.IsBackground = true;
+			espera.Start();
+			Assert.True(espera.Join(75000));
+			Assert.False(ativo);
 		}
 
 		[Theory]
@@ -174,6 +189,14 @@ namespace Pririro.Fiscal.Tests
 		public void TransacaoAdministrativa()
 		{
 			Abrir(ModeloImpressora.Pririro_MP20_FI);
+			// A resposta ainda aberta pelo gerenciador é lida quando ele a solta.
+			new Thread(delegate()
+			{
+				while (!File.Exists(@"C:\tef_dial\resp\intpos.001"))
+					Thread.Sleep(1);
+				using (new FileStream(@"C:\tef_dial\resp\intpos.001", FileMode.Open, FileAccess.Read, FileShare.None))
+					Thread.Sleep(1500);
+			}).Start();
 			SolicitacaoAdministrativa adm = tef.CriarSolicitacaoAdministrativa();
 			Transacao t = tef.EnviarSolicitacao(adm);
 			impressora.OperacaoNaoFiscal.AbrirGerencial();
@@ -218,6 +241,18 @@ namespace Pririro.Fiscal.Tests
 			Assert.Equal(0, tef.Transacoes.Count);
 			Assert.False(File.Exists(ESTADO));
 			Assert.False(File.Exists(LOG));
+
+			// Com NSUs de tamanhos diferentes na mesma rede, o cancelamento confirmado tira a venda certa.
+			gp.Gancho("nsu 999");
+			tef.EnviarSolicitacao(tef.CriarSolicitacaoCartao("Cartao", 15m));
+			tef.ConfirmarTransacao(tef.CriarSolicitacaoConfirmacao());
+			gp.Gancho("nsu 1000");
+			Transacao venda = tef.EnviarSolicitacao(tef.CriarSolicitacaoCartao("Cartao", 15m));
+			tef.ConfirmarTransacao(tef.CriarSolicitacaoConfirmacao());
+			tef.CancelarTransacao(tef.CriarSolicitacaoCancelamento(venda));
+			tef.ConfirmarTransacao(tef.CriarSolicitacaoConfirmacao());
+			Assert.Equal(1, tef.Transacoes.Count);
+			Assert.Equal("999", tef.Transacoes[0].NSU);
 		}
 
 		[Fact]
@@ -228,6 +263,8 @@ namespace Pririro.Fiscal.Tests
 			tef.Vias = 2;
 			tef.LinhasPorImpressao = 4;
 			tef.TimeoutEntreComprovantes = 1;
+			// Uma linha em branco no fim da resposta é ignorada, na transação e no registro.
+			gp.Gancho("linha em branco");
 			Transacao t = tef.EnviarSolicitacao(tef.CriarSolicitacaoAdministrativa());
 			Assert.True(File.Exists(LOG));
 			tef.Imprimir(t, true);
@@ -251,6 +288,8 @@ namespace Pririro.Fiscal.Tests
 			crt.Moeda = "0";
 			Assert.Equal("000-000 = CRT\r\n001-000 = " + crt.Identificacao + "\r\n002-000 = " + impressora.Cupom.Numero +
 				"\r\n003-000 = 123450\r\n004-000 = 0\r\n999-999 = 0", string.Concat(crt.Buffer.ToArray()));
+			crt.Trailer = 5;
+			Assert.EndsWith("\r\n004-000 = 0\r\n999-999 = 5", string.Concat(crt.Buffer.ToArray()));
 
 			// Resposta lida em UTF-7 ("+-" é "+"), campo escolhido pelos três primeiros dígitos.
 			File.WriteAllText("resposta", "000-000 = CRT\r\n019-000 = 01012030\r\n019-001 = 01022030\r\n029-001 = \"A+-B\"\r\n");
