@@ -190,13 +190,15 @@ namespace Pririro.Fiscal.Tests
 		{
 			Abrir(ModeloImpressora.Pririro_MP20_FI);
 			// A resposta ainda aberta pelo gerenciador é lida quando ele a solta.
-			new Thread(delegate()
+			Thread trava = new Thread(delegate()
 			{
 				while (!File.Exists(@"C:\tef_dial\resp\intpos.001"))
 					Thread.Sleep(1);
 				using (new FileStream(@"C:\tef_dial\resp\intpos.001", FileMode.Open, FileAccess.Read, FileShare.None))
 					Thread.Sleep(1500);
-			}).Start();
+			});
+			trava.IsBackground = true;
+			trava.Start();
 			SolicitacaoAdministrativa adm = tef.CriarSolicitacaoAdministrativa();
 			Transacao t = tef.EnviarSolicitacao(adm);
 			impressora.OperacaoNaoFiscal.AbrirGerencial();
