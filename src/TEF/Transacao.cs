@@ -689,7 +689,6 @@ namespace Pririro.Fiscal.TEF
 					linha = sr.ReadLine();
 
 				}
-				sr.Close();
 			
 				// Defaults are applied only after the whole file is read. An explicit value in the
 				// file always takes precedence.
