@@ -13,7 +13,7 @@ namespace Pririro.Fiscal.GerenciamentoDados
 		/// Objeto do Gerenciador de Dados.
 		/// </summary>
 		[NonSerialized()]
-		private GerenciadorDados sintegra = null;
+		private GerenciadorDados gerenciador = null;
 		/// <summary>
 		/// Objeto para manipular os dados do cupom na base de dados.
 		/// </summary>
@@ -23,15 +23,15 @@ namespace Pririro.Fiscal.GerenciamentoDados
 		/// </summary>
 		private DBInfoDiaria infoDiaria = null;
 
-		public CommandManager(GerenciadorDados sintegra, DBCupom cupom)
+		public CommandManager(GerenciadorDados gerenciador, DBCupom cupom)
 		{
-			this.sintegra = sintegra;
+			this.gerenciador = gerenciador;
 			this.cupom = cupom;
 		}
 
-		public CommandManager(GerenciadorDados sintegra, DBInfoDiaria infoDiaria)
+		public CommandManager(GerenciadorDados gerenciador, DBInfoDiaria infoDiaria)
 		{
-			this.sintegra = sintegra;
+			this.gerenciador = gerenciador;
 			this.infoDiaria = infoDiaria;
 		}
 
@@ -40,9 +40,9 @@ namespace Pririro.Fiscal.GerenciamentoDados
 			IDbTransaction tr = null;
 			try
 			{
-				if(sintegra.Conexao.State == ConnectionState.Closed) sintegra.Conexao.Open();
-				tr =  sintegra.Conexao.BeginTransaction();
-				sintegra.DataManager.Transaction = tr;  
+				if(gerenciador.Conexao.State == ConnectionState.Closed) gerenciador.Conexao.Open();
+				tr =  gerenciador.Conexao.BeginTransaction();
+				gerenciador.DataManager.Transaction = tr;  
 				if(cupom != null)
 				{
 					cupom.Execute();
@@ -58,7 +58,7 @@ namespace Pririro.Fiscal.GerenciamentoDados
 				if(tr != null)
 				{
 					tr.Rollback();
-					this.Gerenciador = sintegra;
+					this.Gerenciador = gerenciador;
 				}
 				throw;
 			}
@@ -67,7 +67,7 @@ namespace Pririro.Fiscal.GerenciamentoDados
 				if(tr != null)
 				{
 					tr.Rollback();
-					this.Gerenciador = sintegra;
+					this.Gerenciador = gerenciador;
 				}
 				string sErr = null;
 				for(int i = 0; i< sqlEx.Errors.Count; i++)
@@ -79,7 +79,7 @@ namespace Pririro.Fiscal.GerenciamentoDados
 				if(tr != null)
 				{
 					tr.Rollback();
-					this.Gerenciador = sintegra;
+					this.Gerenciador = gerenciador;
 				}
 				string sErr = null;
 				for(int i = 0; i< oleEx.Errors.Count; i++)
@@ -91,7 +91,7 @@ namespace Pririro.Fiscal.GerenciamentoDados
 				if(tr != null)
 				{
 					tr.Rollback();
-					this.Gerenciador = sintegra;
+					this.Gerenciador = gerenciador;
 				}
 				string sErr = null;
 				for(int i = 0; i< odbcEx.Errors.Count; i++)
@@ -103,7 +103,7 @@ namespace Pririro.Fiscal.GerenciamentoDados
 				if(tr != null)
 				{
 					tr.Rollback();
-					this.Gerenciador = sintegra;
+					this.Gerenciador = gerenciador;
 				}
 				string sErr = null;
 				Exception innerEx = ex;
@@ -116,7 +116,7 @@ namespace Pririro.Fiscal.GerenciamentoDados
 			}
 			finally
 			{
-				if(sintegra.ControlaConexaoBanco && sintegra.Conexao != null) sintegra.Conexao.Close();
+				if(gerenciador.ControlaConexaoBanco && gerenciador.Conexao != null) gerenciador.Conexao.Close();
 			}
 		}
 
@@ -124,11 +124,11 @@ namespace Pririro.Fiscal.GerenciamentoDados
 		{
 			set
 			{
-				sintegra= value;
-				if(this.cupom != null) cupom.Gerenciador = sintegra;
-				if(this.infoDiaria != null) infoDiaria.Gerenciador = sintegra;
+				gerenciador= value;
+				if(this.cupom != null) cupom.Gerenciador = gerenciador;
+				if(this.infoDiaria != null) infoDiaria.Gerenciador = gerenciador;
 			}
-			get{return sintegra;}
+			get{return gerenciador;}
 		}
 	}
 }
