@@ -57,7 +57,7 @@ namespace Pririro.Fiscal.GerenciamentoDados
 			try
 			{
 				IFormatter formatter = new BinaryFormatter();
-				fs = new FileStream("CommandManagers.bin", FileMode.Open, FileAccess.Read, FileShare.Read);
+				fs = new FileStream(FilaCommands.COMMAND_MANAGERS_FILE, FileMode.Open, FileAccess.Read, FileShare.Read);
 				this.commands = (FilaCommands)formatter.Deserialize(fs);
 				this.commands.SetarGerenciador = gerenciador;
 				fs.Close();
