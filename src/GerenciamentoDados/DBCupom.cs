@@ -2,7 +2,6 @@ using System;
 using System.Data;
 using System.Data.SqlClient;
 using System.Data.OleDb;
-using System.Data.OleDb;
 using Pririro.Fiscal.ECF;
 using Pririro.Fiscal.ECF.CupomFiscal;
 

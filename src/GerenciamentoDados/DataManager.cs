@@ -5,7 +5,6 @@ using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.IO;
 using System.Threading;
-using System.Runtime.Serialization;
 
 using Pririro.Fiscal.ECF.Informacoes;
 using Pririro.Fiscal.ECF.CupomFiscal;
