@@ -113,7 +113,7 @@ namespace Pririro.Fiscal.GerenciamentoDados
 			}
 		}
 
-		private GerenciadorDadosException ExcecaoS
+		private GerenciadorDadosException UltimaExcecao
 		{
 			set
 			{
@@ -149,7 +149,7 @@ namespace Pririro.Fiscal.GerenciamentoDados
 		{
 			get
 			{
-				return ExcecaoS;
+				return UltimaExcecao;
 			}
 		}
 
@@ -181,7 +181,7 @@ namespace Pririro.Fiscal.GerenciamentoDados
 						}
 					}
 					Error = false;
-					ExcecaoS = null;
+					UltimaExcecao = null;
 					if(commands.Count == 0)
 						if(gerenciador.Assincrono)
 							sinal.WaitOne();
@@ -190,7 +190,7 @@ namespace Pririro.Fiscal.GerenciamentoDados
 				catch(GerenciadorDadosException Ex)
 				{
 					Error = true;
-					ExcecaoS = Ex;
+					UltimaExcecao = Ex;
 					if(active)
 						if(gerenciador.Assincrono)
 							sinal.WaitOne();
