@@ -49,7 +49,7 @@ namespace Pririro.Fiscal.GerenciamentoDados
 				}
 				else
 				{
-					infoDiaria.insertInfoDiaria();
+					infoDiaria.InsertInfoDiaria();
 				}
 				tr.Commit();
 			}

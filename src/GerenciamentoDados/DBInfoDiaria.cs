@@ -102,7 +102,7 @@ namespace Pririro.Fiscal.GerenciamentoDados
     /// <summary>
     /// Insere a Info Diária na Base de dados.
     /// </summary>
-    public void insertInfoDiaria()
+    public void InsertInfoDiaria()
     {
       // Inserts only when no row exists for this serial number and date, so repeated calls for the
       // same Z reduction add a single row.
