@@ -1136,7 +1136,7 @@ namespace Pririro.Fiscal.ECF.CupomFiscal
                 }
                 catch (FiscalException e)
                 {
-                    if ((PririroException.CodigoErro)e.Codigo == PririroException.CodigoErro.ERR_READ_X_Z)
+                    if (e.Codigo == PririroException.CodigoErro.ERR_READ_X_Z)
                     {
                         VerificaCOOs();
                         salvaCooInicial = false;
@@ -1360,7 +1360,7 @@ namespace Pririro.Fiscal.ECF.CupomFiscal
                 }
                 catch (FiscalException e)
                 {
-                    if ((PririroException.CodigoErro)e.Codigo == PririroException.CodigoErro.ERR_READ_X_Z)
+                    if (e.Codigo == PririroException.CodigoErro.ERR_READ_X_Z)
                     {
                         VerificaCOOs();
                         salvaCooInicial = false;
@@ -1833,7 +1833,7 @@ namespace Pririro.Fiscal.ECF.CupomFiscal
             item.ValorAcrescimo = valorAcrescimo;
             item.TipoAcrescimo = tipoAcrescimo;
 
-            return (Vender((Item)item));
+            return (Vender(item));
         }
 
         #endregion
@@ -2030,7 +2030,7 @@ namespace Pririro.Fiscal.ECF.CupomFiscal
             Validacao val = new Validacao(truncamento, false);
             valorAcresDesc = val.FormataCasasDecimais(valorAcresDesc);
 
-            if ((byte)tipo == (byte)TipoAcrescimoDesconto.Percentual)
+            if (tipo == TipoAcrescimoDesconto.Percentual)
             {
                 strAcresDesc = val.FormataValor(valorAcresDesc, 4);
             }
@@ -2040,7 +2040,7 @@ namespace Pririro.Fiscal.ECF.CupomFiscal
             }
 
             if (strAcresDesc.Length < 1 ||
-                strAcresDesc.Length > ((byte)tipo == (byte)TipoAcrescimoDesconto.Percentual ? 4 : 8))
+                strAcresDesc.Length > (tipo == TipoAcrescimoDesconto.Percentual ? 4 : 8))
                 throw new ParametroInvalidoException(PririroException.OrigemException.AcrescimoDescontoItem, PririroException.CodigoErro.ERR_PARAMETROS_INVALIDOS);
 
             numeroSequencial = numeroSequencial.PadLeft(3, '0');
@@ -2051,7 +2051,7 @@ namespace Pririro.Fiscal.ECF.CupomFiscal
             byte[] parametros = new byte[(4 + strAcresDesc.Length)];
 
             parametros[0] =
-                 (byte)(((byte)tipoOperacao == (byte)TipoOperacao.Acrescimo) ? 'A' : 'D');
+                 (byte)((tipoOperacao == TipoOperacao.Acrescimo) ? 'A' : 'D');
 
             Conversoes.StringToArray(numeroSequencial).CopyTo(parametros, 1);
             Conversoes.StringToArray(strAcresDesc).CopyTo(parametros, 4);
@@ -2064,7 +2064,7 @@ namespace Pririro.Fiscal.ECF.CupomFiscal
             if (item != null)
             {
                 totalVendido -= item.ValorTotal;
-                if ((byte)tipoOperacao == (byte)TipoOperacao.Acrescimo)
+                if (tipoOperacao == TipoOperacao.Acrescimo)
                 {
                     item.Acrescer(tipo, valorAcresDesc);
                 }
@@ -2157,7 +2157,7 @@ namespace Pririro.Fiscal.ECF.CupomFiscal
             valorAcresDesc = val.FormataCasasDecimais(valorAcresDesc);
             string valor = "";
 
-            if ((byte)tipo == (byte)TipoAcrescimoDesconto.Percentual)
+            if (tipo == TipoAcrescimoDesconto.Percentual)
                 valor = val.FormataValor(valorAcresDesc, 4);
             else
                 valor = val.FormataValor(valorAcresDesc, 14);
@@ -2167,18 +2167,18 @@ namespace Pririro.Fiscal.ECF.CupomFiscal
 
             if (valor.Length < 1 ||
                 valor.Length >
-                    ((byte)tipo == (byte)TipoAcrescimoDesconto.Percentual ? 4 : 14))
+                    (tipo == TipoAcrescimoDesconto.Percentual ? 4 : 14))
                 throw new ParametroInvalidoException(PririroException.OrigemException.AcrescimoDescontoItem, PririroException.CodigoErro.ERR_PARAMETROS_INVALIDOS);
 
             byte operacao;
 
-            if ((byte)tipo == (byte)TipoAcrescimoDesconto.Percentual)
+            if (tipo == TipoAcrescimoDesconto.Percentual)
             {
-                operacao = (byte)(((byte)tipoOperacao == (byte)TipoOperacao.Acrescimo) ? 'A' : 'D');
+                operacao = (byte)((tipoOperacao == TipoOperacao.Acrescimo) ? 'A' : 'D');
             }
             else
             {
-                operacao = (byte)(((byte)tipoOperacao == (byte)TipoOperacao.Acrescimo) ? 'a' : 'd');
+                operacao = (byte)((tipoOperacao == TipoOperacao.Acrescimo) ? 'a' : 'd');
             }
 
             StatusImpressora stat;
@@ -2205,7 +2205,7 @@ namespace Pririro.Fiscal.ECF.CupomFiscal
                 if ((status & StatusCupom.SubTotalizado) == 0)
                     new StatusImpressora(0x6, 0, 1, 0x00AB, PririroException.OrigemException.AcrescimoDescontoSubTotal);
 
-                if ((byte)tipoOperacao == (byte)TipoOperacao.Acrescimo)
+                if (tipoOperacao == TipoOperacao.Acrescimo)
                 {
                     if (acrescimoSubTotal > 0)
                         new StatusImpressora(0x6, 0, 1, 0x00AC, PririroException.OrigemException.AcrescimoDescontoSubTotal);
@@ -2223,7 +2223,7 @@ namespace Pririro.Fiscal.ECF.CupomFiscal
                 stat = new StatusImpressora(0x6, 0, 0, PririroException.OrigemException.AcrescimoDescontoSubTotal);
             }
 
-            if ((byte)tipoOperacao == (byte)TipoOperacao.Acrescimo)
+            if (tipoOperacao == TipoOperacao.Acrescimo)
             {
                 tipoAcrescimoSubTotal = tipo;
                 acrescimoSubTotal = valorAcresDesc;
@@ -2288,7 +2288,7 @@ namespace Pririro.Fiscal.ECF.CupomFiscal
                 throw new ParametroInvalidoException(PririroException.OrigemException.CancelarAcrescimoDescontoItem, PririroException.CodigoErro.ERR_PARAMETROS_INVALIDOS);
 
             string parametro =
-                (byte)tipoOperacao == (byte)TipoOperacao.Acrescimo ? "A" : "D";
+                tipoOperacao == TipoOperacao.Acrescimo ? "A" : "D";
 
             parametro += numeroSequencial.PadLeft(3, '0');
 
@@ -2302,7 +2302,7 @@ namespace Pririro.Fiscal.ECF.CupomFiscal
             if (item != null)
             {
                 totalVendido -= item.ValorTotal;
-                if ((byte)tipoOperacao == (byte)TipoOperacao.Acrescimo)
+                if (tipoOperacao == TipoOperacao.Acrescimo)
                 {
                     item.CancelarAcrescimo();
                 }
@@ -2413,7 +2413,7 @@ namespace Pririro.Fiscal.ECF.CupomFiscal
             if (comunicacao.ConvenioNovo)
             {
                 Comando comando = new Comando(0x69,
-                        (byte)(((byte)tipoOperacao == (byte)TipoOperacao.Acrescimo) ? 'A' : 'D'));
+                        (byte)((tipoOperacao == TipoOperacao.Acrescimo) ? 'A' : 'D'));
                 comando.Origem = PririroException.OrigemException.CancelarAcrescimoDescontoSubTotal;
                 
                 stat = comunicacao.Envia(comando);
@@ -2428,7 +2428,7 @@ namespace Pririro.Fiscal.ECF.CupomFiscal
                 if ((status & StatusCupom.SubTotalizado) == 0)
                     new StatusImpressora(0x6, 0, 1, 0x00AB, PririroException.OrigemException.CancelarAcrescimoDescontoSubTotal);
 
-                if ((byte)tipoOperacao == (byte)TipoOperacao.Acrescimo)
+                if (tipoOperacao == TipoOperacao.Acrescimo)
                 {
                     if (acrescimoSubTotal == 0)
                         new StatusImpressora(0x6, 0, 1, 0x00B0, PririroException.OrigemException.CancelarAcrescimoDescontoSubTotal);
@@ -2443,7 +2443,7 @@ namespace Pririro.Fiscal.ECF.CupomFiscal
                 stat.AdicionaStatus(StatusImpressora.InfoStatus.CupomFiscalAberto);
             }
 
-            if ((byte)tipoOperacao == (byte)TipoOperacao.Acrescimo)
+            if (tipoOperacao == TipoOperacao.Acrescimo)
             {
                 acrescimoSubTotal = 0;
             }
@@ -2548,7 +2548,7 @@ namespace Pririro.Fiscal.ECF.CupomFiscal
                     decimal descAcres = 0;
 
                     //Aplicando Acrescimo
-                    if ((byte)tipoAcrescimoSubTotal == (byte)TipoAcrescimoDesconto.Percentual)
+                    if (tipoAcrescimoSubTotal == TipoAcrescimoDesconto.Percentual)
                     {
                         descAcres = (subTotal * acrescimoSubTotal) / 100;
                     }
@@ -2560,7 +2560,7 @@ namespace Pririro.Fiscal.ECF.CupomFiscal
                     descAcres = Validacao.FormataCasasDecimais(descAcres, truncamento, false);
 
                     //Aplicando Desconto
-                    if ((byte)tipoDescontoSubTotal == (byte)TipoAcrescimoDesconto.Percentual)
+                    if (tipoDescontoSubTotal == TipoAcrescimoDesconto.Percentual)
                     {
                         descAcres -= Validacao.FormataCasasDecimais((subTotal * descontoSubTotal) / 100, truncamento, false);
                     }
@@ -2588,7 +2588,7 @@ namespace Pririro.Fiscal.ECF.CupomFiscal
                 }
                 else if (descontoSubTotal != 0)
                 {
-                    if ((byte)tipoDescontoSubTotal == (byte)TipoAcrescimoDesconto.Percentual)
+                    if (tipoDescontoSubTotal == TipoAcrescimoDesconto.Percentual)
                     {
                         tipoDescAcres = 'D';
                         valorDescAcres = String.Format("{0:#0.00}",descontoSubTotal);
@@ -2607,7 +2607,7 @@ namespace Pririro.Fiscal.ECF.CupomFiscal
                 }
                 else
                 {
-                    if ((byte)tipoAcrescimoSubTotal == (byte)TipoAcrescimoDesconto.Percentual)
+                    if (tipoAcrescimoSubTotal == TipoAcrescimoDesconto.Percentual)
                     {
                         tipoDescAcres = 'A';
                         valorDescAcres = String.Format("{0:#0.00}",acrescimoSubTotal);
@@ -2675,14 +2675,14 @@ namespace Pririro.Fiscal.ECF.CupomFiscal
             string valor = "";
             char operacao = (char)tipoOperacao;
 
-            if ((byte)tipo == (byte)TipoAcrescimoDesconto.Percentual)
+            if (tipo == TipoAcrescimoDesconto.Percentual)
             {
                 valor = val.FormataValor(valorAcresDesc, 4);
 
                 if (valor.Length != 4)
                     throw new ParametroInvalidoException(PririroException.OrigemException.IniciarFechamento, PririroException.CodigoErro.ERR_PARAMETROS_INVALIDOS);
 
-                if ((byte)tipoOperacao == (byte)TipoOperacao.Acrescimo)
+                if (tipoOperacao == TipoOperacao.Acrescimo)
                     operacao = 'A';
                 else
                     operacao = 'D';
@@ -2694,7 +2694,7 @@ namespace Pririro.Fiscal.ECF.CupomFiscal
                 if (valor.Length != 14)
                     throw new ParametroInvalidoException(PririroException.OrigemException.IniciarFechamento, PririroException.CodigoErro.ERR_PARAMETROS_INVALIDOS);
 
-                if ((byte)tipoOperacao == (byte)TipoOperacao.Acrescimo)
+                if (tipoOperacao == TipoOperacao.Acrescimo)
                     operacao = 'a';
                 else
                     operacao = 'd';
@@ -2708,7 +2708,7 @@ namespace Pririro.Fiscal.ECF.CupomFiscal
             status |= StatusCupom.SubTotalizado;
             status |= StatusCupom.Totalizado;
 
-            if ((byte)tipoOperacao == (byte)TipoOperacao.Acrescimo)
+            if (tipoOperacao == TipoOperacao.Acrescimo)
             {
                 tipoAcrescimoSubTotal = tipo;
                 acrescimoSubTotal = valorAcresDesc;
@@ -2749,7 +2749,7 @@ namespace Pririro.Fiscal.ECF.CupomFiscal
             string valorAcres = "";
             char tipoDescAcres = 't';
 
-            if ((byte)tipoAcrescimoDesconto == (byte)TipoAcrescimoDesconto.Percentual)
+            if (tipoAcrescimoDesconto == TipoAcrescimoDesconto.Percentual)
             {
                 valorDesc = val.FormataValor(valorDesconto, 4);
                 if (valorDesc.Length != 4)

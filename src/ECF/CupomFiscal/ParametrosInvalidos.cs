@@ -53,7 +53,7 @@ namespace Pririro.Fiscal.ECF.CupomFiscal
         /// <returns>Enumerator da coleção </returns>
         public IEnumerator GetEnumerator()
         {
-            return ((IEnumerable)parametrosInvalidos).GetEnumerator();
+            return parametrosInvalidos.GetEnumerator();
         }
 	}
 }
