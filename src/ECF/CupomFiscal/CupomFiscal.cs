@@ -1498,19 +1498,19 @@ namespace Pririro.Fiscal.ECF.CupomFiscal
 
                 int tamPar = 6 + 56 + 21 + 2 + item.Codigo.Length + 1 + item.Descricao.Length + 1;
 
-                string ac = "";
+                string desconto = "";
 
                 if (item.ValorDesconto == 0)
-                    ac = ac.PadLeft(10, '0');
+                    desconto = desconto.PadLeft(10, '0');
                 else
-                    ac = item.ValorDescontoFormatado;
+                    desconto = item.ValorDescontoFormatado;
 
-                string decr = "";
+                string acrescimo = "";
 
                 if (item.ValorAcrescimo == 0)
-                    decr = decr.PadLeft(10, '0');
+                    acrescimo = acrescimo.PadLeft(10, '0');
                 else
-                    decr = item.ValorAcrescimoFormatado;
+                    acrescimo = item.ValorAcrescimoFormatado;
 
                 byte[] parametros = new byte[tamPar];
 
@@ -1522,10 +1522,10 @@ namespace Pririro.Fiscal.ECF.CupomFiscal
                 i += item.ValorUnitarioFormatado.Length;
                 Conversoes.StringToArray(item.QuantidadeFormatada).CopyTo(parametros, i);
                 i += item.QuantidadeFormatada.Length;
-                Conversoes.StringToArray(ac).CopyTo(parametros, i);
-                i += ac.Length;
-                Conversoes.StringToArray(decr).CopyTo(parametros, i);
-                i += decr.Length;
+                Conversoes.StringToArray(desconto).CopyTo(parametros, i);
+                i += desconto.Length;
+                Conversoes.StringToArray(acrescimo).CopyTo(parametros, i);
+                i += acrescimo.Length;
                 parametros[i++] = (byte)(1 + '0');
                 parametros[i++] = (byte)(1 + '0');
 
@@ -3613,7 +3613,7 @@ namespace Pririro.Fiscal.ECF.CupomFiscal
                     cpfCliente += cliente.Endereco.PadRight(80, ' ');
                 }
 
-            bool status = this.Status.Encerrado;
+            bool encerrado = this.Status.Encerrado;
 
             ImpressoraFiscal.Logger.SkipClosing = true;
             printer.OperacaoNaoFiscal.FecharStatusRelatorio();
@@ -3637,7 +3637,7 @@ namespace Pririro.Fiscal.ECF.CupomFiscal
                 if (printer.GerenciamentoDados.GerenciaSintegra)
                 {
                 
-                    if (status)
+                    if (encerrado)
                         printer.GerenciamentoDados.DataManager.UpdateCupom(this);
                     else
                         printer.GerenciamentoDados.DataManager.SaveCupom(this);
