@@ -1098,7 +1098,7 @@ namespace Pririro.Fiscal.ECF.CupomFiscal
             {
                 Regex regxCpfCnpj = new Regex("[^0-9/\\-.]");
 
-                if (regxCpfCnpj.IsMatch(cliente.CpfCgc) || cliente.CpfCgc.Length > 29)
+                if (regxCpfCnpj.IsMatch(cliente.CpfCgc) || cliente.CpfCgc.Length > Cliente.CPF_MAX_SIZE)
                     throw new ParametroInvalidoException(PririroException.OrigemException.Cliente, PririroException.CodigoErro.ERR_PARAMETROS_INVALIDOS);
 
                 cpfCliente = cliente.CpfCgc.PadRight(29, ' ');
@@ -1211,39 +1211,39 @@ namespace Pririro.Fiscal.ECF.CupomFiscal
 
             this.bilhete = bilhete;
 
-            if ((this.bilhete.Origem == null) || (this.bilhete.Origem.Length == 0) || (this.bilhete.Origem.Length > 40))
+            if ((this.bilhete.Origem == null) || (this.bilhete.Origem.Length == 0) || (this.bilhete.Origem.Length > Bilhete.ORIGEM_MAX_SIZE))
                 throw new ParametroInvalidoException(PririroException.OrigemException.Cliente, PririroException.CodigoErro.ERR_PARAMETROS_INVALIDOS);
 
-            if ((this.bilhete.Destino == null) || (this.bilhete.Destino.Length == 0) || (this.bilhete.Destino.Length > 40))
+            if ((this.bilhete.Destino == null) || (this.bilhete.Destino.Length == 0) || (this.bilhete.Destino.Length > Bilhete.DESTINO_MAX_SIZE))
                 throw new ParametroInvalidoException(PririroException.OrigemException.Cliente, PririroException.CodigoErro.ERR_PARAMETROS_INVALIDOS);
 
-            if ((bilhete.Poltrona == null) || (bilhete.Poltrona.Length == 0) || (bilhete.Poltrona.Length > 2))
+            if ((bilhete.Poltrona == null) || (bilhete.Poltrona.Length == 0) || (bilhete.Poltrona.Length > Bilhete.POLTRONA_MAX_SIZE))
                 throw new ParametroInvalidoException(PririroException.OrigemException.Cliente, PririroException.CodigoErro.ERR_PARAMETROS_INVALIDOS);
 
-            if ((bilhete.Plataforma == null) || (bilhete.Plataforma.Length == 0) || (bilhete.Plataforma.Length > 3))
+            if ((bilhete.Plataforma == null) || (bilhete.Plataforma.Length == 0) || (bilhete.Plataforma.Length > Bilhete.PLATAFORMA_MAX_SIZE))
                 throw new ParametroInvalidoException(PririroException.OrigemException.Cliente, PririroException.CodigoErro.ERR_PARAMETROS_INVALIDOS);
 
-            if ((bilhete.Linha != null) && (bilhete.Linha.Length > 40))
+            if ((bilhete.Linha != null) && (bilhete.Linha.Length > Bilhete.LINHA_MAX_SIZE))
                 throw new ParametroInvalidoException(PririroException.OrigemException.Cliente, PririroException.CodigoErro.ERR_PARAMETROS_INVALIDOS);
 
-            if ((bilhete.Prefixo != null) && (bilhete.Prefixo.Length > 40))
+            if ((bilhete.Prefixo != null) && (bilhete.Prefixo.Length > Bilhete.PREFIXO_MAX_SIZE))
                 throw new ParametroInvalidoException(PririroException.OrigemException.Cliente, PririroException.CodigoErro.ERR_PARAMETROS_INVALIDOS);
 
-            if ((bilhete.Agente != null) && (bilhete.Agente.Length > 40))
+            if ((bilhete.Agente != null) && (bilhete.Agente.Length > Bilhete.AGENTE_MAX_SIZE))
                 throw new ParametroInvalidoException(PririroException.OrigemException.Cliente, PririroException.CodigoErro.ERR_PARAMETROS_INVALIDOS);
 
-            if ((bilhete.Agencia != null) && (bilhete.Agencia.Length > 40))
+            if ((bilhete.Agencia != null) && (bilhete.Agencia.Length > Bilhete.AGENCIA_MAX_SIZE))
                 throw new ParametroInvalidoException(PririroException.OrigemException.Cliente, PririroException.CodigoErro.ERR_PARAMETROS_INVALIDOS);
 
             if (this.bilhete is BilheteExtendido)
             {
-                if ((((BilheteExtendido)this.bilhete).UFDestino != null) && (((BilheteExtendido)this.bilhete).UFDestino.Length > 2))
+                if ((((BilheteExtendido)this.bilhete).UFDestino != null) && (((BilheteExtendido)this.bilhete).UFDestino.Length > BilheteExtendido.UF_MAX_SIZE))
                     throw new ParametroInvalidoException(PririroException.OrigemException.Cliente, PririroException.CodigoErro.ERR_PARAMETROS_INVALIDOS);
 
-                if ((((BilheteExtendido)this.bilhete).RGPassageiro != null) && (((BilheteExtendido)this.bilhete).RGPassageiro.Length > 29))
+                if ((((BilheteExtendido)this.bilhete).RGPassageiro != null) && (((BilheteExtendido)this.bilhete).RGPassageiro.Length > BilheteExtendido.RG_MAX_SIZE))
                     throw new ParametroInvalidoException(PririroException.OrigemException.Cliente, PririroException.CodigoErro.ERR_PARAMETROS_INVALIDOS);
 
-                if ((((BilheteExtendido)this.bilhete).EnderecoPassageiro != null) && (((BilheteExtendido)this.bilhete).EnderecoPassageiro.Length > 80))
+                if ((((BilheteExtendido)this.bilhete).EnderecoPassageiro != null) && (((BilheteExtendido)this.bilhete).EnderecoPassageiro.Length > BilheteExtendido.ENDERECO_MAX_SIZE))
                     throw new ParametroInvalidoException(PririroException.OrigemException.Cliente, PririroException.CodigoErro.ERR_PARAMETROS_INVALIDOS);
             }
 
@@ -1501,14 +1501,14 @@ namespace Pririro.Fiscal.ECF.CupomFiscal
                 string desconto = "";
 
                 if (item.ValorDesconto == 0)
-                    desconto = desconto.PadLeft(10, '0');
+                    desconto = desconto.PadLeft(ItemExtendido.TAMANHO_DESCONTO_VALOR_EXTENDIDO, '0');
                 else
                     desconto = item.ValorDescontoFormatado;
 
                 string acrescimo = "";
 
                 if (item.ValorAcrescimo == 0)
-                    acrescimo = acrescimo.PadLeft(10, '0');
+                    acrescimo = acrescimo.PadLeft(ItemExtendido.TAMANHO_DESCONTO_VALOR_EXTENDIDO, '0');
                 else
                     acrescimo = item.ValorAcrescimoFormatado;
 

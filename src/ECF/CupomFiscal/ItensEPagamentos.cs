@@ -893,7 +893,7 @@ namespace Pririro.Fiscal.ECF.CupomFiscal
 			{
 				// An integer quantity is sent as 4 digits padded with leading zeros, for example
 				// 12 becomes "0012". The cast drops any fraction.
-				this.m_quantidadeFormatada = ((int)this.m_quantidade).ToString().PadLeft(4, '0');
+				this.m_quantidadeFormatada = ((int)this.m_quantidade).ToString().PadLeft(TAMANHO_QUANTIDADE_INTEIRA, '0');
 			}
 			else 
 			{
