@@ -3665,9 +3665,7 @@ namespace Pririro.Fiscal.ECF.CupomFiscal
         {
             ImpressoraFiscal.Logger.LogMethod(this, "Cancelar", cpfCliente);
 
-            Cliente client = new Cliente(cpfCliente);
-
-            Cancelar(client);
+            Cancelar(new Cliente(cpfCliente));
         }
 
         /// <summary>
@@ -3679,9 +3677,7 @@ namespace Pririro.Fiscal.ECF.CupomFiscal
         {
             ImpressoraFiscal.Logger.LogMethod(this, "Cancelar", cpfCliente, nomeCliente);
 
-            Cliente client = new Cliente(cpfCliente, nomeCliente);
-
-            Cancelar(client);
+            Cancelar(new Cliente(cpfCliente, nomeCliente));
         }
 
         /// <summary>
@@ -3694,9 +3690,7 @@ namespace Pririro.Fiscal.ECF.CupomFiscal
         {
             ImpressoraFiscal.Logger.LogMethod(this, "Cancelar", cpfCliente, nomeCliente, enderecoCliente);
 
-            Cliente client = new Cliente(cpfCliente, nomeCliente, enderecoCliente);
-
-            Cancelar(client);
+            Cancelar(new Cliente(cpfCliente, nomeCliente, enderecoCliente));
         }
 
         #endregion

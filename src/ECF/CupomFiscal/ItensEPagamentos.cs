@@ -954,11 +954,9 @@ namespace Pririro.Fiscal.ECF.CupomFiscal
 			// leaves the stored totals unchanged.
 			if( status == StatusItem.Registrado )
 			{
-				decimal qtd = this.m_quantidade;
- 
 				this.m_valorTotal = this.m_valorUnitario;
 
-				this.m_valorTotal *= qtd;
+				this.m_valorTotal *= this.m_quantidade;
  
 				// The gross total is rounded or truncated first, so the percentage surcharge and
 				// discount are based on the rounded value. Example: 3 units at 0.333 give 0.999,
@@ -1639,9 +1637,7 @@ namespace Pririro.Fiscal.ECF.CupomFiscal
 				this.m_tipoQtde = TipoQuantidade.Fracionaria;
 			}
 
-			ParametrosInvalidos retorno = base.Validar();
-
-			return retorno;
+			return base.Validar();
 		}
 
 		/// <summary>
