@@ -135,14 +135,14 @@ namespace Pririro.Fiscal
 		/// Trunca um determinado valor e retorna o resultado
 		/// </summary>
 		/// <param name="valor">valor a ser truncado</param>
-		/// <param name="CasasDecimais">casas decimais do valor a ser truncado</param>
+		/// <param name="casasDecimais">casas decimais do valor a ser truncado</param>
 		/// <returns>valor truncado</returns>
-		public static decimal Truncar(decimal valor, int CasasDecimais)
+		public static decimal Truncar(decimal valor, int casasDecimais)
 		{
 			// Example with 2 places: 1.2399 × 100 = 123.99, the cast gives 123, and 123 / 100 =
 			// 1.23. The product must fit in an int or the cast throws.
-			decimal _CasasDecimais = Convert.ToDecimal(Math.Pow(10, CasasDecimais));
-			return ((int) (valor * _CasasDecimais)) / _CasasDecimais;
+			decimal fator = Convert.ToDecimal(Math.Pow(10, casasDecimais));
+			return ((int) (valor * fator)) / fator;
 		}
 
 		/// <summary>
