@@ -893,7 +893,7 @@ namespace Pririro.Fiscal.ECF.CupomFiscal
 			{
 				// An integer quantity is sent as 4 digits padded with leading zeros, for example
 				// 12 becomes "0012". The cast drops any fraction.
-				this.m_quantidadeFormatada = ((int)this.m_quantidade).ToString().PadLeft(4, '0');
+				this.m_quantidadeFormatada = ((int)this.m_quantidade).ToString().PadLeft(TAMANHO_QUANTIDADE_INTEIRA, '0');
 			}
 			else 
 			{
@@ -954,11 +954,9 @@ namespace Pririro.Fiscal.ECF.CupomFiscal
 			// leaves the stored totals unchanged.
 			if( status == StatusItem.Registrado )
 			{
-				decimal qtd = this.m_quantidade;
- 
 				this.m_valorTotal = this.m_valorUnitario;
 
-				this.m_valorTotal *= qtd;
+				this.m_valorTotal *= this.m_quantidade;
  
 				// The gross total is rounded or truncated first, so the percentage surcharge and
 				// discount are based on the rounded value. Example: 3 units at 0.333 give 0.999,
@@ -1639,9 +1637,7 @@ namespace Pririro.Fiscal.ECF.CupomFiscal
 				this.m_tipoQtde = TipoQuantidade.Fracionaria;
 			}
 
-			ParametrosInvalidos retorno = base.Validar();
-
-			return retorno;
+			return base.Validar();
 		}
 
 		/// <summary>
