@@ -1,8 +1,6 @@
 namespace Pririro.Fiscal.ECF
 {
 using System;
-using System.Xml.Serialization;
-using System.Runtime.ConstrainedExecution;
 
 	/// <summary>
 	/// Parâmetro de retorno de um determinado comando.

@@ -1,4 +1,3 @@
-using ImpressoraFiscalException = Pririro.Fiscal.ECF.FiscalException;
 namespace Pririro.Fiscal.ECF.RelatoriosFiscais
 {
 	/// <summary>

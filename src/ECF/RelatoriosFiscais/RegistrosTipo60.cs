@@ -1,5 +1,3 @@
-using System.IO;
-using ImpressoraFiscalException = Pririro.Fiscal.ECF.FiscalException;
 namespace Pririro.Fiscal.ECF.RelatoriosFiscais
 {
 	/// <summary>

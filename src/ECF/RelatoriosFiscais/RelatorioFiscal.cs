@@ -1,6 +1,4 @@
 using System;
-using System.Threading;
-using ImpressoraFiscalException = Pririro.Fiscal.ECF.FiscalException;
 namespace Pririro.Fiscal.ECF.RelatoriosFiscais
 {
     public class RelatorioFiscal
