@@ -121,11 +121,7 @@ using System;
 				return BCDtoString(buf);
 			}
 
-			byte[] ValorLido = new byte[buf.Length];
-
-			Array.Copy(buf, 0, ValorLido, 0, ValorLido.Length);
-
-			return Pririro.Util.Conversoes.ArrayToString(ValorLido);
+			return Pririro.Util.Conversoes.ArrayToString(buf);
 		}
 
 		/// <summary>

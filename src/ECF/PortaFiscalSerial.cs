@@ -107,7 +107,6 @@ namespace Pririro.Fiscal.ECF
 		{
 			int read = 0;
 			byte b = 0;
-			int tam = 0;
 			
 			retorno = null;
 
@@ -128,7 +127,6 @@ namespace Pririro.Fiscal.ECF
 					{
 						array.Add(b);
 						read = 0;
-						tam++;
 					}
 					else
 					{

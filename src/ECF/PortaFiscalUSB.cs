@@ -59,7 +59,6 @@ namespace Pririro.Fiscal.ECF
 		{
 			int read = 0;
 			byte b = 0;
-			int tam = 0;
 			
 			retorno = null;
 
@@ -76,7 +75,6 @@ namespace Pririro.Fiscal.ECF
                 {
                     array.Add(b);
                     read = 0;
-                    tam++;
                 }
                 else if (DateTime.Now > limite)
                 {

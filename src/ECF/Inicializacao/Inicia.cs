@@ -342,9 +342,7 @@ namespace Pririro.Fiscal.ECF.Inicializacao
 				throw new FiscalException(OrigemException.Impressora,CodigoErro.Codigo_0914);
 			}
 			
-            int forPag = Convert.ToInt32(indice);
-
-    		return forPag;
+    		return Convert.ToInt32(indice);
 		}
 		#endregion
 

@@ -136,9 +136,8 @@ namespace Pririro.Fiscal.ECF.OperacoesNaoFiscais
 		{
 			ImpressoraFiscal.Logger.LogMethod (this, "Fechar");
 			//codigo da mensagem
-			int cod = 0x15; 
 			// The close command carries no data; only the error origin differs by report type.
-			Comando comando = new Comando ((byte)cod);	
+			Comando comando = new Comando ((byte)0x15);	
 			if (tipoRelatorio == TipoRelatorio.gerencial)
 				comando.Origem = PririroException.OrigemException.OconcomandogerencialconNaoFiscal;
 			else

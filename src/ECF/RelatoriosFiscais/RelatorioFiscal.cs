@@ -144,8 +144,7 @@ namespace Pririro.Fiscal.ECF.RelatoriosFiscais
 
             comunicacao.Envia(comando);
             // The text comes from Recebe after Envia, so the two calls must stay in this order.
-            string leitura = comunicacao.Recebe();
-            return leitura;
+            return comunicacao.Recebe();
         }
 
         /// <summary>
@@ -326,8 +325,7 @@ namespace Pririro.Fiscal.ECF.RelatoriosFiscais
             comando.TimeOut = timeOut;
 
             comunicacao.Envia(comando);
-            string leitura = comunicacao.Recebe();
-            return leitura;
+            return comunicacao.Recebe();
         }
 
         /// <summary>
@@ -386,8 +384,7 @@ namespace Pririro.Fiscal.ECF.RelatoriosFiscais
             comando.TimeOut = timeOut;
 
             comunicacao.Envia(comando);
-            string leitura = comunicacao.Recebe();
-            return leitura;
+            return comunicacao.Recebe();
         }
 
         /// <summary>
