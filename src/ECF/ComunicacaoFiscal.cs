@@ -216,14 +216,14 @@ namespace Pririro.Fiscal.ECF
 
             // The same variable is reused as the checksum: the 16-bit sum of the convention byte,
             // code and parameters, wrapping past 65535.
-            len = (byte)buffer[3];
+            len = buffer[3];
 			
 			int i = 4;
             
 			foreach(byte c in this.comando.Codigo)
 			{
                 buffer[i++] = c;
-                len += (byte)c;
+                len += c;
 			}
 
 			if (this.comando.ParametrosEntrada != null)
@@ -231,7 +231,7 @@ namespace Pririro.Fiscal.ECF
 				foreach(byte p in this.comando.ParametrosEntrada)
 				{
 					buffer[i++] = p;
-					len += (byte)p;
+					len += p;
 				}
 			}
 

@@ -13,12 +13,12 @@ namespace Pririro.Fiscal.ECF.Informacoes
 		/// Byte the printer returns for the EEPROM query when an EEPROM is attached; EpromConectada
 		/// compares for equality, so any other value reads as false.
 		/// </summary>
-		private const byte EPROM_CONECTADA                = (byte)0x55;
+		private const byte EPROM_CONECTADA                = 0x55;
 		/// <summary>
 		/// Byte the printer returns for the intervention query while in technical intervention
 		/// mode; any other value makes IntervencaoTecnica false.
 		/// </summary>
-		private const byte MODO_INTERVENCAO               = (byte)0xAA;
+		private const byte MODO_INTERVENCAO               = 0xAA;
 		/// <summary>
 		/// Truncamento reports true only when the returned byte equals zero, so a zero byte means
 		/// truncation is active, not that the flag is unset.

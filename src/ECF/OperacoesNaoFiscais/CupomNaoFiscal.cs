@@ -1249,8 +1249,8 @@ namespace Pririro.Fiscal.ECF.OperacoesNaoFiscais
 			acrescimoSubTotal = info.GetDecimal("acrescimoSubTotal");
 			descontoSubTotal = info.GetDecimal("descontoSubTotal");
 			tipoAcrescimoSubTotal = (TipoAcrescimoDesconto)info.GetValue("tipoAcrescimoSubTotal", tipoAcrescimoSubTotal.GetType());
-			formaPagamento = (string)info.GetString("formaPagamento");
-			descricao = (string)info.GetString("descricao");
+			formaPagamento = info.GetString("formaPagamento");
+			descricao = info.GetString("descricao");
 			PagamentoEfetuado = info.GetDecimal("PagamentoEfetuado");	
 
 			recebeImpAntiga = (Recebimentos)info.GetValue("recebeImpAntiga", recebeImpAntiga.GetType());
