@@ -113,11 +113,8 @@ namespace Pririro.Fiscal.ECF.Informacoes
                 }
 
 				this.AdicionarAliquota(aliquota);
-                unchecked
-                {
-                    indiceAliquotas++;
-                    contadorIndice++;
-                }
+                indiceAliquotas++;
+                contadorIndice++;
 			}
         }
 	

@@ -260,8 +260,7 @@ namespace Pririro.Fiscal.ECF.Inicializacao
 		{
             ImpressoraFiscal.Logger.LogMethod(this, "ProgramarImpactoAgulhas", tipo);
 
-            if (comunicacao.ModeloImpressora != ModeloImpressora.Ecf5200 && comunicacao.ModeloImpressora != ModeloImpressora.Ecf5200mfd
-                && comunicacao.ModeloImpressora != ModeloImpressora.Ecf5200mfd)
+            if (comunicacao.ModeloImpressora != ModeloImpressora.Ecf5200 && comunicacao.ModeloImpressora != ModeloImpressora.Ecf5200mfd)
             {
                 throw new FiscalException(OrigemException.Impressora, CodigoErro.ComandoInvalido);
             }
