@@ -365,8 +365,8 @@ namespace Pririro.Fiscal.ECF
 					throw new FiscalException(PririroException.OrigemException.Cheque, PririroException.CodigoErro.ParametroInvalido);
 				
 				ParametroRetorno[] parametros = { new ParametroRetorno(0, 1, ParametroRetorno.TipoFormato.ASC)};
-				// The reply is a single status byte with a 15 ms timeout.
-				Comando comando = new Comando(new byte[] { 0x3E, 0x30 }, null, parametros, Comando.PosicaoST1.Fim, 15);
+				// The reply is a single status byte, awaited for the default timeout.
+				Comando comando = new Comando(new byte[] { 0x3E, 0x30 }, null, parametros, Comando.PosicaoST1.Fim, Comando.TIMEOUT_DEFAULT);
 				comando.Origem = PririroException.OrigemException.Cheque;
 				// Skip event as it shows the base printer status only and not the detailed status of the cheque processor
 				ImpressoraFiscal.SkipEvent = true;

@@ -249,7 +249,7 @@ namespace Pririro.Fiscal.ECF
 		{
 			StatusImpressora st = null;
 
-			if (this.comando.PosicaoStatus == 0)
+			if (this.comando.PosicaoStatus == Comando.PosicaoST1.Inicio)
 			{
 		
 				if (this.ConvenioNovo)

@@ -35,7 +35,7 @@ namespace Pririro.Fiscal.ECF
 		/// value only gains bits over the object's life.
 		/// </summary>
 		private InfoStatus status		=	InfoStatus.OK;
-		private byte ack			=	0x06;
+		private byte ack			=	(byte)ComunicacaoFiscal.TabelaASC.ACK;
 		private byte st1			=	0x00;
 		private byte st2			=	0x00;
 		/// <summary>
@@ -53,7 +53,7 @@ namespace Pririro.Fiscal.ECF
 		{
 			// An ack of 0x15 rejects the whole reply before any status byte is stored, so Valida
 			// never runs for it.
-			if(ack == 0x15)
+			if(ack == (byte)ComunicacaoFiscal.TabelaASC.NAK)
 				throw new FiscalException(origem, PririroException.CodigoErro.ECF_COMANDO);
 			// Every field must be assigned before Valida, because Valida reads st1, st2, st3 and
 			// origem.
@@ -76,7 +76,7 @@ namespace Pririro.Fiscal.ECF
 		{
 			// Same rejection as the other constructor: a 0x15 ack throws before st3 is stored or
 			// looked up.
-			if(ack == 0x15)
+			if(ack == (byte)ComunicacaoFiscal.TabelaASC.NAK)
 				throw new FiscalException(origem, PririroException.CodigoErro.ECF_COMANDO);
 			this.ack = ack;
 			this.st1 = st1;

@@ -12,7 +12,7 @@ namespace Pririro.Fiscal.ECF.Informacoes
 		/// <summary>
 		/// Tamanho do retorno do comando 62 55 (convênio antigo).
 		/// </summary>
-		private const int TAMANHO_RETORNO_CONVENIO_156 = 308;
+		internal const int TAMANHO_RETORNO_CONVENIO_156 = 308;
 
 		/// <summary>
 		/// Preenche os campos a partir do retorno do comando 88 (621 bytes, Convênio 85) ou do

@@ -9,7 +9,7 @@ namespace Pririro.Fiscal.ECF.Informacoes
 	/// </summary>
 	public partial class DadosReducaoZ
 	{
-        private int TAMANHO_RETORNO_CONVENIO_85 = 621;
+        internal const int TAMANHO_RETORNO_CONVENIO_85 = 621;
 
 		internal enum TipoReducaoZ : byte
 		{

@@ -332,12 +332,12 @@ namespace Pririro.Fiscal.ECF.Informacoes
 					if (comunicacao.ConvenioNovo)
 					{
 						comando = new byte[] {88};
-						tamanhoRetorno = 621;
+						tamanhoRetorno = DadosReducaoZ.TAMANHO_RETORNO_CONVENIO_85;
 					}
 					else
 					{
 						comando = new byte[] {62, 55};
-						tamanhoRetorno = 308;
+						tamanhoRetorno = DadosReducaoZ.TAMANHO_RETORNO_CONVENIO_156;
 					}
 					Comando comandoExtendido = new Comando(comando);
 					// The status byte comes at the end of the reply for this command.
@@ -792,7 +792,7 @@ namespace Pririro.Fiscal.ECF.Informacoes
 					// Byte 27 (ESC) starts a formatting sequence. ESC and the byte after it are
 					// blanked. When that second byte is 'W' or '-', the parameter byte after it is
 					// blanked as well, so no formatting code reaches the returned text.
-					if (cabecalho[i] == 27) // limpeza de formatacoes que nao fazem mais sentido
+					if (cabecalho[i] == (byte)ComunicacaoFiscal.TabelaASC.ESC) // limpeza de formatacoes que nao fazem mais sentido
 					{
 						if (i + 1 < cabecalho.Length && (cabecalho[i + 1] == (byte)'W' || cabecalho[i + 1] == (byte)'-') && i + 2 < cabecalho.Length)
 							cabecalho[i + 2] = (byte)' ';
@@ -1354,8 +1354,7 @@ namespace Pririro.Fiscal.ECF.Informacoes
 					Comando comandoExtendido = new Comando((byte)35, (byte)34);
 					comandoExtendido.Origem = PririroException.OrigemException.Informacao;
 				
-					// 25 entries of 24 bytes each.
-					comandoExtendido.ParametrosSaida = new ParametroRetorno[1]{new ParametroRetorno(0, 25 * 24, ParametroRetorno.TipoFormato.ASC)};
+					comandoExtendido.ParametrosSaida = new ParametroRetorno[1]{new ParametroRetorno(0, Departamentos.TAMANHO_RESPOSTA_IMPRESSORA, ParametroRetorno.TipoFormato.ASC)};
 					comandoExtendido.Log = new LogField("Departamentos", this);
 					
 					comunicacao.Envia(comandoExtendido);
@@ -1566,8 +1565,7 @@ namespace Pririro.Fiscal.ECF.Informacoes
 					Comando comandoExtendido = new Comando((byte)35, (byte)0x33);
 					comandoExtendido.Origem = PririroException.OrigemException.Informacao;
 				
-					// 19 entries of 30 bytes each.
-					comandoExtendido.ParametrosSaida = new ParametroRetorno[1]{new ParametroRetorno(0, 19*30, ParametroRetorno.TipoFormato.ASC)};
+					comandoExtendido.ParametrosSaida = new ParametroRetorno[1]{new ParametroRetorno(0, RelatoriosGerenciais.TAMANHO_RESPOSTA_IMPRESSORA, ParametroRetorno.TipoFormato.ASC)};
 					comandoExtendido.Log = new LogField("RelatoriosGerenciais", this);
 					
 					comunicacao.Envia(comandoExtendido);
@@ -2569,7 +2567,7 @@ namespace Pririro.Fiscal.ECF.Informacoes
 			byte[] comando = {0x1A};
 			Comando comandoExtendido = new Comando(comando);
 			comandoExtendido.PosicaoStatus = Comando.PosicaoST1.Fim;
-			comandoExtendido.ParametrosSaida = new ParametroRetorno[1]{new ParametroRetorno(0, 33, ParametroRetorno.TipoFormato.ASC)};
+			comandoExtendido.ParametrosSaida = new ParametroRetorno[1]{new ParametroRetorno(0, Aliquotas.TAMANHO_RESPOSTA_IMPRESSORA, ParametroRetorno.TipoFormato.ASC)};
 			comandoExtendido.Origem = PririroException.OrigemException.Informacao;
 			comunicacao.Envia(comandoExtendido);
 

@@ -41,7 +41,7 @@ namespace Pririro.Fiscal.ECF.OperacoesNaoFiscais
 		{
 			get
 			{
-				StatusImpressora retorno = new StatusImpressora(0x06, 0, 0, PririroException.OrigemException.UNKNOWN);
+				StatusImpressora retorno = new StatusImpressora((byte)ComunicacaoFiscal.TabelaASC.ACK, 0, 0, PririroException.OrigemException.UNKNOWN);
 				if (status == StatusNaoFiscal.Gerencial)
 					retorno.AdicionaStatus(StatusImpressora.InfoStatus.GerencialAberto);
 				else if (status == StatusNaoFiscal.Vinculado)

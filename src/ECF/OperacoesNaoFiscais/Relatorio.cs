@@ -175,9 +175,9 @@ namespace Pririro.Fiscal.ECF.OperacoesNaoFiscais
 				// The cut is always sent as linked-report command 0x43, even while a managerial
 				// report is open.
 				if (tipoCorte == CorteGuilhotina.parcial)
-					comando = new Comando ((byte)0x43, new byte[2]{0x1B,(byte)'m'});
+					comando = new Comando ((byte)0x43, new byte[2]{(byte)ComunicacaoFiscal.TabelaASC.ESC,(byte)'m'});
 				else
-					comando = new Comando ((byte)0x43, new byte[2]{0x1B,(byte)'i'});
+					comando = new Comando ((byte)0x43, new byte[2]{(byte)ComunicacaoFiscal.TabelaASC.ESC,(byte)'i'});
 				comando.Origem = PririroException.OrigemException.OconcomandovinculaconNaoFiscal;
 				comunicacao.Envia (comando);
 			}
