@@ -172,13 +172,13 @@ namespace Pririro.Fiscal.ECF
 			// the MP40Th.
 			byte codigo = 0x39;
 			int count = 0;
-			bool boolDummy = false;
+			bool mensagemProvisoria = false;
 
 			// MP-6000 requires a message to be provided if signature recording is desired!
 			if (this.comunicacao.ModeloImpressora == ModeloImpressora.MP6000 && this.Mensagem == "")
 			{
 				this.Mensagem = " ";
-				boolDummy = true;
+				mensagemProvisoria = true;
 			}
 
 			// The two extra bytes hold the back-print flag and the offset line count that go in
@@ -231,7 +231,7 @@ namespace Pririro.Fiscal.ECF
 
 			// Restores the empty message so the blank placeholder does not carry over to the next
 			// print.
-			if (boolDummy) 
+			if (mensagemProvisoria) 
 			{
 				// Remove the dummy message
 				this.Mensagem = "";

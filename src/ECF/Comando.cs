@@ -421,7 +421,7 @@ using System;
 			/// <summary>
 			/// Respostas até ETX (45, 08 R/r): o status vem à frente, como em Inicio, e o texto depois dele.
 			/// </summary>
-			P3 = Inicio
+			InicioAteEtx = Inicio
 		};
 	}
 }

@@ -338,12 +338,12 @@ namespace Pririro.Fiscal.ECF
 				{
 					// Fixed-length replies also carry the status bytes: two, or four under the new
 					// convention.
-					int configPortaSerialNumBytesAEnviar = 2;
+					int tamanhoStatus = 2;
 
                     if (ConvenioNovo)
-                        configPortaSerialNumBytesAEnviar += 2;
+                        tamanhoStatus += 2;
 
-                    this.bufferLeitura = new Byte[comando.NumeroBytesRetornoSerial + configPortaSerialNumBytesAEnviar];
+                    this.bufferLeitura = new Byte[comando.NumeroBytesRetornoSerial + tamanhoStatus];
 
                     if (!this.porta.Read(this.bufferLeitura, comando.TimeOut * 1000))
                     {

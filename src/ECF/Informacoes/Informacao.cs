@@ -268,12 +268,12 @@ namespace Pririro.Fiscal.ECF.Informacoes
 					ImpressoraFiscal.Logger.LogProperty(this, "Aliquotas", null);
 					ImpressoraFiscal.Logger.SkipClosing = true;
 					ImpressoraFiscal.SkipEvent = true;
-					byte[] flaAliquota = BuscarAliquotas();
+					byte[] tabelaAliquotas = BuscarAliquotas();
 					// Reads the shared partial totals cache, so it can return values that are
 					// older than the tax rates read just above.
 					decimal[] valorTotalizadoresTributados = BuscarValorTotalizadoresTributados();
                     byte[] flagAliquotasISS = BuscarFlagAliquotasISS();
-					aliquotas = new Aliquotas(flaAliquota, valorTotalizadoresTributados, flagAliquotasISS);
+					aliquotas = new Aliquotas(tabelaAliquotas, valorTotalizadoresTributados, flagAliquotasISS);
 				}
 
 				ImpressoraFiscal.Logger.LogGet(aliquotas);

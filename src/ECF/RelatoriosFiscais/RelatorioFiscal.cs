@@ -138,7 +138,7 @@ namespace Pririro.Fiscal.ECF.RelatoriosFiscais
                         (comunicacao.ConvenioNovo ? 4 : 3),
                         -1,
                         ParametroRetorno.TipoFormato.ASC) },
-                Comando.PosicaoST1.P3);
+                Comando.PosicaoST1.InicioAteEtx);
             comando.Origem = PririroException.OrigemException.LeituraXdaimpressora;
             comando.TimeOut = timeOut;
 
@@ -319,7 +319,7 @@ namespace Pririro.Fiscal.ECF.RelatoriosFiscais
                             (comunicacao.ConvenioNovo ? 4 : 3),
                             -1,
                             ParametroRetorno.TipoFormato.ASC) },
-                    Comando.PosicaoST1.P3);
+                    Comando.PosicaoST1.InicioAteEtx);
 
             comando.Origem = PririroException.OrigemException.Leituradamemoriafiscal;
             comando.TimeOut = timeOut;
@@ -378,7 +378,7 @@ namespace Pririro.Fiscal.ECF.RelatoriosFiscais
                             (comunicacao.ConvenioNovo ? 4 : 3),
                             -1,
                             ParametroRetorno.TipoFormato.ASC) },
-                    Comando.PosicaoST1.P3);
+                    Comando.PosicaoST1.InicioAteEtx);
 
             comando.Origem = PririroException.OrigemException.Leituradamemoriafiscal;
             comando.TimeOut = timeOut;
