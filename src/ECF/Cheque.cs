@@ -172,13 +172,13 @@ namespace Pririro.Fiscal.ECF
 			// the MP40Th.
 			byte codigo = 0x39;
 			int count = 0;
-			bool boolDummy = false;
+			bool mensagemProvisoria = false;
 
 			// MP-6000 requires a message to be provided if signature recording is desired!
 			if (this.comunicacao.ModeloImpressora == ModeloImpressora.MP6000 && this.Mensagem == "")
 			{
 				this.Mensagem = " ";
-				boolDummy = true;
+				mensagemProvisoria = true;
 			}
 
 			// The two extra bytes hold the back-print flag and the offset line count that go in
@@ -231,7 +231,7 @@ namespace Pririro.Fiscal.ECF
 
 			// Restores the empty message so the blank placeholder does not carry over to the next
 			// print.
-			if (boolDummy) 
+			if (mensagemProvisoria) 
 			{
 				// Remove the dummy message
 				this.Mensagem = "";
@@ -365,8 +365,8 @@ namespace Pririro.Fiscal.ECF
 					throw new FiscalException(PririroException.OrigemException.Cheque, PririroException.CodigoErro.ParametroInvalido);
 				
 				ParametroRetorno[] parametros = { new ParametroRetorno(0, 1, ParametroRetorno.TipoFormato.ASC)};
-				// The reply is a single status byte with a 15 ms timeout.
-				Comando comando = new Comando(new byte[] { 0x3E, 0x30 }, null, parametros, Comando.PosicaoST1.Fim, 15);
+				// The reply is a single status byte, awaited for the default timeout.
+				Comando comando = new Comando(new byte[] { 0x3E, 0x30 }, null, parametros, Comando.PosicaoST1.Fim, Comando.TIMEOUT_DEFAULT);
 				comando.Origem = PririroException.OrigemException.Cheque;
 				// Skip event as it shows the base printer status only and not the detailed status of the cheque processor
 				ImpressoraFiscal.SkipEvent = true;

@@ -216,14 +216,14 @@ namespace Pririro.Fiscal.ECF
 
             // The same variable is reused as the checksum: the 16-bit sum of the convention byte,
             // code and parameters, wrapping past 65535.
-            len = (byte)buffer[3];
+            len = buffer[3];
 			
 			int i = 4;
             
 			foreach(byte c in this.comando.Codigo)
 			{
                 buffer[i++] = c;
-                len += (byte)c;
+                len += c;
 			}
 
 			if (this.comando.ParametrosEntrada != null)
@@ -231,7 +231,7 @@ namespace Pririro.Fiscal.ECF
 				foreach(byte p in this.comando.ParametrosEntrada)
 				{
 					buffer[i++] = p;
-					len += (byte)p;
+					len += p;
 				}
 			}
 
@@ -249,7 +249,7 @@ namespace Pririro.Fiscal.ECF
 		{
 			StatusImpressora st = null;
 
-			if (this.comando.PosicaoStatus == 0)
+			if (this.comando.PosicaoStatus == Comando.PosicaoST1.Inicio)
 			{
 		
 				if (this.ConvenioNovo)
@@ -338,12 +338,12 @@ namespace Pririro.Fiscal.ECF
 				{
 					// Fixed-length replies also carry the status bytes: two, or four under the new
 					// convention.
-					int configPortaSerialNumBytesAEnviar = 2;
+					int tamanhoStatus = 2;
 
                     if (ConvenioNovo)
-                        configPortaSerialNumBytesAEnviar += 2;
+                        tamanhoStatus += 2;
 
-                    this.bufferLeitura = new Byte[comando.NumeroBytesRetornoSerial + configPortaSerialNumBytesAEnviar];
+                    this.bufferLeitura = new Byte[comando.NumeroBytesRetornoSerial + tamanhoStatus];
 
                     if (!this.porta.Read(this.bufferLeitura, comando.TimeOut * 1000))
                     {

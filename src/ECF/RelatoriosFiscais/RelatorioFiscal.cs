@@ -1,6 +1,4 @@
 using System;
-using System.Threading;
-using ImpressoraFiscalException = Pririro.Fiscal.ECF.FiscalException;
 namespace Pririro.Fiscal.ECF.RelatoriosFiscais
 {
     public class RelatorioFiscal
@@ -140,14 +138,13 @@ namespace Pririro.Fiscal.ECF.RelatoriosFiscais
                         (comunicacao.ConvenioNovo ? 4 : 3),
                         -1,
                         ParametroRetorno.TipoFormato.ASC) },
-                Comando.PosicaoST1.P3);
+                Comando.PosicaoST1.InicioAteEtx);
             comando.Origem = PririroException.OrigemException.LeituraXdaimpressora;
             comando.TimeOut = timeOut;
 
             comunicacao.Envia(comando);
             // The text comes from Recebe after Envia, so the two calls must stay in this order.
-            string leitura = comunicacao.Recebe();
-            return leitura;
+            return comunicacao.Recebe();
         }
 
         /// <summary>
@@ -322,14 +319,13 @@ namespace Pririro.Fiscal.ECF.RelatoriosFiscais
                             (comunicacao.ConvenioNovo ? 4 : 3),
                             -1,
                             ParametroRetorno.TipoFormato.ASC) },
-                    Comando.PosicaoST1.P3);
+                    Comando.PosicaoST1.InicioAteEtx);
 
             comando.Origem = PririroException.OrigemException.Leituradamemoriafiscal;
             comando.TimeOut = timeOut;
 
             comunicacao.Envia(comando);
-            string leitura = comunicacao.Recebe();
-            return leitura;
+            return comunicacao.Recebe();
         }
 
         /// <summary>
@@ -382,14 +378,13 @@ namespace Pririro.Fiscal.ECF.RelatoriosFiscais
                             (comunicacao.ConvenioNovo ? 4 : 3),
                             -1,
                             ParametroRetorno.TipoFormato.ASC) },
-                    Comando.PosicaoST1.P3);
+                    Comando.PosicaoST1.InicioAteEtx);
 
             comando.Origem = PririroException.OrigemException.Leituradamemoriafiscal;
             comando.TimeOut = timeOut;
 
             comunicacao.Envia(comando);
-            string leitura = comunicacao.Recebe();
-            return leitura;
+            return comunicacao.Recebe();
         }
 
         /// <summary>

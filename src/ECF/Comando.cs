@@ -1,8 +1,6 @@
 namespace Pririro.Fiscal.ECF
 {
 using System;
-using System.Xml.Serialization;
-using System.Runtime.ConstrainedExecution;
 
 	/// <summary>
 	/// Parâmetro de retorno de um determinado comando.
@@ -123,11 +121,7 @@ using System.Runtime.ConstrainedExecution;
 				return BCDtoString(buf);
 			}
 
-			byte[] ValorLido = new byte[buf.Length];
-
-			Array.Copy(buf, 0, ValorLido, 0, ValorLido.Length);
-
-			return Pririro.Util.Conversoes.ArrayToString(ValorLido);
+			return Pririro.Util.Conversoes.ArrayToString(buf);
 		}
 
 		/// <summary>
@@ -427,7 +421,7 @@ using System.Runtime.ConstrainedExecution;
 			/// <summary>
 			/// Respostas até ETX (45, 08 R/r): o status vem à frente, como em Inicio, e o texto depois dele.
 			/// </summary>
-			P3 = Inicio
+			InicioAteEtx = Inicio
 		};
 	}
 }
