@@ -737,61 +737,61 @@ namespace Pririro.Fiscal.TEF
 		{
 			// Strings and the encoding are copied by reference. This is harmless for strings
 			// because they are immutable.
-			Transacao __Transacao = new Transacao();
-			__Transacao.administradora = this.administradora;
-			__Transacao.agencia = this.agencia;
-			__Transacao.arquivoResposta = this.arquivoResposta;
-			__Transacao.arquivoSolicitacao = this.arquivoSolicitacao;
-			__Transacao.arquivoStatus = this.arquivoStatus;
-			__Transacao.autenticacao = this.autenticacao;
-			__Transacao.banco = this.banco;
-			__Transacao.cmc7 = this.cmc7;
-			__Transacao.codigoAutorizacao = this.codigoAutorizacao;
-			__Transacao.contaCorrente = this.contaCorrente;
-			__Transacao.cpfCnpj = this.cpfCnpj;
-			__Transacao.cupomVinculado = this.cupomVinculado;
-			__Transacao.data = this.data;
-			__Transacao.dataCheque = this.dataCheque;
-			__Transacao.dataPreDatado = this.dataPreDatado;
+			Transacao copia = new Transacao();
+			copia.administradora = this.administradora;
+			copia.agencia = this.agencia;
+			copia.arquivoResposta = this.arquivoResposta;
+			copia.arquivoSolicitacao = this.arquivoSolicitacao;
+			copia.arquivoStatus = this.arquivoStatus;
+			copia.autenticacao = this.autenticacao;
+			copia.banco = this.banco;
+			copia.cmc7 = this.cmc7;
+			copia.codigoAutorizacao = this.codigoAutorizacao;
+			copia.contaCorrente = this.contaCorrente;
+			copia.cpfCnpj = this.cpfCnpj;
+			copia.cupomVinculado = this.cupomVinculado;
+			copia.data = this.data;
+			copia.dataCheque = this.dataCheque;
+			copia.dataPreDatado = this.dataPreDatado;
 			// The three instalment lists and the receipt-line list are assigned by reference. The
 			// clone and the original share the same ArrayList instances, so adding to one shows up
 			// in both.
-			__Transacao.dataVencimentoParcela = this.dataVencimentoParcela;
-			__Transacao.digitoAgencia = this.digitoAgencia;
-			__Transacao.digitoCheque = this.digitoCheque;
-			__Transacao.digitoContaCorrente = this.digitoContaCorrente;
-			__Transacao.encoding = this.encoding;
-			__Transacao.finalizacao = this.finalizacao;
-			__Transacao.formaPagamento = this.formaPagamento;
-			__Transacao.header = this.header;
-			__Transacao.hora = this.hora;
-			__Transacao.identificacao = this.identificacao;
-			__Transacao.linhasComprovante = this.linhasComprovante;
-			__Transacao.moeda = this.moeda;
-			__Transacao.nsu = this.nsu;
-			__Transacao.nsuParcela = this.nsuParcela;
-			__Transacao.nsuTransacaoCancelada = this.nsuTransacaoCancelada;
-			__Transacao.numeroCheque = this.numeroCheque;
-			__Transacao.numeroCupom = this.numeroCupom;
-			__Transacao.numeroLote = this.numeroLote;
-			__Transacao.quantidadeLinhas = this.quantidadeLinhas;
-			__Transacao.quantidadeParcelas = this.quantidadeParcelas;
-			__Transacao.rede = this.rede;
-			__Transacao.status = this.status;
-			__Transacao.textoCliente = this.textoCliente;
-			__Transacao.textoOperador = this.textoOperador;
-			__Transacao.timeStampCancelamento = this.timeStampCancelamento;
-			__Transacao.timeStampHost = this.timeStampHost;
-			__Transacao.timeStampLocal = this.timeStampLocal;
-			__Transacao.tipo = this.tipo;
-			__Transacao.tipoParcelamento = this.tipoParcelamento;
-			__Transacao.tipoPessoa = this.tipoPessoa;
-			__Transacao.trailer = this.trailer;
-			__Transacao.valor = this.valor;
-			__Transacao.valorFormaPagamento = this.valorFormaPagamento;
-			__Transacao.valorParcela = this.valorParcela;
+			copia.dataVencimentoParcela = this.dataVencimentoParcela;
+			copia.digitoAgencia = this.digitoAgencia;
+			copia.digitoCheque = this.digitoCheque;
+			copia.digitoContaCorrente = this.digitoContaCorrente;
+			copia.encoding = this.encoding;
+			copia.finalizacao = this.finalizacao;
+			copia.formaPagamento = this.formaPagamento;
+			copia.header = this.header;
+			copia.hora = this.hora;
+			copia.identificacao = this.identificacao;
+			copia.linhasComprovante = this.linhasComprovante;
+			copia.moeda = this.moeda;
+			copia.nsu = this.nsu;
+			copia.nsuParcela = this.nsuParcela;
+			copia.nsuTransacaoCancelada = this.nsuTransacaoCancelada;
+			copia.numeroCheque = this.numeroCheque;
+			copia.numeroCupom = this.numeroCupom;
+			copia.numeroLote = this.numeroLote;
+			copia.quantidadeLinhas = this.quantidadeLinhas;
+			copia.quantidadeParcelas = this.quantidadeParcelas;
+			copia.rede = this.rede;
+			copia.status = this.status;
+			copia.textoCliente = this.textoCliente;
+			copia.textoOperador = this.textoOperador;
+			copia.timeStampCancelamento = this.timeStampCancelamento;
+			copia.timeStampHost = this.timeStampHost;
+			copia.timeStampLocal = this.timeStampLocal;
+			copia.tipo = this.tipo;
+			copia.tipoParcelamento = this.tipoParcelamento;
+			copia.tipoPessoa = this.tipoPessoa;
+			copia.trailer = this.trailer;
+			copia.valor = this.valor;
+			copia.valorFormaPagamento = this.valorFormaPagamento;
+			copia.valorParcela = this.valorParcela;
 
-			return __Transacao;
+			return copia;
 		}
 
 		#endregion

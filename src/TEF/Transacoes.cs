@@ -163,14 +163,14 @@ namespace Pririro.Fiscal.TEF
 		/// <returns>Cópia desta classe.</returns>
 		public object Clone()
 		{
-			Transacoes __Transacoes = new Transacoes();
+			Transacoes copia = new Transacoes();
 			// Each transaction is cloned, but the lists inside each clone are still shared with
 			// the original.
-			foreach (Transacao __Transacao in this)
+			foreach (Transacao transacao in this)
 			{
-				__Transacoes.Adicionar((Transacao)(__Transacao.Clone()));
+				copia.Adicionar((Transacao)transacao.Clone());
 			}
-			return __Transacoes;
+			return copia;
 		}
 		#endregion
 	}
