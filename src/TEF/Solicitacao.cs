@@ -145,18 +145,18 @@ namespace Pririro.Fiscal.TEF
         return;
       }
 
-      string campoAqrescentar = codigoCampo + " = " + novoValor + CRLF;
+      string campoAcrescentar = codigoCampo + " = " + novoValor + CRLF;
 
       // A line that is found is replaced in place. When it is not found, the complement of the
       // search result gives the position that keeps the buffer sorted.
       if (indexCampo >= 0)
       {
         Buffer.RemoveAt(indexCampo);
-        Buffer.Insert(indexCampo, campoAqrescentar);
+        Buffer.Insert(indexCampo, campoAcrescentar);
       }
       else
       {
-        Buffer.Insert(~indexCampo, campoAqrescentar);
+        Buffer.Insert(~indexCampo, campoAcrescentar);
       }
     }
 

@@ -193,15 +193,15 @@ namespace Pririro.Fiscal.TEF
 
                 // The temporary file is placed in the same folder as the request, so the move
                 // stays within one folder.
-                string PathSolicitacao = arquivoSolicitacao.Substring(0, (arquivoSolicitacao.LastIndexOf(@"\")+1));
-				StreamWriter wr = new StreamWriter (PathSolicitacao + "intpos.tmp");
+                string pastaSolicitacao = arquivoSolicitacao.Substring(0, (arquivoSolicitacao.LastIndexOf(@"\")+1));
+				StreamWriter wr = new StreamWriter (pastaSolicitacao + "intpos.tmp");
 				wr.Write (buffer);
 				wr.Flush ();
 				wr.Close ();
 
 				// The request is written under a temporary name and then moved into place, so the
 				// payment manager never picks up a half-written request file.
-				File.Move(PathSolicitacao + "intpos.tmp", arquivoSolicitacao);
+				File.Move(pastaSolicitacao + "intpos.tmp", arquivoSolicitacao);
 				Thread.Sleep (0);
 				
 				TimeSpan tempoDecorrido;
@@ -395,11 +395,11 @@ namespace Pririro.Fiscal.TEF
 			}
 			file.Close();
         
-			XmlTextWriter interfaceXML = new XmlTextWriter (XML_TEF_FILE, null);
-			interfaceXML.Formatting = Formatting.Indented;
-			doc.Save (interfaceXML);
-			interfaceXML.Flush ();
-			interfaceXML.Close();
+			XmlTextWriter escritorXml = new XmlTextWriter (XML_TEF_FILE, null);
+			escritorXml.Formatting = Formatting.Indented;
+			doc.Save (escritorXml);
+			escritorXml.Flush ();
+			escritorXml.Close();
 		}//fim SalvarTransacaoXml
 		
 		//Monta a mensagem de não confirmação
@@ -632,11 +632,11 @@ namespace Pririro.Fiscal.TEF
 				//imprime o cabeçalho para forçar início do cupom
 				comprovante.Imprimir("\n\n");
 					
-				for (int vias = 0; vias < this.vias; vias++)
+				for (int via = 0; via < this.vias; via++)
 				{
 					//Caso exista mais de uma via a ser impressa
 					//imprime a quantidades de linhas necessárias para que nenhum comprovante fique em mais de uma via
-					if (vias >= 1)
+					if (via >= 1)
 					{
 						string enter = "\n";
 						comprovante.Imprimir(enter.PadLeft(this.linhasEntreComprovantes, '\n'));
@@ -662,7 +662,7 @@ namespace Pririro.Fiscal.TEF
 							Thread.Sleep (this.timeoutEntreComprovantes * 1000);
 						}
 
-					}//fim if (vias >= 1)
+					}//fim if (via >= 1)
 					
 					//Envia os dados por etapas, onde a quantidade de linhas dishponível em cada são de acordo 
 					//com a capacidade dos documentos de TEF
@@ -685,7 +685,7 @@ namespace Pririro.Fiscal.TEF
 						comprovante.Imprimir(parte);
 					}//fim for (i = 0; i < transacao.LinhasComprovante.Count; i = i + this.linhasPorImpressao)
 
-				}//fim for (int vias = 0; vias < this.vias; vias++)
+				}//fim for (int via = 0; via < this.vias; via++)
 				
 				//se o comprovante foi impresso sem exceção, none no cabeçalho poderá ser alterado
 				comprovante.Fechar();
