@@ -314,9 +314,7 @@ namespace Pririro.Fiscal.TEF
                 }
                 else
                 {
-                    // Both values are widened to long, which selects the integer overload of
-                    // AtualizarBuffer rather than the decimal one.
-                    AtualizarBuffer(CODIGO_CAMPO_CUPOM_VINCULADO, (long)cupomVinculado, (long)value);
+                    AtualizarBuffer(CODIGO_CAMPO_CUPOM_VINCULADO, cupomVinculado, value);
                     cupomVinculado = value;
                 }
             }

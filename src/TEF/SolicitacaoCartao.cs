@@ -109,8 +109,7 @@ namespace Pririro.Fiscal.TEF
                 }
                 else
                 {
-                    // Widened to long to select the integer overload of AtualizarBuffer.
-                    AtualizarBuffer(CODIGO_CAMPO_CUPOMVINCULADO, (long)cupomVinculado, (long)value);
+                    AtualizarBuffer(CODIGO_CAMPO_CUPOMVINCULADO, cupomVinculado, value);
                     cupomVinculado = value;
                 }
             }

@@ -179,9 +179,7 @@ namespace Pririro.Fiscal.TEF
                 }
                 else
                 {
-                    // Widened to long to select the integer overload of AtualizarBuffer, as in the
-                    // other requests.
-                    AtualizarBuffer(CODIGO_CAMPO_CUPOM_VINCULADO, (long)cupomVinculado, (long)value);
+                    AtualizarBuffer(CODIGO_CAMPO_CUPOM_VINCULADO, cupomVinculado, value);
                     cupomVinculado = value;
                 }
             }

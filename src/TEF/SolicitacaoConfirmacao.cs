@@ -189,7 +189,7 @@ namespace Pririro.Fiscal.TEF
                 }
                 else
                 {
-                    AtualizarBuffer(CODIGO_CAMPO_CUPOMVINCULADO, (long)cupomVinculado, (long)value);
+                    AtualizarBuffer(CODIGO_CAMPO_CUPOMVINCULADO, cupomVinculado, value);
                     cupomVinculado = value;
                 }
             }
