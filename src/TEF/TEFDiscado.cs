@@ -638,8 +638,7 @@ namespace Pririro.Fiscal.TEF
 					//imprime a quantidades de linhas necessárias para que nenhum comprovante fique em mais de uma via
 					if (via >= 1)
 					{
-						string enter = "\n";
-						comprovante.Imprimir(enter.PadLeft(this.linhasEntreComprovantes, '\n'));
+						comprovante.Imprimir("\n".PadLeft(this.linhasEntreComprovantes, '\n'));
 
 						if (this.corteParcialEntreComprovantes)
 						{
