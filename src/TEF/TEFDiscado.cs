@@ -259,7 +259,7 @@ namespace Pririro.Fiscal.TEF
 					Thread.Sleep(100);
 
 					StreamReader sr = null;
-					while (1==1)
+					while (true)
 					{
 						try
 						{
